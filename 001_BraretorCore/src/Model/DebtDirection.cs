@@ -1,0 +1,13 @@
+namespace Braretor.Core.Model;
+
+/// <summary>
+/// Направление долга (FR-9).
+/// </summary>
+public enum DebtDirection
+{
+    /// <summary>Взято в долг.</summary>
+    Borrowed = 0,
+
+    /// <summary>Дано в долг.</summary>
+    Lent = 1,
+}

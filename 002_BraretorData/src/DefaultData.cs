@@ -1,0 +1,31 @@
+using Microsoft.Data.Sqlite;
+using Braretor.Converters;
+using Braretor.Core.Model;
+
+namespace Braretor.Data
+{
+
+// Набор категорий по умолчанию для новой книги.
+public static class DefaultData
+{
+    public static void SeedDefaultCategories(SqliteConnection connection)
+    {
+        using (var check = connection.CreateTextCommand("SELECT COUNT(*) FROM categories;"))
+        {
+            // Any existing category, of either kind, blocks seeding, so a book is never filled
+            // twice or mixed with defaults.
+            var exists = Convert.ToInt64(check.ExecuteScalar()) > 0;
+            if (exists) return; // категории уже есть — заново не добавляем
+        }
+
+        var repo = new CategoryRepository(connection);
+        string[] outputNames = ["Продукты", "Кафе и рестораны", "Транспорт", "Жильё и коммунальные", "Связь и интернет", "Здоровье", "Одежда и обувь", "Развлечения", "Подарки", "Прочие расходы"];
+        string[] entryNames = ["Зарплата", "Подработка", "Проценты и кэшбэк", "Прочие доходы"];
+
+        // SortOrder restarts at zero for each kind, so ordering is meant within one kind.
+        for (int i = 0; i < outputNames.Length; i++)
+            repo.Add(new Category { Name = outputNames[i], Kind = CategoryKind.Output, SortOrder = i });
+        for (int i = 0; i < entryNames.Length; i++)
+            repo.Add(new Category { Name = entryNames[i], Kind = CategoryKind.Entry, SortOrder = i });
+    }
+}}
