@@ -59,7 +59,7 @@ public sealed class SettingsRepository
         get => Get(CategorySortKey) switch
         {
             "turnover" => CategorySortMode.Turnover,
-            "alpha" => CategorySortMode.Alpha,
+            "alpha" => CategorySortMode.Alphabetical,
             _ => CategorySortMode.Frequency,
         };
         // Frequency, and any enum value not listed, is stored as "frequency", which the getter
@@ -67,24 +67,24 @@ public sealed class SettingsRepository
         set => Set(CategorySortKey, value switch
         {
             CategorySortMode.Turnover => "turnover",
-            CategorySortMode.Alpha => "alpha",
+            CategorySortMode.Alphabetical => "alpha",
             _ => "frequency",
         });
     }
 
     public AccountSortMode AccountSort
     {
-        // Any unknown or missing value falls back to Count.
+        // Any unknown or missing value falls back to OperationCount.
         get => Get(AccountSortKey) switch
         {
             "balance" => AccountSortMode.Balance,
-            "alpha" => AccountSortMode.Alpha,
-            _ => AccountSortMode.Count,
+            "alpha" => AccountSortMode.Alphabetical,
+            _ => AccountSortMode.OperationCount,
         };
         set => Set(AccountSortKey, value switch
         {
             AccountSortMode.Balance => "balance",
-            AccountSortMode.Alpha => "alpha",
+            AccountSortMode.Alphabetical => "alpha",
             _ => "count",
         });
     }

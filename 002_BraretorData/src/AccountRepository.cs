@@ -169,10 +169,10 @@ WHERE id = @id;");
                 // зачисляется to_amount (или amount, если to_amount не задан).
                 TransactionType.Transfer => isIncomingSide ? -amount :
                     (reader.GetNullableString(4) ?? reader.GetString(2)).ParseDecimal(),
-                TransactionType.ProductMove => amount,
-                TransactionType.Exchange => -amount,
+                TransactionType.DebtIn => amount,
+                TransactionType.DebtOut => -amount,
                 // Корректировка уже несёт ЗНАК в amount: положительный — заполнение, отрицательный — списание (ADR 0005).
-                TransactionType.Correction => amount,
+                TransactionType.BalanceAdjustment => amount,
                 _ => 0m
             };
         }

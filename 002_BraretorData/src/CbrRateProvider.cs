@@ -131,7 +131,7 @@ public sealed class CbrRateProvider : IRateProvider
                 Date = rateDate,
                 // единиц учётной валюты за единицу валюты = (руб за ед. валюты) / (руб за ед. учётной)
                 RateToBase = rubPerCurrency / baseRubPerUnit,
-                Source = RateSource.CbrRu,
+                Source = RateSource.Provider,
             });
         }
         return result;

@@ -194,8 +194,8 @@ public sealed class CounterpartyRepository
 
     private static Counterparty ReadCounterparty(SqliteDataReader reader) => new()
     {
-        Id = ParseGuid(reader.GetString(0)),
-        ParentId = reader.GetNullableString(1) is { } parent ? ParseGuid(parent) : null,
+        Id = reader.GetString(0).ParseGuid(),
+        ParentId = reader.GetNullableString(1) is { } parent ? parent.ParseGuid() : null,
         Name = reader.GetString(2),
         Note = reader.GetNullableString(3),
         IsArchived = reader.GetInt32(4) != 0,

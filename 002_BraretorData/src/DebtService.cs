@@ -58,21 +58,21 @@ public sealed class DebtService
         var usable = debts.Where(d => repaidWithinPeriod.ContainsKey(d.Debt.Id) || d.Debt.Date >= from || !d.IsSettled).ToList();
         return new DebtReport(
             debts.Where(d => d.Debt.Date >= from).OrderByDescending(d => d.Debt.Date).ToList(),
-            Money(usable.Where(d => d.Debt.Direction == DebtDirection.Incoming).Sum(d => d.Debt.BaseAmount)),
-            Money(usable.Where(d => d.Debt.Direction == DebtDirection.Outgoing).Sum(d => d.Debt.BaseAmount)),
-            Money(debts.Where(d => d.Debt.Direction == DebtDirection.Incoming).Sum(d => repaidWithinPeriod.GetValueOrDefault(d.Debt.Id))),
-            Money(debts.Where(d => d.Debt.Direction == DebtDirection.Outgoing).Sum(d => repaidWithinPeriod.GetValueOrDefault(d.Debt.Id))),
-            Money(debts.Where(d => d.Debt.Direction == DebtDirection.Incoming && !d.IsSettled).Sum(d => d.RemainingBase)),
-            Money(debts.Where(d => d.Debt.Direction == DebtDirection.Outgoing && !d.IsSettled).Sum(d => d.RemainingBase)));
+            Money(usable.Where(d => d.Debt.Direction == DebtDirection.Lent).Sum(d => d.Debt.BaseAmount)),
+            Money(usable.Where(d => d.Debt.Direction == DebtDirection.Borrowed).Sum(d => d.Debt.BaseAmount)),
+            Money(debts.Where(d => d.Debt.Direction == DebtDirection.Lent).Sum(d => repaidWithinPeriod.GetValueOrDefault(d.Debt.Id))),
+            Money(debts.Where(d => d.Debt.Direction == DebtDirection.Borrowed).Sum(d => repaidWithinPeriod.GetValueOrDefault(d.Debt.Id))),
+            Money(debts.Where(d => d.Debt.Direction == DebtDirection.Lent && !d.IsSettled).Sum(d => d.RemainingBase)),
+            Money(debts.Where(d => d.Debt.Direction == DebtDirection.Borrowed && !d.IsSettled).Sum(d => d.RemainingBase)));
     }
 
     // Тип операции погашения по направлению долга.
     public static TransactionType RepaymentType(DebtDirection direction) =>
-        direction == DebtDirection.Incoming ? TransactionType.DebtIn : TransactionType.DebtOut;
+        direction == DebtDirection.Lent ? TransactionType.DebtIn : TransactionType.DebtOut;
 
     // Тип операции выдачи/получения долга по направлению долга.
     public static TransactionType OriginType(DebtDirection direction) =>
-        direction == DebtDirection.Incoming ? TransactionType.DebtOut : TransactionType.DebtIn;
+        direction == DebtDirection.Lent ? TransactionType.DebtOut : TransactionType.DebtIn;
 
     // Открывает долг: добавляет строку долга и операцию-выдачу/получение, соединив их двусторонней ссылкой.
     // Тип операции должен соответствовать направлению долга; если операцию сохранить не удалось, долг удаляется.
@@ -80,7 +80,7 @@ public sealed class DebtService
     {
         ArgumentNullException.ThrowIfNull(debt);
         ArgumentNullException.ThrowIfNull(origin);
-        // The origin runs opposite to the repayment type: an incoming debt starts with a DebtOut
+        // The origin runs opposite to the repayment type: a lent debt starts with a DebtOut
         // operation and is repaid with DebtIn.
         if (origin.Type != OriginType(debt.Direction))
             throw new ArgumentException("Тип операции не соответствует направлению долга.", nameof(origin));

@@ -24,8 +24,8 @@ public static class DefaultData
 
         // SortOrder restarts at zero for each kind, so ordering is meant within one kind.
         for (int i = 0; i < outputNames.Length; i++)
-            repo.Add(new Category { Name = outputNames[i], Kind = CategoryKind.Output, SortOrder = i });
+            repo.Add(new Category { Name = outputNames[i], Kind = CategoryKind.Expense, SortOrder = i });
         for (int i = 0; i < entryNames.Length; i++)
-            repo.Add(new Category { Name = entryNames[i], Kind = CategoryKind.Entry, SortOrder = i });
+            repo.Add(new Category { Name = entryNames[i], Kind = CategoryKind.Income, SortOrder = i });
     }
 }}

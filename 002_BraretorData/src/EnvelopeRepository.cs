@@ -186,7 +186,7 @@ public sealed class EnvelopeRepository(SqliteConnection connection)
 
     /// <summary>Суммы месяца по авто-компенсации (<c>kind = Auto</c>), по конвертам.</summary>
     public Dictionary<Guid, decimal> AutoRefillMonthSums(int year, int month) =>
-        MonthSums(year, month, "kind = @only", ("@only", (int)EnvelopeEntryKind.Auto));
+        MonthSums(year, month, "kind = @only", ("@only", (int)EnvelopeEntryKind.AutoRefill));
 
     private Dictionary<Guid, decimal> MonthSums(
         int year, int month, string kindPredicate, (string Name, int Value) kindParam)
@@ -244,7 +244,7 @@ public sealed class EnvelopeRepository(SqliteConnection connection)
         command.WithParameter("@envelope", envelopeId.FormatGuid());
         command.WithParameter("@from", from.FormatDateOnly());
         command.WithParameter("@to", from.AddMonths(1).FormatDateOnly());
-        command.WithParameter("@auto", (int)EnvelopeEntryKind.Auto);
+        command.WithParameter("@auto", (int)EnvelopeEntryKind.AutoRefill);
 
         using var reader = command.ExecuteReader();
         decimal? sum = null;

@@ -1,4 +1,4 @@
-using Braretor.Core.Engine;
+using Braretor.Core;
 
 namespace Braretor.Data;
 

@@ -28,9 +28,9 @@ public sealed class GoalService
         List<Goal> goals = session.Goals.GetAll();
         if (goals.Count == 0) return new List<GoalStatus>();
 
-        // Hidden accounts are included so a goal tied to a hidden account still reports its
+        // Archived accounts are included so a goal tied to an archived account still reports its
         // balance instead of falling back to the stored SavedAmount.
-        Dictionary<Guid, Account> accounts = session.Accounts.GetAll(includeHidden: true).ToDictionary(a => a.Id);
+        Dictionary<Guid, Account> accounts = session.Accounts.GetAll(includeArchived: true).ToDictionary(a => a.Id);
         List<GoalStatus> result = new();
         foreach (Goal goal in goals)
         {

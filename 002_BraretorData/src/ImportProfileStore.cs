@@ -1,4 +1,4 @@
-using Braretor.Core.Models;
+using Braretor.Core.Model;
 
 namespace Braretor.Data;
 

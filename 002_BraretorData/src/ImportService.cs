@@ -152,12 +152,12 @@ public sealed class ImportService
                 signed = -signed;
 
             // Rows in the same file are not checked against each other. Two equal rows in one
-            // statement are both New and both get recorded.
+            // statement are both Valid and both get recorded.
             var status = existing.Contains(Fingerprint(date, signed))
                 ? ImportRowStatus.Duplicate
-                : ImportRowStatus.New;
+                : ImportRowStatus.Valid;
 
-            result.Add(new ImportRow(number, date, signed, category, comment, status));
+            result.Add(new ImportRow(number, date, signed, category, comment, status, null));
         }
 
         return result;

@@ -9,4 +9,4 @@ using Braretor.Core.Model;
 public sealed record InstrumentRate(
     DateOnly Date,
     decimal Price,
-    RateSource Source = RateSource.Local);
+    RateSource Source = RateSource.Manual);

@@ -9,11 +9,13 @@ public sealed record BookKeyMeta
     /// </summary>
     public int Version { get; init; } = 1;
     public required KdfParams Kdf { get; init; }
-    public required KeySlot PasswordSlot { get; init; }
+    public required KeySlot PasswordSlot { get; set; }
     public KeySlot? RecoverySlot { get; init; }
     public string? PasswordHint { get; init; }
     /// <summary>
     /// Left unset, Policy takes RecoveryPolicy's zero value.
     /// </summary>
     public RecoveryPolicy Policy { get; init; }
+
+    public BookKeyMeta Copy() => this with { };
 }

@@ -195,8 +195,8 @@ public sealed class ReportService
             {
                 // A zero amount counts as a deposit.
                 bool deposit = entry.Amount >= 0m;
-                bool isEnd = entry.Kind == EnvelopeEntryKind.PeriodEnd;
-                bool isAutoFill = entry.Kind == EnvelopeEntryKind.AutoFill;
+                bool isEnd = entry.Kind == EnvelopeEntryKind.PeriodReset;
+                bool isAutoFill = entry.Kind == EnvelopeEntryKind.AutoRefill;
                 string reason = isEnd ? "Опустошение периода" : isAutoFill ? "Автопополнение конверта" : deposit ? "Положили в конверт" : "Изъяли из конверта";
                 // Order −1 puts auto-fills before manual entries (0) and spending (1) on the same
                 // date. Only manual entries expose an EntryId. Period-end entries are hidden from
@@ -319,7 +319,7 @@ public sealed class ReportService
         var byMonth = new SortedDictionary<(int Year, int Month), (decimal Income, decimal Expense)>();
         foreach (var t in txs)
         {
-            if (t.Type is TransactionType.Transfer or TransactionType.Adjustment || t.Type.IsDebt()) continue;
+            if (t.Type is TransactionType.Transfer or TransactionType.BalanceAdjustment || t.Type.IsDebt()) continue;
             // Months are grouped by local time, so a transaction just after local midnight at
             // month end falls into the next month.
             var local = t.DateUtc.ToLocalTime();
@@ -352,7 +352,7 @@ public sealed class ReportService
         var expenseByDate = new Dictionary<DateOnly, decimal>();
         foreach (var t in txs)
         {
-            if (t.Type is TransactionType.Transfer or TransactionType.Adjustment || t.Type.IsDebt() || !accountSet.Contains(t.AccountId)) continue;
+            if (t.Type is TransactionType.Transfer or TransactionType.BalanceAdjustment || t.Type.IsDebt() || !accountSet.Contains(t.AccountId)) continue;
             var date = DateOnly.FromDateTime(t.DateUtc.ToLocalTime());
             if (date < fromDate || date > toDate) continue;
             decimal baseAmt = MoneyMath.Round(t.BaseAmount, minorUnits);
@@ -426,7 +426,7 @@ public sealed class ReportService
             decimal baseValue = ToBase(balance, account.CurrencyCode, null);
             // Real estate and vehicles go to non-investment value and never count toward the
             // liquidity groups or the budget scope.
-            if (account.Type is AccountType.RealEstate or AccountType.Vehicle) nonInvestment += baseValue;
+            if (account.Type is AccountType.RealEstate or AccountType.OtherProperty) nonInvestment += baseValue;
             else
             {
                 groupTotals[account.Liquidity] = groupTotals.GetValueOrDefault(account.Liquidity) + baseValue;
@@ -443,7 +443,7 @@ public sealed class ReportService
         var liquidActs = new List<NetWorthGroup>();
         // Only these three groups are listed. Totals for other liquidity values still count in the
         // grand total but get no row.
-        foreach (var group in new[] { AccountLiquidity.Spending, AccountLiquidity.Savings, AccountLiquidity.Deposit })
+        foreach (var group in new[] { AccountLiquidity.Cash, AccountLiquidity.Savings, AccountLiquidity.TermDeposit })
         {
             if (groupTotals.TryGetValue(group, out decimal t) && t != 0m) liquidActs.Add(new NetWorthGroup(LiquidityText(group), t));
         }
@@ -458,9 +458,9 @@ public sealed class ReportService
 
     private static string LiquidityText(AccountLiquidity liquidity) => liquidity switch
     {
-        AccountLiquidity.Spending => "Наличные и карты",
+        AccountLiquidity.Cash => "Наличные и карты",
         AccountLiquidity.Savings => "Сбережения",
-        AccountLiquidity.Deposit => "Срочные депозиты",
+        AccountLiquidity.TermDeposit => "Срочные депозиты",
         _ => "Денежные счета"
     };
 
@@ -469,13 +469,13 @@ public sealed class ReportService
 
     private static string KindText(InstrumentKind kind) => kind switch
     {
-        InstrumentKind.PreciousMetal => "Драгметаллы",
+        InstrumentKind.Metal => "Драгметаллы",
         InstrumentKind.Crypto => "Криптовалюта",
-        InstrumentKind.FundUnit => "Паи и фонды",
-        InstrumentKind.Equity => "Акции",
+        InstrumentKind.Fund => "Паи и фонды",
+        InstrumentKind.Stock => "Акции",
         InstrumentKind.Bond => "Облигации",
         InstrumentKind.Etf => "Фонды (ETF)",
-        InstrumentKind.CurrencyAccount => "Валютные инструменты",
+        InstrumentKind.Currency => "Валютные инструменты",
         _ => "Прочие инструменты"
     };
 
@@ -531,7 +531,7 @@ public sealed class ReportService
         if (t.AccountId == accountId)
             switch (t.Type)
             {
-                case TransactionType.Income or TransactionType.DebtIn or TransactionType.Adjustment:
+                case TransactionType.Income or TransactionType.DebtIn or TransactionType.BalanceAdjustment:
                     return t.Amount;
                 default: return -t.Amount;
             }

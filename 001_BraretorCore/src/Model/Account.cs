@@ -31,6 +31,9 @@ public sealed partial class Account
     // Инструмент счёта; null — обычный денежный счёт.
     public Guid? InstrumentId { get; set; }
 
+    // Счёт номинирован в инструменте (металл, паи и т. п.), а не в валюте.
+    public bool IsInstrumentDenominated => InstrumentId is not null;
+
     // Отклонение цены инструмента, в %; null — не задано.
     public decimal? SpreadPercent { get; set; }
 

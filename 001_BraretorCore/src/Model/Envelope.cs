@@ -38,7 +38,7 @@ public sealed class Envelope
     public DateOnly? TargetDate { get; set; }
 
     /// <summary>The envelope's reset period (spec §6.2); a goal must use
-    /// <see cref="EnvelopeResetPeriod.AllTime"/>.</summary>
+    /// <see cref="EnvelopeResetPeriod.None"/>.</summary>
     public EnvelopeResetPeriod ResetPeriod { get; set; }
 
     /// <summary>Whether the envelope is a goal — derived from its kind (spec §6.2).</summary>

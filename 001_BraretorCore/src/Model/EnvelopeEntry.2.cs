@@ -13,6 +13,9 @@ public enum EnvelopeEntryKind
 
     /// <summary>Авто-пополнение.</summary>
     AutoRefill = 2,
+
+    /// <summary>План месяца.</summary>
+    Plan = 3,
 }
 
 /// <summary>

@@ -50,9 +50,9 @@ public static class EnvelopeRules
         }
 
         // A goal gathers toward its target and never resets: a periodic reset would wipe the savings.
-        if (envelope.Kind == EnvelopeKind.Goal && envelope.ResetPeriod != EnvelopeResetPeriod.AllTime)
+        if (envelope.Kind == EnvelopeKind.Goal && envelope.ResetPeriod != EnvelopeResetPeriod.None)
         {
-            // Regular envelopes may use any reset period; only goals are pinned to AllTime.
+            // Regular envelopes may use any reset period; only goals are pinned to None.
             throw new ArgumentException("Целевой конверт не обновляется по периоду — он копит.", nameof(envelope));
         }
 

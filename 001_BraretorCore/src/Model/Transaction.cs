@@ -29,7 +29,7 @@ public enum TransactionType
 public static class TransactionTypes
 {
     /// <summary>Долговые операции (FR-9): DebtIn и DebtOut.</summary>
-    public static bool IsDebt(TransactionType type) => type is
+    public static bool IsDebt(this TransactionType type) => type is
         TransactionType.DebtIn or
         TransactionType.DebtOut;
 

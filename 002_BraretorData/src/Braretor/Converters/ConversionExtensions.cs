@@ -9,7 +9,7 @@ internal static class ConversionExtensions
     /// separator would break ParseDecimal.
     /// </summary>
     public static string FormatDecimal(this decimal value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-    public static decimal ParseDecimal(string text) => decimal.Parse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
+    public static decimal ParseDecimal(this string text) => decimal.Parse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Stores UTC in round-trip "O" form, e.g. 2024-01-05T10:00:00.0000000Z; a value of Unspecified
@@ -19,17 +19,17 @@ internal static class ConversionExtensions
     /// <summary>
     /// RoundtripKind brings back DateTimeKind.Utc from the trailing Z.
     /// </summary>
-    public static DateTime ParseDateTime(string text) => DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+    public static DateTime ParseDateTime(this string text) => DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
 
     public static string FormatDateOnly(this DateOnly value) => value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-    public static DateOnly ParseDateOnly(string text) => DateOnly.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+    public static DateOnly ParseDateOnly(this string text) => DateOnly.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// "D" is the hyphenated 36-character form; ids are compared as text in SQL, so every write
     /// must use this same format.
     /// </summary>
     public static string FormatGuid(this Guid value) => value.ToString("D");
-    public static Guid ParseGuid(string text) => Guid.Parse(text);
+    public static Guid ParseGuid(this string text) => Guid.Parse(text);
 
     public static SqliteCommand CreateTextCommand(this SqliteConnection connection, string sql) { SqliteCommand command = connection.CreateCommand(); command.CommandText = sql; return command; }
     /// <summary>
