@@ -1,5 +1,3 @@
-using Braretor.Data.Queries;
-
 namespace Braretor.Desktop.ViewModels;
 
 /// <summary>Pilihan laporan untuk ComboBox (nilai + label).</summary>

@@ -68,25 +68,6 @@ public enum ClearScope
 }
 
 /// <summary>
-/// None is the default, meaning no database action is pending.
-/// </summary>
-public enum DatabaseAction
-{
-    None,
-    Delete,
-    Rename,
-    Duplicate
-}
-
-public enum DatabaseSortColumn
-{
-    Name,
-    Path,
-    Created,
-    Modified
-}
-
-/// <summary>
 /// None is the default, meaning no debt form is open.
 /// </summary>
 public enum DebtFormRole

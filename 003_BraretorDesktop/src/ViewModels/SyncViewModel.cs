@@ -131,10 +131,10 @@ public partial class SyncViewModel : ViewModelBase
                 backupService.CreateBackup();
 
                 // The import goes to a side file next to the live one, e.g. "home.kanvert" becomes
-                // "home.kanvert.incoming". replaceExisting overwrites a side file left from an
+                // "home.kanvert.incoming". overwrite replaces a side file left from an
                 // earlier attempt, and the manager does the actual swap.
                 var dest = databaseManager.ActivePath + ".incoming";
-                DatabaseExchange.InstallAs(package, dest, replaceExisting: true);
+                DatabaseExchange.InstallAs(package, dest, overwrite: true);
                 databaseManager.RequestReplaceActive(dest);
             }
             else
@@ -156,7 +156,7 @@ public partial class SyncViewModel : ViewModelBase
                     return;
                 }
 
-                DatabaseExchange.InstallAs(package, file, replaceExisting: false);
+                DatabaseExchange.InstallAs(package, file, overwrite: false);
                 // The book is registered under the trimmed name as typed, not the sanitized file
                 // name.
                 databaseManager.Add(name, file);

@@ -58,7 +58,7 @@ public sealed record TransactionRowViewModel(
             TransactionType.Income => s_amountPositiveBrush,
             TransactionType.Expense => s_amountNegativeBrush,
             TransactionType.Transfer => s_amountTransferBrush,
-            TransactionType.DebtIncurrence or TransactionType.DebtRepayment => s_amountDebtBrush,
+            TransactionType.DebtIn or TransactionType.DebtOut => s_amountDebtBrush,
             _ => s_amountNeutralBrush,
         },
     };

@@ -324,11 +324,11 @@ public partial class UnlockViewModel : ViewModelBase
         // Recovery wins when both Recovery and Hint are set; only when neither is set does the
         // policy become None.
         var policy = PolicyRecovery
-            ? RecoveryPolicy.Recovery
+            ? RecoveryPolicy.RecoveryKey
             : PolicyHint
-                ? RecoveryPolicy.Hint
+                ? RecoveryPolicy.PasswordHint
                 : RecoveryPolicy.None;
-        if (policy == RecoveryPolicy.Hint && string.IsNullOrWhiteSpace(HintText))
+        if (policy == RecoveryPolicy.PasswordHint && string.IsNullOrWhiteSpace(HintText))
         {
             Error = "Введите текст подсказки (или выберите другой вариант восстановления).";
             return;
