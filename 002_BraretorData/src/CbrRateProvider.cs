@@ -42,9 +42,11 @@ public sealed class CbrRateProvider : IRateProvider
         string baseCurrencyCode, IReadOnlyCollection<string> currencyCodes,
         CancellationToken cancellationToken = default)
     {
+        // BRARETOR_CBR_URL подменяет адрес сервиса (заглушка stubs/cbr_stub.py); по умолчанию — ЦБ РФ.
+        var address = Environment.GetEnvironmentVariable("BRARETOR_CBR_URL") ?? "https://www.cbr.ru/scripts/XML_daily.asp";
         // The quoted slashes keep the separators literal, whatever the current culture uses for
         // dates.
-        var url = $"https://www.cbr.ru/scripts/XML_daily.asp?date_req={date:dd'/'MM'/'yyyy}";
+        var url = $"{address}?date_req={date:dd'/'MM'/'yyyy}";
         var bytes = await _http.GetByteArrayAsync(url, cancellationToken)
                                .ConfigureAwait(false);
         // The body is read as raw bytes and decoded here, because the response is windows-1251.
