@@ -109,7 +109,7 @@ public sealed class BudgetAutopilot
         var dateTo = month.AddMonths(-monthsBack);
         var result = new Dictionary<(Guid, int, int), decimal>();
         foreach (var (envelopeId, spentOn, baseAmount, _) in
-                 _envelopes.GetEnvelopeSpending(null, null, dateTo))
+                 _envelopes.GetEnvelopeSpending(null, dateTo, null))
         {
             // Anything from the current month onward is dropped, so the totals cover only the
             // months before `month`.
@@ -127,7 +127,7 @@ public sealed class BudgetAutopilot
     // ---------- композиция черновика: память + прогноз + цели ----------
 
     /// <summary>
-    /// Черновик месяца по конвертам (кроме целевых): ручная подправка
+    /// Черновик месяца по конвертам: ручная подправка
     /// (если есть) → медиана факта → вклад по целям накопления (если
     /// больше), затем поправка на инфляцию. Отрицательная сумма
     /// становится нулём, итог округляется по учётной валюте.
@@ -145,10 +145,6 @@ public sealed class BudgetAutopilot
         var rows = new List<AutopilotLine>();
         foreach (var status in overview.Envelopes)
         {
-            if (status.Envelope.IsGoal)
-            {
-                continue;
-            }
             var envelopeId = status.Envelope.Id;
             decimal amount;
             AutopilotSource src;

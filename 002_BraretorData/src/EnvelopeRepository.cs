@@ -370,8 +370,8 @@ public sealed class EnvelopeRepository(SqliteConnection connection)
     /// <summary>Удаляет все сгенерированные записи и возвращает их число.</summary>
     public int DeleteGeneratedEntries()
     {
-        // Every non-manual kind is removed, Plan entries written by UpsertMonthPlan included;
-        // manual entries stay.
+        // Every non-manual kind is removed; manual entries, the month plans written by
+        // UpsertMonthPlan among them, stay.
         using var command = connection.CreateTextCommand("DELETE FROM envelope_entries WHERE kind <> 0;");
         return command.ExecuteNonQuery();
     }
