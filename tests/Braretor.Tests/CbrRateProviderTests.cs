@@ -1,11 +1,9 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Braretor.Core.Model;
 using Braretor.Data;
 
 namespace Braretor.Tests;
 
+[Collection("cbr")]
 public class CbrRateProviderTests
 {
     private const string Xml = """
@@ -36,36 +34,14 @@ public class CbrRateProviderTests
     [Fact]
     public async Task FetchTakesTheLatestRatesOnOrBeforeTheDateFromTheStandIn()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Braretor.sln"))) root = Path.GetDirectoryName(root)!;
-        var table = Path.GetTempFileName();
-        File.WriteAllText(table, "date;code;nominal;value;name\n2024-01-09;USD;1;90,0000;Доллар США\n" +
+        using var stub = await CbrStandIn.StartAsync("2024-01-09;USD;1;90,0000;Доллар США\n" +
             "2024-01-09;CNY;10;125,0000;Юаней\n2024-01-11;USD;1;91,0000;Доллар США\n");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var provider = new CbrRateProvider(new HttpClient());
 
-        using var stub = Process.Start(new ProcessStartInfo("python3", [Path.Combine(root, "stubs", "cbr_stub.py"), port.ToString(), table])
-            { RedirectStandardOutput = true })!;
-        var saved = Environment.GetEnvironmentVariable("BRARETOR_CBR_URL");
-        try
-        {
-            Assert.StartsWith("listening", await stub.StandardOutput.ReadLineAsync());
-            Environment.SetEnvironmentVariable("BRARETOR_CBR_URL", $"http://127.0.0.1:{port}/scripts/XML_daily.asp");
-            var provider = new CbrRateProvider(new HttpClient());
-
-            var rates = await provider.FetchAsync(new DateOnly(2024, 1, 10), "USD", ["CNY", "RUB"]);
-            Assert.Equal(new Dictionary<string, decimal> { ["CNY"] = 12.5m / 90m, ["RUB"] = 1m / 90m }, Rates(rates));
-            Assert.All(rates, r => Assert.Equal(new DateOnly(2024, 1, 9), r.Date));
-            Assert.Equal(91m, (await provider.FetchAsync(new DateOnly(2024, 2, 1), "RUB", ["USD"])).Single().RateToBase);
-            await Assert.ThrowsAsync<HttpRequestException>(() => provider.FetchAsync(new DateOnly(2024, 1, 1), "RUB", ["USD"]));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("BRARETOR_CBR_URL", saved);
-            stub.Kill();
-            File.Delete(table);
-        }
+        var rates = await provider.FetchAsync(new DateOnly(2024, 1, 10), "USD", ["CNY", "RUB"]);
+        Assert.Equal(new Dictionary<string, decimal> { ["CNY"] = 12.5m / 90m, ["RUB"] = 1m / 90m }, Rates(rates));
+        Assert.All(rates, r => Assert.Equal(new DateOnly(2024, 1, 9), r.Date));
+        Assert.Equal(91m, (await provider.FetchAsync(new DateOnly(2024, 2, 1), "RUB", ["USD"])).Single().RateToBase);
+        await Assert.ThrowsAsync<HttpRequestException>(() => provider.FetchAsync(new DateOnly(2024, 1, 1), "RUB", ["USD"]));
     }
 }

@@ -23,6 +23,8 @@ public sealed record RateTargetRow(
     string? GroupHeader)
 {
     public bool HasGroupHeader => GroupHeader is not null;
+
+    public bool IsInstrument => InstrumentId is not null;
 }
 
 public sealed record RateHistoryRow(DateOnly Date, decimal Rate, Braretor.Core.Model.RateSource Source, string RateText)

@@ -25,6 +25,12 @@ public static class DebtFormat
         => (value >= 0 ? "+" : "−") + Money(Math.Abs(value), currencyCode);
 }
 
+/// <summary>Вариант фильтра долгов по стороне; null — все.</summary>
+public sealed record DebtDirectionOption(DebtDirection? Value, string Label)
+{
+    public override string ToString() => Label;
+}
+
 /// <summary>Вариант вида стороны долга. Домен не несет подписи для интерфейса.</summary>
 public sealed record DebtPartyKindOption(DebtPartyKind Value, string Label)
 {

@@ -89,6 +89,8 @@ public partial class DebtPartiesViewModel : ViewModelBase
     /// <summary>Правится ли сейчас контрагент по кнопке «Изменить»: форма редактирует его вместо добавления нового.</summary>
     private Guid? _editingPartyId;
 
+    public bool IsEditing => _editingPartyId is not null;
+
     /// <summary>Заголовок формы: «новый контрагент» или «правка контрагента».</summary>
     public string FormHeader => IsEditing ? "Правка контрагента" : "Новый контрагент";
 

@@ -10,6 +10,24 @@ using Braretor.Data;
 
 namespace Braretor.Desktop.ViewModels;
 
+/// <summary>Строка списка долгов: готовые к показу тексты, цвет стороны и полоса погашения.</summary>
+public sealed record DebtRowViewModel(
+	Guid Id,
+	string PartyName,
+	string DirectionText,
+	string DirectionColor,
+	string AmountText,
+	string BaseAmountText,
+	string RepaidText,
+	string RemainingText,
+	GridLength Bar,
+	GridLength Leftover,
+	string DateText,
+	string DueText,
+	string Comment,
+	bool IsSettled,
+	string StateText);
+
 /// <summary>Справочник долгов — то, что нам должны, и то, что мы должны, с остатками.</summary>
 public partial class DebtsViewModel : ViewModelBase
 {
@@ -36,8 +54,8 @@ public partial class DebtsViewModel : ViewModelBase
 	public IReadOnlyList<DebtDirectionOption> DirectionFilters { get; } =
 	[
 		new(null, "Все долги"),
-		new(DebtDirection.IOwe, "Я должен"),
-		new(DebtDirection.OwedToMe, "Мне должны")
+		new(DebtDirection.Borrowed, "Я должен"),
+		new(DebtDirection.Lent, "Мне должны")
 	];
 
 	[ObservableProperty]
@@ -67,7 +85,7 @@ public partial class DebtsViewModel : ViewModelBase
 	{
 		// Totals below are computed from this full list, not from the filtered rows, so the header
 		// balance is the same whatever filter is chosen.
-		var all = debts.GetStatuses(null, includeClosed: false);
+		var all = debts.GetStatuses(null);
 		var shown = all
 			.Where(d => SelectedDirection.Value is not { } direction || d.Debt.Direction == direction)
 			.Where(d => ShowSettled || !d.IsSettled)
@@ -81,8 +99,8 @@ public partial class DebtsViewModel : ViewModelBase
 
 		// Only unsettled debts count, summed in base currency. For example, owing 3000 and being
 		// owed 5000 gives a balance of +2000.
-		var oweBase = all.Where(d => !d.IsSettled && d.Debt.Direction == DebtDirection.IOwe).Sum(d => d.RemainingBase);
-		var owedBase = all.Where(d => !d.IsSettled && d.Debt.Direction == DebtDirection.OwedToMe).Sum(d => d.RemainingBase);
+		var oweBase = all.Where(d => !d.IsSettled && d.Debt.Direction == DebtDirection.Borrowed).Sum(d => d.RemainingBase);
+		var owedBase = all.Where(d => !d.IsSettled && d.Debt.Direction == DebtDirection.Lent).Sum(d => d.RemainingBase);
 		TotalsText = $"Я должен: {Money(oweBase)} · " +
 			$"Мне должны: {Money(owedBase)} · " +
 			$"Сальдо: {DebtFormat.Signed(owedBase - oweBase, session.BaseCurrencyCode)}";
@@ -100,7 +118,7 @@ public partial class DebtsViewModel : ViewModelBase
 	private DebtRowViewModel BuildRow(DebtStatus status)
 	{
 		var debt = status.Debt;
-		var owed = debt.Direction == DebtDirection.OwedToMe;
+		var owed = debt.Direction == DebtDirection.Lent;
 		var amount = DebtFormat.Money(debt.Amount, debt.CurrencyCode);
 		// The base-currency equivalent is shown only when the debt's currency differs from the
 		// base one.
@@ -137,6 +155,8 @@ public partial class DebtsViewModel : ViewModelBase
 
 	[ObservableProperty]
 	private string editComment = "";
+
+	public bool IsEditing => debtBeingEdited is not null;
 
 	public string EditHeader =>
 		debtBeingEdited is not { } id || session.Debts.GetDebt(id) is not { } debt

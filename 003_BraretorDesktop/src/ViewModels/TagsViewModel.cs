@@ -58,6 +58,9 @@ public partial class TagsViewModel : ViewModelBase
     /// <summary>Теги со счётчиком ссылок.</summary>
     public ObservableCollection<TagRowViewModel> Rows { get => rows; }
 
+    /// <summary>Форма переименовывает тег, а не добавляет новый.</summary>
+    public bool IsEditing { get => editingId != null; }
+
     /// <summary>Надпись над полем имени — по режиму формы (добавление / переименование).</summary>
     public string FormHeader { get => IsEditing ? "Переименование тега" : "Новый тег"; }
 
