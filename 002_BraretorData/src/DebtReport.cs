@@ -4,5 +4,5 @@ namespace Braretor.Data;
 /// Totals stay split by direction, borrowed and lent, alongside each debt's status.
 /// </summary>
 public sealed record DebtReport(
-    IReadOnlyList<DebtStatus> Debts, decimal BorrowedOpened, decimal LentOpened, decimal BorrowedRepaid, decimal LentRepaid, decimal OwedByMe, decimal OwedToMe
+    IReadOnlyList<DebtStatus> Debts, decimal LentOpened, decimal BorrowedOpened, decimal LentRepaid, decimal BorrowedRepaid, decimal OwedToMe, decimal OwedByMe
 );

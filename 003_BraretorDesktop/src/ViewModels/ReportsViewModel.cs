@@ -156,7 +156,7 @@ public partial class ReportsViewModel : ViewModelBase
     public ObservableCollection<DayOperationRow> DayOperations { get; } = [];
 
     /// <summary>Точки графика движения денежных средств по дням.</summary>
-    [ObservableProperty] private IReadOnlyList<CashFlowPoint>? cashFlowChart;
+    [ObservableProperty] private IReadOnlyList<CashFlowDay>? cashFlowChart;
 
     [ObservableProperty] private string debtSummaryText = "";
 
@@ -600,8 +600,7 @@ public partial class ReportsViewModel : ViewModelBase
             }
             case ReportKind.CashFlowDaily:
             {
-                CashFlowChart = reports.CashFlowDaily(from, to, accountFilter, IncludePlanned)
-                    .Select(day => new CashFlowPoint(day.Day, day.Income, day.Expense, day.EndBalance)).ToList();
+                CashFlowChart = reports.CashFlowDaily(from, to, accountFilter, IncludePlanned);
                 Header = "Движение денежных средств · " + SelectedPeriod.Label;
                 break;
             }
@@ -638,7 +637,7 @@ public partial class ReportsViewModel : ViewModelBase
     private DebtDisplayRow ToRow(DebtStatus status)
     {
         var debt = status.Debt;
-        var isMine = debt.Direction == DebtDirection.Mine;
+        var isMine = debt.Direction == DebtDirection.Borrowed;
         // A settled debt that still has something remaining was closed by hand. An unsettled debt
         // with any repayment is partial.
         var state = status.IsSettled
