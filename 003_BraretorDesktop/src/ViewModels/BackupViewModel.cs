@@ -16,7 +16,13 @@ public sealed record BackupDisplayRow(string FileName, string DateText, string S
 /// </summary>
 public partial class BackupViewModel : ViewModelBase
 {
-    private readonly BackupService _service;
+    private readonly BookSession _session;
+    private readonly DatabaseManager? _databases;
+
+    /// <summary>
+    /// Built per call, so a backup folder chosen later in «Базы данных» is used here too.
+    /// </summary>
+    private BackupService _service => new(_session, _databases?.ActiveName, _databases?.BackupFolderOverride);
 
     public override string PageTitle => "Бэкап";
     public override string PageSubtitle => "резервные копии книги";
@@ -34,7 +40,8 @@ public partial class BackupViewModel : ViewModelBase
     {
         // Without a DatabaseManager, both the active name and the folder override are passed as
         // null.
-        _service = new BackupService(session, databases?.ActiveName, databases?.BackupFolderOverride);
+        _session = session;
+        _databases = databases;
         Reload();
     }
 

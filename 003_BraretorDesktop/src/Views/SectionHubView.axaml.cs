@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Braretor.Desktop.Views;
+
+public partial class SectionHubView : UserControl
+{
+    public SectionHubView()
+    {
+        InitializeComponent();
+    }
+}
