@@ -143,11 +143,11 @@ public partial class ShellViewModel : ViewModelBase
 
         // В конвертах ячейка конверта ведёт в отчёт с его движением за месяц,
         // а операции месяца — в журнал.
-        _envelopes.OpenEnvelopeLedgerRequested += (categoryId, year, month) =>
+        _envelopes.OpenEnvelopeLedgerRequested += (envelopeId, year, month) =>
         {
             // The report tab is not reloaded before the envelope ledger is shown.
             // ShowEnvelopeLedger builds its own view for the given month.
-            _reports.ShowEnvelopeLedger(categoryId, year, month);
+            _reports.ShowEnvelopeLedger(envelopeId, year, month);
             CurrentSection = _reports;
         };
         _envelopes.OpenMonthOperationsRequested += (year, month, account) =>
