@@ -142,12 +142,12 @@ public partial class AccountsViewModel : ViewModelBase
 
     private static readonly AccountTypeOption[] PremiumAccountTypeOptions =
     {
-        new(AccountType.OmsMetalAccount, "ОМС (металлический счёт)"),
+        new(AccountType.MetalAccount, "ОМС (металлический счёт)"),
         new(AccountType.EWallet, "Электронный кошелёк"),
         new(AccountType.CryptoWallet, "Криптокошелёк"),
         new(AccountType.Brokerage, "Брокерский счёт"),
         new(AccountType.RealEstate, "Недвижимость"),
-        new(AccountType.NonCurrencyAsset, "Прочее имущество"),
+        new(AccountType.OtherProperty, "Прочее имущество"),
     };
 
     public ObservableCollection<AccountTypeOption> AccountTypes { get; } = new();
@@ -163,6 +163,9 @@ public partial class AccountsViewModel : ViewModelBase
     public bool ShowOnBudgetOption => !IsInstrumentDenominated;
 
     public bool IsCreating => _editingId is null;
+
+    /// <summary>Форма правит существующий счёт.</summary>
+    public bool IsAccountEditing => _editingId is not null;
 
     /// <summary>The "➕ Создать инструмент…" item is selected in the drop-down.</summary>
     public bool IsCreatingInstrument => SelectedDenomination?.IsCreateNew == true;
@@ -213,8 +216,8 @@ public partial class AccountsViewModel : ViewModelBase
     /// </summary>
     private static InstrumentKind KindFor(AccountType t) => t switch
     {
-        AccountType.OmsMetalAccount => InstrumentKind.OmsMetal,
-        AccountType.CryptoWallet => InstrumentKind.CryptoAsset,
+        AccountType.MetalAccount => InstrumentKind.Metal,
+        AccountType.CryptoWallet => InstrumentKind.Crypto,
         _ => InstrumentKind.Other,
     };
 
@@ -496,7 +499,7 @@ public partial class AccountsViewModel : ViewModelBase
         }
         _session.Transactions.Add(new Transaction
         {
-            Type = TransactionType.Adjustment,
+            Type = TransactionType.BalanceAdjustment,
             DateUtc = timestampUtc,
             AccountId = id,
             Amount = alreadyThere,

@@ -150,13 +150,13 @@ public partial class ShellViewModel : ViewModelBase
             _reports.ShowEnvelopeLedger(categoryId, year, month);
             CurrentSection = _reports;
         };
-        _envelopes.OpenMonthOperationsRequested += (year, month, account) =>
+        _envelopes.OpenMonthOperationsRequested += (year, month, highlightTxId) =>
         {
             _transactions.ReloadAll();
             // Here the section is switched before ShowMonthOperations, unlike the other handlers.
             // This order keeps the history step on the journal itself and not on the month view.
             CurrentSection = _transactions;
-            _transactions.ShowMonthOperations(year, month, account);
+            _transactions.ShowMonthOperations(year, month, highlightTxId);
         };
 
         // Разделы-хабы: плитки со ссылками на разделы и их короткой сводкой.

@@ -92,10 +92,10 @@ public partial class TransactionsViewModel : ViewModelBase
         new(TransactionType.Expense, "Расход", DebtFormRole.None),
         new(TransactionType.Income, "Доход", DebtFormRole.None),
         new(TransactionType.Transfer, "Перевод", DebtFormRole.None),
-        new(TransactionType.Adjustment, "Фиксация остатка", DebtFormRole.None),
-        new(TransactionType.Borrow, "Взять в долг", DebtFormRole.Borrow),
-        new(TransactionType.Lend, "Дать в долг", DebtFormRole.Lend),
-        new(TransactionType.Borrow, "Возврат долга", DebtFormRole.Repay),
+        new(TransactionType.BalanceAdjustment, "Фиксация остатка", DebtFormRole.None),
+        new(TransactionType.DebtIn, "Взять в долг", DebtFormRole.Borrow),
+        new(TransactionType.DebtOut, "Дать в долг", DebtFormRole.Lend),
+        new(TransactionType.DebtIn, "Возврат долга", DebtFormRole.Repay),
     ];
 
     /// <summary>Фильтры по типу в списке (ТЗ 4.1.4). <see cref="TypeFilterOption.Value"/>=null — «Все».</summary>
@@ -105,9 +105,9 @@ public partial class TransactionsViewModel : ViewModelBase
         new(TransactionType.Expense, "Расходы"),
         new(TransactionType.Income, "Доходы"),
         new(TransactionType.Transfer, "Переводы"),
-        new(TransactionType.Adjustment, "Фиксации остатка"),
-        new(TransactionType.Borrow, "Долги: приход"),
-        new(TransactionType.Lend, "Долги: расход"),
+        new(TransactionType.BalanceAdjustment, "Фиксации остатка"),
+        new(TransactionType.DebtIn, "Долги: приход"),
+        new(TransactionType.DebtOut, "Долги: расход"),
     ];
 
     public ObservableCollection<AccountOption> ActiveAccounts { get; } = new();
@@ -190,7 +190,7 @@ public partial class TransactionsViewModel : ViewModelBase
 
     public bool IsTransfer => FormType?.Value == TransactionType.Transfer;
 
-    public bool IsAdjustment => FormType?.Value == TransactionType.Adjustment;
+    public bool IsAdjustment => FormType?.Value == TransactionType.BalanceAdjustment;
 
     public string FormAmountUnit => FormAccount is { } account ? UnitOf(account.Account) : "";
 
@@ -250,8 +250,8 @@ public partial class TransactionsViewModel : ViewModelBase
         TransactionType.Income => TypeIncomeBackground,
         TransactionType.Expense => TypeExpenseBackground,
         TransactionType.Transfer => TypeTransferBackground,
-        TransactionType.Adjustment => TypeAdjustBackground,
-        TransactionType.Borrow or TransactionType.Lend => TypeDebtBackground,
+        TransactionType.BalanceAdjustment => TypeAdjustBackground,
+        TransactionType.DebtIn or TransactionType.DebtOut => TypeDebtBackground,
         _ => null,
     };
 
@@ -318,7 +318,7 @@ public partial class TransactionsViewModel : ViewModelBase
     public bool IsDebtMoneyOut => DebtRole switch
     {
         DebtFormRole.Lend => true,
-        DebtFormRole.Repay => FormDebt is { Direction: DebtDirection.IOwe },
+        DebtFormRole.Repay => FormDebt is { Direction: DebtDirection.Borrowed },
         _ => false,
     };
 
@@ -386,7 +386,7 @@ public partial class TransactionsViewModel : ViewModelBase
                     status.Debt.Direction,
                     status.Remaining,
                     status.CurrencyCode,
-                    (status.Debt.Direction == DebtDirection.IOwe ? "я должен " : "мне должны ")
+                    (status.Debt.Direction == DebtDirection.Borrowed ? "я должен " : "мне должны ")
                         + DebtFormat.Money(status.Remaining, status.CurrencyCode)
                         + " · от " + status.Debt.Date.ToString(DateFormat, CultureInfo.CurrentCulture)));
             }
@@ -419,6 +419,9 @@ public partial class TransactionsViewModel : ViewModelBase
     public string CategoryFilterLabel => CategoryFilterId is { } id
         ? _categoriesById.GetValueOrDefault(id)?.Name ?? "?"
         : "";
+
+    /// <summary>Журнал отфильтрован по статье.</summary>
+    public bool HasCategoryFilter => CategoryFilterId is not null;
 
     [RelayCommand]
     private void ClearCategoryFilter()
@@ -543,7 +546,7 @@ public partial class TransactionsViewModel : ViewModelBase
         DebtFormRole role = debt is null
             ? DebtFormRole.Repay
             : debt.OriginTransactionId == t.Id
-                ? (debt.Direction == DebtDirection.IOwe ? DebtFormRole.Borrow : DebtFormRole.Lend)
+                ? (debt.Direction == DebtDirection.Borrowed ? DebtFormRole.Borrow : DebtFormRole.Lend)
                 : DebtFormRole.Repay;
         return FormTypes.First(option => option.DebtRole == role);
     }
@@ -568,7 +571,7 @@ public partial class TransactionsViewModel : ViewModelBase
         {
             DebtOption current = new(
                 debt.Id, debt.Direction, status.Remaining, debt.CurrencyCode,
-                (debt.Direction == DebtDirection.IOwe ? "я должен " : "мне должны ")
+                (debt.Direction == DebtDirection.Borrowed ? "я должен " : "мне должны ")
                     + DebtFormat.Money(status.Remaining, debt.CurrencyCode)
                     + " · от " + debt.Date.ToString(DateFormat, CultureInfo.CurrentCulture));
             _partyDebts.Add(current);
@@ -585,7 +588,7 @@ public partial class TransactionsViewModel : ViewModelBase
 
         // Операция, открывшая долг, — взятие или выдача; остальные по долгу — возвраты.
         if (debt.OriginTransactionId == t.Id)
-            return debt.Direction == DebtDirection.IOwe ? "Взять в долг" : "Дать в долг";
+            return debt.Direction == DebtDirection.Borrowed ? "Взять в долг" : "Дать в долг";
 
         return "Возврат долга";
     }
@@ -634,7 +637,7 @@ public partial class TransactionsViewModel : ViewModelBase
         service.OpenDebt(new Debt
         {
             PartyId = FormDebtParty!.Id,
-            Direction = DebtRole == DebtFormRole.Borrow ? DebtDirection.IOwe : DebtDirection.TheyOweMe,
+            Direction = DebtRole == DebtFormRole.Borrow ? DebtDirection.Borrowed : DebtDirection.Lent,
             Amount = tx.Amount,
             CurrencyCode = FormAccount!.CurrencyCode,
             BaseAmount = tx.BaseAmount,
@@ -812,7 +815,7 @@ public partial class TransactionsViewModel : ViewModelBase
         DateTime dateUtc = new DateTimeOffset(local).UtcDateTime;
         DateOnly day = DateOnly.FromDateTime(local);
         decimal current = _session.Accounts.GetBalanceOn(FormAccount.Id, day, false);
-        if (_editing is { Type: TransactionType.Adjustment } old && old.DateUtc <= dateUtc)
+        if (_editing is { Type: TransactionType.BalanceAdjustment } old && old.DateUtc <= dateUtc)
             current -= old.Amount;
 
         decimal delta = target - current;
@@ -827,7 +830,7 @@ public partial class TransactionsViewModel : ViewModelBase
             Id = _editing?.Id ?? Guid.NewGuid(),
             CreatedAtUtc = _editing?.CreatedAtUtc ?? DateTime.UtcNow,
             IntradayOrder = _editing?.IntradayOrder ?? 0,
-            Type = TransactionType.Adjustment,
+            Type = TransactionType.BalanceAdjustment,
             DateUtc = dateUtc,
             AccountId = FormAccount.Id,
             Amount = delta,
@@ -887,10 +890,10 @@ public partial class TransactionsViewModel : ViewModelBase
         FormType = ClassifyForm(tx);
         FormDateText = tx.DateUtc.ToLocalTime().ToString(DateFormat, CultureInfo.CurrentCulture);
         FormAccount = FindAccountOption(tx.AccountId);
-        FormAmount = tx.Type != TransactionType.Adjustment
+        FormAmount = tx.Type != TransactionType.BalanceAdjustment
             ? tx.Amount.ToString(CultureInfo.InvariantCulture)
             : "";
-        FormTargetBalance = tx.Type != TransactionType.Adjustment || FormAccount is null
+        FormTargetBalance = tx.Type != TransactionType.BalanceAdjustment || FormAccount is null
             ? ""
             : _session.Accounts.GetBalanceOn(FormAccount.Id, DateOnly.FromDateTime(tx.DateUtc), false)
                 .ToString(CultureInfo.InvariantCulture);
@@ -1181,10 +1184,10 @@ public partial class TransactionsViewModel : ViewModelBase
     {
         return _session.Settings.CategorySort switch
         {
-            CategorySortMode.ByUsage => categories
+            CategorySortMode.Frequency => categories
                 .OrderByDescending(c => _categoryStats.GetValueOrDefault(c.Id).Count)
                 .ThenBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase),
-            CategorySortMode.ByAmount => categories
+            CategorySortMode.Turnover => categories
                 .OrderByDescending(c => _categoryStats.GetValueOrDefault(c.Id).Total)
                 .ThenBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase),
             _ => categories.OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase),
@@ -1199,10 +1202,10 @@ public partial class TransactionsViewModel : ViewModelBase
         IEnumerable<Account> active = _accounts.Where(a => !a.IsArchived);
         IOrderedEnumerable<Account> ordered = _session.Settings.AccountSort switch
         {
-            AccountSortMode.ByBalance => active
+            AccountSortMode.Balance => active
                 .OrderByDescending(a => valuation.ValueBaseOn(a, _session.Accounts.GetBalance(a.Id, false), today))
                 .ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase),
-            AccountSortMode.ByName => active.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase),
+            AccountSortMode.Alphabetical => active.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase),
             _ => active
                 .OrderByDescending(a => _accountTxCounts.GetValueOrDefault(a.Id))
                 .ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase),
@@ -1371,15 +1374,15 @@ public partial class TransactionsViewModel : ViewModelBase
                 amountText = "+" + FormatAmount(tx.Amount, account);
                 kind = CategoryText(tx);
                 break;
-            case TransactionType.Adjustment:
+            case TransactionType.BalanceAdjustment:
                 title = accountName;
                 amountText = (tx.Amount >= 0 ? "+" : "−") + FormatAmount(Math.Abs(tx.Amount), account);
                 kind = "Фиксация остатка";
                 break;
-            case TransactionType.Borrow:
-            case TransactionType.Lend:
+            case TransactionType.DebtIn:
+            case TransactionType.DebtOut:
                 title = accountName + PartyNameFor(tx);
-                amountText = (tx.Type == TransactionType.Borrow ? "+" : "−") + FormatAmount(tx.Amount, account);
+                amountText = (tx.Type == TransactionType.DebtIn ? "+" : "−") + FormatAmount(tx.Amount, account);
                 kind = DebtKindName(tx);
                 break;
             default:

@@ -279,6 +279,18 @@ public partial class TransactionsView : UserControl
 		}
 	}
 
+	/// <summary>Стрелки в поле даты сдвигают дату на день.</summary>
+	private void DateField_KeyDown(object? sender, KeyEventArgs e)
+	{
+		if (e.Key is not (Key.Up or Key.Down) || DataContext is not TransactionsViewModel vm)
+		{
+			return;
+		}
+
+		vm.NudgeDate(e.Key == Key.Up ? 1 : -1);
+		e.Handled = true;
+	}
+
 	private void Row_PointerPressed(object? sender, PointerPressedEventArgs e)
 	{
 		// The row behind an action button must not enter drag mode: the button

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Braretor.Desktop.Views;
+
+public partial class DashboardView : UserControl
+{
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+}
