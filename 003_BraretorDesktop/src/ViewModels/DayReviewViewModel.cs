@@ -9,14 +9,6 @@ using Braretor.Desktop.Controls;
 
 namespace Braretor.Desktop.ViewModels;
 
-/// <summary>Счёт в разборе дня: остаток на конец дня и движение за день.</summary>
-public sealed record DayReviewRow(Account Account, string BalanceText, string ChangeText)
-{
-    public Guid Id => Account.Id;
-    public string Name => Account.DisplayName;
-    public override string ToString() => Name;
-}
-
 /// <summary>
 /// Разбор дня: остатки счетов на конец выбранного дня и быстрый ввод операций дня
 /// по выбранному счёту (вид — расход, доход или перевод; клавиши — <see cref="Shortcuts.DayReviewHint"/>).
