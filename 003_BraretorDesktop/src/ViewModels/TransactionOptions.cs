@@ -50,9 +50,3 @@ public sealed record DateFilterOption(DatePreset Preset, string Label, DateTime?
 {
     public override string ToString() => Label;
 }
-
-/// <summary>Конверт в списке выбора; Guid.Empty — «без конверта».</summary>
-public sealed record EnvelopeOption(Guid Id, string Label)
-{
-    public override string ToString() => Label;
-}
