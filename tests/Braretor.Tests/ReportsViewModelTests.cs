@@ -70,6 +70,8 @@ public class ReportsViewModelTests
         vm.SelectDay(DateOnly.FromDateTime(ThisMonth));
         Assert.Equal([("Продукты", "−" + Rub(1000m)), ("Транспорт", "−" + Rub(300m))],
             vm.DayOperations.Select(r => (r.KindText, r.AmountText)).Order());
+        vm.SelectDay(DateOnly.FromDateTime(Ledger.Day));
+        Assert.Equal(("Долги: приход", "+" + Rub(5000m)), vm.DayOperations.Select(r => (r.KindText, r.AmountText)).Single());
 
         vm.SetKind(ReportKind.NetWorth);
         Assert.Equal(12, vm.NetWorthRows.Count);
@@ -84,6 +86,10 @@ public class ReportsViewModelTests
         // Журнал конверта за прошлый месяц, как его открывают из «Конвертов»: пополнение правится и удаляется.
         vm.ShowEnvelopeLedger(envelope.Id, LastMonth.Year, LastMonth.Month);
         Assert.Equal(ReportKind.EnvelopeLedger, vm.CurrentKind);
+        // Перезагрузка не подменяет элементы списка конвертов: выбранный остаётся в выпадающем списке.
+        var chosen = vm.SelectedEnvelope;
+        vm.Reload();
+        Assert.Same(chosen, vm.EnvelopeOptions.Single());
         Assert.Equal([("Положили", "+" + Rub(3000m)), ("Расход", "−" + Rub(2000m))], vm.EnvelopeLedgerRows.Select(r => (r.KindText, r.AmountText)));
         vm.BeginEditEntry(vm.EnvelopeLedgerRows[0]);
         Assert.Equal("3000,00", vm.EntryAmountText);

@@ -203,6 +203,8 @@ public partial class ReportsViewModel : ViewModelBase
         TransactionType.Income => (CategoryTitleForDay(entry), Positive),
         TransactionType.Expense => (CategoryTitleForDay(entry), Negative),
         TransactionType.Transfer => ("Перевод", "Brush.AccentMid"),
+        TransactionType.DebtIn => ("Долги: приход", Positive),
+        TransactionType.DebtOut => ("Долги: расход", Negative),
         _ => ("Фиксация остатка", Neutral),
     };
 
@@ -226,8 +228,8 @@ public partial class ReportsViewModel : ViewModelBase
     {
         var sign = entry.Type switch
         {
-            TransactionType.Income => "+",
-            TransactionType.Expense => "−",
+            TransactionType.Income or TransactionType.DebtIn => "+",
+            TransactionType.Expense or TransactionType.DebtOut => "−",
             TransactionType.BalanceAdjustment => entry.Amount >= 0 ? "+" : "−",
             _ => "",
         };
@@ -355,15 +357,17 @@ public partial class ReportsViewModel : ViewModelBase
         // Reload calls this method for the envelope ledger. Without the flag, a selection change
         // during the rebuild would call Reload again from OnSelectedEnvelopeChanged.
         suppressLoad = true;
-        EnvelopeOptions.Clear();
         var categoryNames = session.Categories.GetAll(CategoryKind.Expense, true)
             .ToDictionary(category => category.Id, category => category.Name);
-        foreach (var envelope in session.Envelopes.GetAll(true))
+        // An envelope without a category gets an empty name. A category id not found among
+        // expense categories gives "?".
+        var options = session.Envelopes.GetAll(true).Select(envelope => new EnvelopeOption(envelope.Id, EnvelopeService.DisplayName(envelope,
+            envelope.CategoryId is { } categoryId ? categoryNames.GetValueOrDefault(categoryId, "?") : ""))).ToList();
+        // Тот же список не перестраивается: иначе выбор в выпадающем списке, вызвавший перезагрузку, пропадает с экрана.
+        if (!options.SequenceEqual(EnvelopeOptions))
         {
-            // An envelope without a category gets an empty name. A category id not found among
-            // expense categories gives "?".
-            var categoryName = envelope.CategoryId is { } categoryId ? categoryNames.GetValueOrDefault(categoryId, "?") : "";
-            EnvelopeOptions.Add(new EnvelopeOption(envelope.Id, EnvelopeService.DisplayName(envelope, categoryName)));
+            EnvelopeOptions.Clear();
+            foreach (var option in options) EnvelopeOptions.Add(option);
         }
         // This falls back to the first envelope, or to null when there are none, which Reload
         // reports as an empty ledger.
