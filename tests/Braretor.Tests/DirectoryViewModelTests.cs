@@ -183,7 +183,7 @@ public class DirectoryViewModelTests
         Assert.True(vm.IsEditing);
         vm.EditDueDate = borrowed.Date.AddDays(-1).ToString("dd.MM.yyyy");
         vm.SaveEditCommand.Execute(null);
-        Assert.StartsWith("Срок возврата не может быть раньше даты долга.", vm.Error);
+        Assert.Equal("Срок возврата не может быть раньше даты долга.", vm.Error);
         Assert.True(vm.IsEditing);
         vm.EditDueDate = "01.06.2024";
         vm.SaveEditCommand.Execute(null);

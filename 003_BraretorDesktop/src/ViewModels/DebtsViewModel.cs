@@ -229,8 +229,9 @@ public partial class DebtsViewModel : ViewModelBase
 		}
 		catch (Exception e)
 		{
-			// The editor stays open with the message so the input can be corrected.
-			Error = e.Message;
+			// The editor stays open with the message so the input can be corrected; without the
+			// «(Parameter '…')» tail the rule's own text is shown.
+			Error = e is ArgumentException a ? a.Message.Replace($" (Parameter '{a.ParamName}')", "") : e.Message;
 			return;
 		}
 
