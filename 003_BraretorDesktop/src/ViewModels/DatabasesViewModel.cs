@@ -642,6 +642,8 @@ public partial class DatabasesViewModel : ViewModelBase
             }
 
             RefreshBackupFolder();
+            // The active book may have been renamed since the title was last read.
+            OnPropertyChanged(nameof(ChangePasswordTitle));
         }
 
         // Настройки расписания хранятся в базе — показываем то, что действует сейчас.
