@@ -78,8 +78,15 @@ public partial class TransactionsView : UserControl
 
 		if (sender is AutoCompleteBox box)
 		{
-			// Posted so the dropdown opens after the focus change has been handled.
-			Dispatcher.UIThread.Post(() => box.IsDropDownOpen = true);
+			// Posted so the dropdown opens after the focus change has been handled, and only if
+			// the focus is still in the box (a picked suggestion has moved it on to the amount).
+			Dispatcher.UIThread.Post(() =>
+			{
+				if (box.IsKeyboardFocusWithin)
+				{
+					box.IsDropDownOpen = true;
+				}
+			});
 		}
 	}
 
