@@ -27,7 +27,7 @@ public sealed class GoalProgressChart : Control
 
     private const double PaddingLeft = 4;
     private const double PaddingRight = 8;
-    private const double PaddingTop = 8;
+    private const double PaddingTop = 14;
     private const double PaddingBottom = 16;
 
     static GoalProgressChart()
