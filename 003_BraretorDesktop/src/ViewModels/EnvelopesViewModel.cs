@@ -50,9 +50,6 @@ public sealed partial class AutopilotDraftRow(Guid envelopeId, string name, deci
 /// </summary>
 public partial class EnvelopesViewModel : ViewModelBase
 {
-    private static readonly string[] MonthNames =
-        ["Январь", "Февраль", "Март", "Апрель", "Май", "Июнь", "Июль", "Август", "Сентябрь", "Октябрь", "Ноябрь", "Декабрь"];
-
     private readonly BookSession _session;
     private readonly EnvelopeService _service;
     private readonly BudgetAutopilot _autopilot;
@@ -95,7 +92,7 @@ public partial class EnvelopesViewModel : ViewModelBase
     [ObservableProperty] private IReadOnlyList<BarSegment> _envelopeBars = [];
     [ObservableProperty] private string _status = "";
 
-    public string MonthTitle => $"{MonthNames[Month - 1]} {Year}";
+    public string MonthTitle => new DateTime(Year, Month, 1).ToString("MMMM yyyy", CultureInfo.CurrentCulture);
     public string ToBeBudgetedText => Money(ToBeBudgeted);
 
     public ObservableCollection<EnvelopeStackGroup> StackGroups { get; } = [];
