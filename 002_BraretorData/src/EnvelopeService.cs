@@ -35,7 +35,7 @@ public sealed class EnvelopeService(BookSession session)
         {
             var balance = Balance(state, e.Id, today);
             return new EnvelopeStatus(e, NameOf(state, e), Size(state, e.Id, month), Spent(state, e.Id, month, today),
-                balance, EnvelopeRules.MonthlyContribution(e, balance, today), AutoRefilled(state, e.Id, month));
+                balance, EnvelopeRules.MonthlyContribution(e, Balance(state, e.Id, month.AddDays(-1)), month), AutoRefilled(state, e.Id, month));
         }).ToList();
         return new ZbbOverview(ToBeBudgetedOn(state, today), statuses);
     }
@@ -55,7 +55,7 @@ public sealed class EnvelopeService(BookSession session)
         {
             var balance = Balance(state, e.Id, end);
             return new MonthlyEnvelopeStatus(e, NameOf(state, e), e.IsGoal, balance, Size(state, e.Id, start),
-                Spent(state, e.Id, start, end), EnvelopeRules.MonthlyContribution(e, balance, start),
+                Spent(state, e.Id, start, end), EnvelopeRules.MonthlyContribution(e, Balance(state, e.Id, start.AddDays(-1)), start),
                 plans.GetValueOrDefault(e.Id), auto.GetValueOrDefault(e.Id), deposited.GetValueOrDefault(e.Id));
         }).ToList();
         var opening = ToBeBudgetedOn(state, start.AddDays(-1));

@@ -162,6 +162,15 @@ public class DirectoryViewModelTests
         vm.RequestDeleteCommand.Execute(vm.Rows.Single());
         vm.ConfirmDeleteCommand.Execute(null);
         Assert.Empty(s.Debts.GetParties(true));
+
+        // Долг в валюте входит в остаток контрагента в учётной валюте, по курсу.
+        var usd = new Account { Name = "Доллары", Type = AccountType.Cash, CurrencyCode = "USD" };
+        s.Accounts.Add(usd);
+        var party = vm.CreateQuick("Анна");
+        new DebtService(s).OpenDebt(new Debt { PartyId = party.Id, Direction = DebtDirection.Lent, Amount = 10m, CurrencyCode = "USD",
+            BaseAmount = 777.70m, Date = DateOnly.FromDateTime(Ledger.Day) }, Ledger.Op(TransactionType.DebtOut, usd, 10m));
+        vm.Reload();
+        Assert.Equal(DebtFormat.Signed(777.70m, "RUB"), vm.Rows.Single().BalanceText);
     }
 
     [Fact]

@@ -77,14 +77,21 @@ public class EnvelopeScreenTests
         vm.MoveEnvelope(Row(vm, "Отпуск").Id, stack.Id, 0);
         Assert.Equal(["Отпуск"], vm.StackGroups.Single(g => g.Name == "Копим").Rows.Select(r => r.CategoryName));
 
-        // Автопилот: цель просит взнос, применённый черновик становится планом месяца.
+        // Автопилот: цель просит взнос, применённый черновик становится планом месяца; взнос,
+        // уже внесённый в этом месяце, не меняет черновик, и повторное применение ничего не меняет.
+        vm.OpenDetail(Row(vm, "Отпуск"));
+        vm.AcceptContributionCommand.Execute(null);
         vm.DraftAutopilotCommand.Execute(null);
         var goalLine = vm.AutopilotRows.Single(r => r.Name == "Отпуск");
-        Assert.Equal("взнос на цель", goalLine.SourceText);
+        Assert.Equal(("взнос на цель", 200m), (goalLine.SourceText, goalLine.Forecast));
         vm.ApplyAutopilotCommand.Execute(null);
         var goal = Row(vm, "Отпуск");
         Assert.Equal(goalLine.Forecast, session.Envelopes.GetMonthPlans(Today.Year, Today.Month)[goal.Id]);
         Assert.Equal(7000m - goalLine.Forecast, vm.ToBeBudgeted);
+        vm.DraftAutopilotCommand.Execute(null);
+        vm.ApplyAutopilotCommand.Execute(null);
+        Assert.Equal((goalLine.Forecast, 7000m - goalLine.Forecast),
+            (session.Envelopes.GetEntries(goal.Id).Sum(e => e.Amount), vm.ToBeBudgeted));
     }
 
     [Fact]

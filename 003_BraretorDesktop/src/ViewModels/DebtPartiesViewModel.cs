@@ -275,8 +275,8 @@ public partial class DebtPartiesViewModel : ViewModelBase
             // Only unsettled debts count. The balance is what others owe minus what is owed to
             // them: owed 500 and owe 200 gives +300.
             var partyDebts = statuses.Where(x => x.Debt.PartyId == party.Id && !x.IsSettled).ToList();
-            var balance = partyDebts.Where(x => x.Debt.Direction == DebtDirection.Lent).Sum(x => x.Remaining)
-                          - partyDebts.Where(x => x.Debt.Direction == DebtDirection.Borrowed).Sum(x => x.Remaining);
+            var balance = partyDebts.Where(x => x.Debt.Direction == DebtDirection.Lent).Sum(x => x.RemainingBase)
+                          - partyDebts.Where(x => x.Debt.Direction == DebtDirection.Borrowed).Sum(x => x.RemainingBase);
             Rows.Add(new(party.Id, party.Name,
                 party.Kind == DebtPartyKind.Organization ? "организация" : "человек",
                 party.Contact ?? "", party.Note ?? "", partyDebts.Count,
