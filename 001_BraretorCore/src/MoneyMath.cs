@@ -89,17 +89,19 @@ public static class MoneyMath
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(parts);
         ArgumentOutOfRangeException.ThrowIfNegative(decimals);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(decimals, 28);
-        RequireMinorUnitFit(total, PowerOfTen(decimals));
+        var scale = PowerOfTen(decimals);
+        RequireMinorUnitFit(total, scale);
 
         var result = new decimal[parts];
-        // Banker's rounding may round up, so the last part can come out smaller than the others,
-        // e.g. 0.02 in 3 parts gives 0.01, 0.01, 0.00.
-        var each = Round(total / parts, decimals);
+        // The share is cut toward zero, and the leftover minor units (fewer than parts) go one each
+        // to the last parts, e.g. 0.02 in 3 parts gives 0.00, 0.01, 0.01.
+        var each = Math.Truncate(total / parts * scale) / scale;
+        var leftoverUnits = (int)((total - each * parts) * scale);
         decimal assigned = 0;
         for (var i = 0; i < parts - 1; i++)
         {
-            result[i] = each;
-            assigned += each;
+            result[i] = each + (i >= parts - Math.Abs(leftoverUnits) ? Math.Sign(leftoverUnits) / scale : 0);
+            assigned += result[i];
         }
         // The last part takes whatever is left, which keeps the sum exactly equal to total.
         result[parts - 1] = total - assigned;

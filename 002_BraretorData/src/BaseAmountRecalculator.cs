@@ -30,7 +30,10 @@ public sealed class BaseAmountRecalculator
         {
             if (!accounts.TryGetValue(transaction.AccountId, out var account)) continue;
             decimal expected;
-            if (account.CurrencyCode == _session.BaseCurrencyCode)
+            // An instrument account holds units, valued by the instrument's price.
+            if (account.IsInstrumentDenominated)
+                expected = new AccountValuationService(_session).ValueBaseOn(account, transaction.Amount, DateOnly.FromDateTime(transaction.DateUtc));
+            else if (account.CurrencyCode == _session.BaseCurrencyCode)
                 expected = transaction.Amount;
             else
             {

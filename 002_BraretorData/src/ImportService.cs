@@ -305,9 +305,9 @@ public sealed class ImportService
     public static bool TryParseAmount(string text, out decimal value)
     {
         value = 0;
-        // Currency signs, spaces and letters are dropped, so "−1 234,50 ₽" keeps only "1234,50".
-        // The Unicode minus is dropped too, which leaves the value positive.
-        var cleaned = new string(text.Where(c => char.IsAsciiDigit(c) || c is '.' or ',' or '-' or '+').ToArray());
+        // Currency signs, spaces and letters are dropped, and the Unicode minus is read as '-', so
+        // "−1 234,50 ₽" keeps "-1234,50".
+        var cleaned = new string(text.Replace('\u2212', '-').Where(c => char.IsAsciiDigit(c) || c is '.' or ',' or '-' or '+').ToArray());
         if (cleaned.Length == 0)
             return false;
 

@@ -38,7 +38,8 @@ public sealed class PortfolioService
 
         foreach (Instrument instrument in _session.Instruments.GetAll(false))
         {
-            var trades = _session.Trades.GetByInstrument(instrument.Id);
+            // Only trades up to the date count, as in TotalValueBaseOn.
+            var trades = _session.Trades.GetByInstrument(instrument.Id, today);
             // Asks for at most one rate only to learn whether any price exists. An instrument with
             // prices but no trades still goes through the valuation below.
             if (trades.Count == 0 && _session.Instruments.GetRates(instrument.Id, 1).Count == 0)

@@ -40,6 +40,8 @@ public class PortfolioViewModelTests
         Assert.Equal("Brush.Positive", row.ResultColor);
         Assert.StartsWith("XIRR", row.XirrText);
         Assert.Equal(Rub(3000), vm.PageValueText);
+        var before = new PortfolioService(s).GetOverview(DateOnly.FromDateTime(DateTime.Today.AddDays(-400)));
+        Assert.Equal(0m, before.Positions.Single().Summary.Quantity);
 
         vm.TradeQuantity = "11"; vm.TradePrice = "300";
         vm.SelectedTradeKind = vm.TradeKindOptions.Single(k => k.Value == TradeKind.Sell);

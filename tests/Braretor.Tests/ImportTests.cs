@@ -22,11 +22,12 @@ public class ImportTests
 
         var csv = book.PathOf("statement.csv");
         File.WriteAllLines(csv, ["Дата;Сумма;Статья;Комментарий", "05.03.2024;-100,00;Продукты;повтор",
-            "06.03.2024;-1 234,50;Продукты;магазин", "07.03.2024;50 000,00;Зарплата;", "вчера;10;;"]);
+            "06.03.2024;-1 234,50;Продукты;магазин", "07.03.2024;50 000,00;Зарплата;", "вчера;10;;",
+            "09.03.2024;\u221275,00 ₽;Продукты;аптека"]);
         var preview = import.BuildPreview(import.ReadFile(csv, profile), profile, account.Id);
-        Assert.Equal([ImportRowStatus.Duplicate, ImportRowStatus.Valid, ImportRowStatus.Valid, ImportRowStatus.Error],
+        Assert.Equal([ImportRowStatus.Duplicate, ImportRowStatus.Valid, ImportRowStatus.Valid, ImportRowStatus.Error, ImportRowStatus.Valid],
             preview.Select(r => r.Status));
-        Assert.Equal(new ImportResult(2, 1, 1), import.Commit(preview, account.Id));
+        Assert.Equal(new ImportResult(3, 1, 1), import.Commit(preview, account.Id));
 
         var xlsx = book.PathOf("statement.xlsx");
         using (var workbook = new XLWorkbook())
@@ -48,6 +49,7 @@ public class ImportTests
         Assert.Contains((TransactionType.Expense, 1234.50m, "Продукты"), stored);
         Assert.Contains((TransactionType.Income, 50000m, "Зарплата"), stored);
         Assert.Contains((TransactionType.Expense, 300.25m, "Транспорт"), stored);
-        Assert.Equal(50000m - 100m - 1234.50m - 300.25m, session.Accounts.GetBalance(account.Id));
+        Assert.Contains((TransactionType.Expense, 75m, "Продукты"), stored);
+        Assert.Equal(50000m - 100m - 1234.50m - 300.25m - 75m, session.Accounts.GetBalance(account.Id));
     }
 }

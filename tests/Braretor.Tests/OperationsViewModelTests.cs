@@ -109,6 +109,18 @@ public class OperationsViewModelTests
         vm.Reload();
         Assert.Contains(vm.AccountTypes, t => t.Value == AccountType.MetalAccount);
         Assert.Contains(vm.InstrumentDenominations, o => o.IsCreateNew);
+
+        var gold = new Instrument { Name = "Золото", CurrencyCode = "RUB", QuantityDecimals = 4 };
+        b.S.Instruments.Add(gold);
+        b.S.Instruments.UpsertRate(gold.Id, new InstrumentRate(DateOnly.FromDateTime(DateTime.Today), 100m));
+        var grams = new Account { Name = "Граммы", Type = AccountType.MetalAccount, CurrencyCode = "RUB", InstrumentId = gold.Id };
+        b.S.Accounts.Add(grams);
+        vm.Reload();
+        vm.EditAccountCommand.Execute(vm.Accounts.Single(r => r.Id == grams.Id));
+        vm.FixBalanceAmount = "1,2345";
+        vm.FixBalanceCommand.Execute(null);
+        var fix = b.S.Transactions.Query(new TransactionFilter { AccountId = grams.Id }).Single();
+        Assert.Equal((1.2345m, 123.45m), (fix.Amount, fix.BaseAmount));
     }
 
     [Fact]
@@ -146,6 +158,15 @@ public class OperationsViewModelTests
         Assert.Equal(7m, b.Balance(b.Usd));
         b.Accounts.Reload();
         Assert.Equal(7m.ToString("N2") + " USD", b.Accounts.Accounts.Single(r => r.Id == b.Usd).BalanceText);
+
+        var late = new Transaction { Type = TransactionType.BalanceAdjustment, AccountId = b.Card, Amount = 50m, BaseAmount = 50m,
+            DateUtc = DateTime.Today.AddDays(1).AddSeconds(-1).ToUniversalTime() };
+        b.S.Transactions.Add(late);
+        b.Tx.ReloadAll();
+        b.Tx.EditCommand.Execute(b.Tx.Rows.Single(r => r.Id == late.Id));
+        b.Tx.FormTargetBalance = "300";
+        b.Save();
+        Assert.Equal(300m, b.Balance(b.Card));
     }
 
     [Fact]

@@ -123,8 +123,9 @@ public static class TransactionRules
                 throw new ArgumentException("Фиксация остатка не меняет баланс.", nameof(t));
             if (t.CategoryId is not null || t.Splits.Count > 0 || t.ToAccountId is not null || t.ToAmount is not null)
                 throw new ArgumentException("Фиксация остатка не категоризируется и не имеет получателя.", nameof(t));
-            // Returning early skips the debt, transfer and split checks below, so DebtId is not
-            // checked for an adjustment.
+            if (t.DebtId is not null)
+                throw new ArgumentException("Ссылка на долг допустима только у долговой операции.", nameof(t));
+            // Returning early skips the transfer and split checks below.
             return;
         }
 

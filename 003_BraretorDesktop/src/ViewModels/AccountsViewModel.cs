@@ -473,9 +473,11 @@ public partial class AccountsViewModel : ViewModelBase
             Error = "Остаток — некорректное число.";
             return;
         }
-        // The target is rounded to the account's currency minor units before comparing, so extra
-        // typed digits can't create a tiny adjustment.
-        target = MoneyMath.Round(target, account.CurrencyCode);
+        // The target is rounded to the account's minor units (an instrument's quantity decimals)
+        // before comparing, so extra typed digits can't create a tiny adjustment.
+        target = account.InstrumentId is Guid instrumentId && _session.Instruments.GetById(instrumentId) is { } instrument
+            ? MoneyMath.Round(target, instrument.QuantityDecimals)
+            : MoneyMath.Round(target, account.CurrencyCode);
 
         if (!TryParseFixDate(out var parsed))
         {
@@ -503,7 +505,9 @@ public partial class AccountsViewModel : ViewModelBase
             DateUtc = timestampUtc,
             AccountId = id,
             Amount = alreadyThere,
-            BaseAmount = ToBaseAmount(alreadyThere, account.CurrencyCode, dateOnly),
+            BaseAmount = account.IsInstrumentDenominated
+                ? _valuation.ValueBaseOn(account, alreadyThere, dateOnly)
+                : ToBaseAmount(alreadyThere, account.CurrencyCode, dateOnly),
             Comment = "Фиксация остатка из карточки счёта",
         });
         FixBalanceAmount = "";

@@ -121,9 +121,9 @@ public partial class CurrenciesViewModel : ViewModelBase
         if (row is null)
             return;
         EntryDateText = row.DateText;
-        // Use the invariant format so SaveRate can parse the value back. "0.####" keeps at most
-        // four decimals, so saving without changes stores the rounded value.
-        EntryRateText = row.Rate.ToString("0.####", CultureInfo.InvariantCulture);
+        // Use the invariant format so SaveRate can parse the value back. Every stored decimal is
+        // kept (trailing zeros dropped), so saving without changes stores the same value.
+        EntryRateText = row.Rate.ToString("0.############################", CultureInfo.InvariantCulture);
         IsEditing = true;
         Error = null;
     }

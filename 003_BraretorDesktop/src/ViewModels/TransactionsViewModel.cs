@@ -815,7 +815,10 @@ public partial class TransactionsViewModel : ViewModelBase
         DateTime dateUtc = new DateTimeOffset(local).UtcDateTime;
         DateOnly day = DateOnly.FromDateTime(local);
         decimal current = _session.Accounts.GetBalanceOn(FormAccount.Id, day, false);
-        if (_editing is { Type: TransactionType.BalanceAdjustment } old && old.DateUtc <= dateUtc)
+        // The edited adjustment is in that balance when it is posted to this account on or before
+        // the day: GetBalanceOn counts the whole day, whatever the operation's time.
+        if (_editing is { Type: TransactionType.BalanceAdjustment, IsPosted: true } old && old.AccountId == FormAccount.Id
+            && DateOnly.FromDateTime(old.DateUtc) <= day)
             current -= old.Amount;
 
         decimal delta = target - current;
@@ -834,7 +837,9 @@ public partial class TransactionsViewModel : ViewModelBase
             DateUtc = dateUtc,
             AccountId = FormAccount.Id,
             Amount = delta,
-            BaseAmount = ToBase(delta, FormAccount.CurrencyCode, dateUtc),
+            BaseAmount = FormAccount.Account.IsInstrumentDenominated
+                ? new AccountValuationService(_session).ValueBaseOn(FormAccount.Account, delta, day)
+                : ToBase(delta, FormAccount.CurrencyCode, dateUtc),
             Comment = string.IsNullOrWhiteSpace(FormComment) ? null : FormComment.Trim(),
             IsPosted = FormIsPosted,
         };
@@ -895,7 +900,7 @@ public partial class TransactionsViewModel : ViewModelBase
             : "";
         FormTargetBalance = tx.Type != TransactionType.BalanceAdjustment || FormAccount is null
             ? ""
-            : _session.Accounts.GetBalanceOn(FormAccount.Id, DateOnly.FromDateTime(tx.DateUtc), false)
+            : _session.Accounts.GetBalanceOn(FormAccount.Id, DateOnly.FromDateTime(tx.DateUtc.ToLocalTime()), false)
                 .ToString(CultureInfo.InvariantCulture);
         FormCategory = tx.CategoryId is { } categoryId
             ? FormCategories.FirstOrDefault(c => c.Id == categoryId)
@@ -957,6 +962,7 @@ public partial class TransactionsViewModel : ViewModelBase
             ToAccountId = source.ToAccountId,
             ToAmount = source.ToAmount,
             CategoryId = source.CategoryId,
+            EnvelopeId = source.EnvelopeId,
             CounterpartyId = source.CounterpartyId,
             Comment = source.Comment,
             IsPosted = false,
@@ -1020,6 +1026,7 @@ public partial class TransactionsViewModel : ViewModelBase
         ShowCustomPeriod = false;
         DateFilter = DateFilters.First(d => d.Preset == DatePreset.ThisMonth);
         SetAccountFilter(accountId);
+        ApplyFilter();
     }
 
     public void ShowAccountDay(Guid accountId, DateOnly date)
@@ -1130,8 +1137,10 @@ public partial class TransactionsViewModel : ViewModelBase
                 return "";
             decimal reserved = _runningByEnvelope.GetValueOrDefault(envelope.Id);
             string hint = $"Бронь конверта: {reserved:N0} {_session.BaseCurrencyCode}";
-            if (TryParseAmount(FormAmount, out decimal amount) && amount > reserved)
-                hint += $" — не хватает {amount - reserved:N0}, конверт уйдёт в минус";
+            // The reserve is in the base currency, so the amount is converted from the account's.
+            if (TryParseAmount(FormAmount, out decimal amount) && FormAccount is not null
+                && ToBase(amount, FormAccount.CurrencyCode, DateTime.UtcNow) is var inBase && inBase > reserved)
+                hint += $" — не хватает {inBase - reserved:N0}, конверт уйдёт в минус";
             return hint;
         }
     }

@@ -268,8 +268,9 @@ public partial class UnlockViewModel : ViewModelBase
         {
             var session = BookDatabase.OpenWithRecoveryKey(_bookPath, RecoveryKeyInput);
             // The password is replaced before MarkOpened and Opened. If ChangePassword throws, the
-            // book is neither marked opened nor handed over.
-            session.ChangePassword(NewPassword);
+            // book is closed, neither marked opened nor handed over.
+            try { session.ChangePassword(NewPassword); }
+            catch { session.Dispose(); throw; }
             _databases?.MarkOpened(_bookPath);
             Opened?.Invoke(new BookSession(session));
         }

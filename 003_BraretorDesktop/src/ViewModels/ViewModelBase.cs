@@ -22,6 +22,7 @@ public abstract class ViewModelBase : ObservableObject
     {
         OnPropertyChanged(nameof(PageTitle));
         OnPropertyChanged(nameof(PageSubtitle));
+        OnPropertyChanged(nameof(PageCrumb));
         OnPropertyChanged(nameof(PageValueLabel));
         OnPropertyChanged(nameof(PageValueText));
         OnPropertyChanged(nameof(PageValueColor));
