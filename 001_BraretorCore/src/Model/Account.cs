@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-// Счёт (Design.md §3.2): денежный баланс с начальным остатком и датой открытия;
+// Счёт: денежный баланс с начальным остатком и датой открытия;
 // может быть привязан к инструменту через InstrumentId.
 public sealed partial class Account
 {

@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-// Классификация счетов по ликвидности (Design.md §3.2).
+// Классификация счетов по ликвидности.
 public static class AccountClassification
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-/// <summary>Class-level rules for <see cref="Asset"/> and <see cref="AssetValuation"/> (spec §5).</summary>
+/// <summary>Class-level rules for <see cref="Asset"/> and <see cref="AssetValuation"/>.</summary>
 public static class AssetRules
 {
     /// <summary>Throws when the asset's fields break invariants: a name is required, and the purchase
@@ -17,7 +17,7 @@ public static class AssetRules
             throw new ArgumentException("У объекта должно быть название.", nameof(asset));
         }
 
-        // Invariant: a purchase price is never negative (spec §5.1).
+        // Invariant: a purchase price is never negative.
         if (asset.PurchasePrice is { } price && price < 0m)
         {
             // A missing price passes; only a stated price below zero is refused, so zero is
@@ -32,7 +32,7 @@ public static class AssetRules
         // A null valuation is refused before its value is read.
         ArgumentNullException.ThrowIfNull(valuation);
 
-        // Invariant: an estimated value is never negative (spec §5.2).
+        // Invariant: an estimated value is never negative.
         if (valuation.Value < 0m)
         {
             // Zero passes; only a value below zero is refused.

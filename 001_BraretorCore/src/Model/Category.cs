@@ -1,7 +1,7 @@
 namespace Braretor.Core.Model;
 
 /// <summary>One node of the category tree: a named group with an optional parent and a
-/// <see cref="CategoryKind"/> (spec §5.3).</summary>
+/// <see cref="CategoryKind"/>.</summary>
 public sealed class Category
 {
     /// <summary>The category's stable identity.</summary>

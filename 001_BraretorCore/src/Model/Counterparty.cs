@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-/// <summary>One node of the counterparty tree (spec §5.6): a bank, shop, employer, client —
+/// <summary>One node of the counterparty tree: a bank, shop, employer, client —
 /// whoever a transaction came from or went to.</summary>
 public sealed class Counterparty
 {

@@ -1,7 +1,7 @@
 namespace Braretor.Core.Model;
 
 /// <summary>
-/// Направление долга (FR-9).
+/// Направление долга.
 /// </summary>
 public enum DebtDirection
 {

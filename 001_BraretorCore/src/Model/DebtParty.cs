@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-/// <summary>A person or organisation the user owes or is owed by (spec §7.1) — the party a
+/// <summary>A person or organisation the user owes or is owed by — the party a
 /// <see cref="Debt"/> is held with.</summary>
 public sealed class DebtParty
 {
@@ -10,7 +10,7 @@ public sealed class DebtParty
     /// <summary>The party's display name. Required.</summary>
     public required string Name { get; set; }
 
-    /// <summary>The party's kind (spec §7.1).</summary>
+    /// <summary>The party's kind.</summary>
     public DebtPartyKind Kind { get; set; }
 
     /// <summary>An optional contact detail.</summary>

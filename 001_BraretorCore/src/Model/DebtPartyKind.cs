@@ -1,7 +1,7 @@
 namespace Braretor.Core.Model;
 
 /// <summary>
-/// Тип стороны долга (FR-9).
+/// Тип стороны долга.
 /// </summary>
 public enum DebtPartyKind
 {
@@ -13,7 +13,7 @@ public enum DebtPartyKind
 }
 
 /// <summary>
-/// Предмет долга (FR-9).
+/// Предмет долга.
 /// </summary>
 public enum DebtSubject
 {

@@ -1,9 +1,9 @@
 namespace Braretor.Core.Model;
 
-/// <summary>Class-level rules for <see cref="DebtParty"/> and <see cref="Debt"/> (spec §7).</summary>
+/// <summary>Class-level rules for <see cref="DebtParty"/> and <see cref="Debt"/>.</summary>
 public static class DebtRules
 {
-    /// <summary>Throws when the party's fields break invariants: a name is required (spec §7.1).</summary>
+    /// <summary>Throws when the party's fields break invariants: a name is required.</summary>
     public static void Validate(DebtParty party)
     {
         // A null party throws ArgumentNullException rather than the ArgumentException used for
@@ -18,34 +18,34 @@ public static class DebtRules
     }
 
     /// <summary>Throws when the debt's fields break invariants: the amount is positive, the currency is
-    /// present, a due date is not earlier than the taking-on date (spec §7.3), and the subject is a kind
-    /// this stage stores (spec §7.1).</summary>
+    /// present, a due date is not earlier than the taking-on date, and the subject is a kind
+    /// the book stores.</summary>
     public static void Validate(Debt debt)
     {
         // A null debt is refused before any field check runs.
         ArgumentNullException.ThrowIfNull(debt);
 
-        // Invariant: a debt's owed amount is positive — its side is the direction, not the sign (spec §7.1).
+        // Invariant: a debt's owed amount is positive — its side is the direction, not the sign.
         if (debt.Amount <= 0m)
         {
             // Zero counts as no debt and is refused along with negatives.
             throw new ArgumentException("Сумма долга должна быть больше нуля.", nameof(debt));
         }
 
-        // Invariant: the debt is owed in a named currency (spec §7.1).
+        // Invariant: the debt is owed in a named currency.
         if (string.IsNullOrWhiteSpace(debt.CurrencyCode))
         {
             throw new ArgumentException("У долга должна быть валюта.", nameof(debt));
         }
 
-        // Invariant: a due date is not earlier than the taking-on date (spec §7.3).
+        // Invariant: a due date is not earlier than the taking-on date.
         if (debt.DueDate is { } due && due < debt.Date)
         {
             // A due date on the same day as the debt passes; only a strictly earlier one throws.
             throw new ArgumentException("Срок возврата не может быть раньше даты долга.", nameof(debt));
         }
 
-        // This stage stores only money debts (spec §7.1).
+        // Only money debts are stored.
         if (debt.Subject != DebtSubject.Money)
         {
             // The subject check runs last, so a non-money debt with another fault reports that

@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-/// <summary>One envelope — a fund that gets a share of the budget and may save toward a goal (spec §6).
+/// <summary>One envelope — a fund that gets a share of the budget and may save toward a goal.
 /// It may be tied to a category; without one it needs its own name.</summary>
 public sealed class Envelope
 {
@@ -19,29 +19,29 @@ public sealed class Envelope
     /// <summary>The envelope's own name; required when there is no <see cref="CategoryId"/>.</summary>
     public string? Name { get; set; }
 
-    /// <summary>The envelope's kind — transit, goal or regular (spec §6.2).</summary>
+    /// <summary>The envelope's kind — transit, goal or regular.</summary>
     public EnvelopeKind Kind { get; set; }
 
-    /// <summary>Whether the envelope is refilled automatically (spec §6.2); not allowed for a goal or a
+    /// <summary>Whether the envelope is refilled automatically; not allowed for a goal or a
     /// transit envelope.</summary>
     public bool AutoRefill { get; set; }
 
     /// <summary>The date the envelope begins; a goal's target date must lie after it.</summary>
     public required DateOnly StartDate { get; set; }
 
-    /// <summary>The goal's target amount (spec §6.2); required and positive for a goal, absent for the
+    /// <summary>The goal's target amount; required and positive for a goal, absent for the
     /// other kinds.</summary>
     public decimal? TargetAmount { get; set; }
 
-    /// <summary>The goal's target date (spec §6.3); required for a goal and used in the
+    /// <summary>The goal's target date; required for a goal and used in the
     /// monthly-contribution calculation.</summary>
     public DateOnly? TargetDate { get; set; }
 
-    /// <summary>The envelope's reset period (spec §6.2); a goal must use
+    /// <summary>The envelope's reset period; a goal must use
     /// <see cref="EnvelopeResetPeriod.None"/>.</summary>
     public EnvelopeResetPeriod ResetPeriod { get; set; }
 
-    /// <summary>Whether the envelope is a goal — derived from its kind (spec §6.2).</summary>
+    /// <summary>Whether the envelope is a goal — derived from its kind.</summary>
     public bool IsGoal => Kind == EnvelopeKind.Goal;
 
     /// <summary>Whether spending on the envelope's categories debits its balance; on by default.</summary>
@@ -54,8 +54,8 @@ public sealed class Envelope
         set => _trackSpending = value;
     }
 
-    /// <summary>The optional group's identity, or <see langword="null"/> for an ungrouped envelope
-    /// (spec §6.3).</summary>
+    /// <summary>The optional group's identity, or <see langword="null"/> for an ungrouped
+    /// envelope.</summary>
     public Guid? GroupId { get; set; }
 
     /// <summary>The user's manual display order.</summary>

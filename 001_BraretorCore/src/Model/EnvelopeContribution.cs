@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-/// <summary>One contribution to an <see cref="Envelope"/> on a date (spec §6.4).</summary>
+/// <summary>One contribution to an <see cref="Envelope"/> on a date.</summary>
 public sealed class EnvelopeContribution
 {
     /// <summary>The contribution's stable identity.</summary>

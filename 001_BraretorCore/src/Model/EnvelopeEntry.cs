@@ -1,9 +1,9 @@
 namespace Braretor.Core.Model;
 
-/// <summary>One history entry of an <see cref="Envelope"/> (spec §6.4).</summary>
+/// <summary>One history entry of an <see cref="Envelope"/>.</summary>
 public sealed class EnvelopeEntry
 {
-    /// <summary>The entry's kind (spec §6.4).</summary>
+    /// <summary>The entry's kind.</summary>
     public EnvelopeEntryKind Kind { get; set; }
 
     /// <summary>The entry's stable identity.</summary>

@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-/// <summary>A named group of envelopes (spec §6.3).</summary>
+/// <summary>A named group of envelopes.</summary>
 public sealed class EnvelopeGroup
 {
     /// <summary>The group's stable identity.</summary>

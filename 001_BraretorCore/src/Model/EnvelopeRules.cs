@@ -1,10 +1,10 @@
 namespace Braretor.Core.Model;
 
-/// <summary>Class-level rules for <see cref="Envelope"/> (spec §6).</summary>
+/// <summary>Class-level rules for <see cref="Envelope"/>.</summary>
 public static class EnvelopeRules
 {
     /// <summary>Throws when the fields break invariants — a name is required without a category, the
-    /// target data match the kind (spec §6.2, §6.3), and automatic refill is barred for goals and transit
+    /// target data match the kind, and automatic refill is barred for goals and transit
     /// envelopes.</summary>
     public static void Validate(Envelope envelope)
     {
@@ -24,7 +24,7 @@ public static class EnvelopeRules
             throw new ArgumentException("Целевая сумма конверта должна быть больше нуля.", nameof(envelope));
         }
 
-        // Invariant: a target amount belongs to a goal, and a goal has one (spec §6.2).
+        // Invariant: a target amount belongs to a goal, and a goal has one.
         if (envelope.Kind == EnvelopeKind.Goal && envelope.TargetAmount is null)
         {
             throw new ArgumentException("Целевой конверт требует целевой суммы.", nameof(envelope));
@@ -36,13 +36,13 @@ public static class EnvelopeRules
             throw new ArgumentException("Целевая сумма есть только у целевого конверта.", nameof(envelope));
         }
 
-        // Invariant: a goal has a target date (spec §6.3).
+        // Invariant: a goal has a target date.
         if (envelope.Kind == EnvelopeKind.Goal && envelope.TargetDate is null)
         {
             throw new ArgumentException("Целевой конверт требует срока.", nameof(envelope));
         }
 
-        // Invariant: a target date sits after the envelope begins (spec §6.3).
+        // Invariant: a target date sits after the envelope begins.
         if (envelope.Kind == EnvelopeKind.Goal && envelope.TargetDate is { } date && date <= envelope.StartDate)
         {
             // A target date on the start date itself is refused.
@@ -64,13 +64,13 @@ public static class EnvelopeRules
             throw new ArgumentException("Резерв наполняется вручную — автопополнение ему недоступно.", nameof(envelope));
         }
 
-        // Invariant: a goal is not refilled automatically (spec §6.2).
+        // Invariant: a goal is not refilled automatically.
         if (envelope.Kind == EnvelopeKind.Goal && envelope.AutoRefill)
         {
             throw new ArgumentException("Целевой конверт не может пополняться автоматически.", nameof(envelope));
         }
 
-        // Invariant: a target date needs a target amount (spec §6.3).
+        // Invariant: a target date needs a target amount.
         if (envelope.TargetDate is not null && envelope.TargetAmount is null)
         {
             // For a goal this cannot fire, since a goal already needs a target amount; it catches
@@ -79,10 +79,10 @@ public static class EnvelopeRules
         }
     }
 
-    /// <summary>The monthly contribution a goal still needs (spec §6.2), or <see langword="null"/> when
+    /// <summary>The monthly contribution a goal still needs, or <see langword="null"/> when
     /// there is nothing to fill up to: not a goal, no target, no target date or one already reached, or
     /// the target met. Otherwise it is the remainder spread over the months from
-    /// <paramref name="today"/>'s month to the target's month — at least one (spec §6.2, §6.3).</summary>
+    /// <paramref name="today"/>'s month to the target's month — at least one.</summary>
     /// <param name="envelope">The envelope the calculation reads its kind, target and date from.</param>
     /// <param name="balance">The envelope's current balance.</param>
     /// <param name="today">Today's date.</param>
@@ -90,7 +90,7 @@ public static class EnvelopeRules
     {
         ArgumentNullException.ThrowIfNull(envelope);
 
-        // Invariant: only a goal with a target asks for a contribution (spec §6.2).
+        // Invariant: only a goal with a target asks for a contribution.
         if (envelope.Kind != EnvelopeKind.Goal || envelope.TargetAmount is not { } target)
         {
             // Null here means no contribution is asked, not a contribution of zero.
@@ -113,7 +113,7 @@ public static class EnvelopeRules
     }
 
     /// <summary>The number of months the refill spreads over — from one month to the other, never fewer
-    /// than one (spec §6.2).</summary>
+    /// than one.</summary>
     public static int RefillMonths(DateOnly from, DateOnly to)
     {
         // Counts calendar month boundaries only, ignoring days: 31 January to 1 February is 1, and

@@ -1,7 +1,7 @@
 namespace Braretor.Core.Model;
 
 /// <summary>
-/// Цель накопления (FR-13b): целевая сумма в базовой валюте, срок,
+/// Цель накопления: целевая сумма в базовой валюте, срок,
 /// текущая отметка прогресса.
 /// </summary>
 public sealed class Goal
@@ -22,7 +22,7 @@ public sealed class Goal
     public DateTime CreatedAtUtc { get; init; } = DateTime.UtcNow;
 }
 
-/// <summary>Простые проверки цели (FR-13b).</summary>
+/// <summary>Простые проверки цели.</summary>
 public static class GoalRules
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace Braretor.Core.Model;
 
-/// <summary>Вид сделки по инструменту (FR-12b).</summary>
+/// <summary>Вид сделки по инструменту.</summary>
 public enum TradeKind
 {
     /// <summary>

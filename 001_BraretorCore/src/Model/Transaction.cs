@@ -1,7 +1,7 @@
 namespace Braretor.Core.Model;
 
 /// <summary>
-/// Тип операции по FR-2a. Определяет, должен ли быть заполнен счёт-получатель,
+/// Тип операции. Определяет, должен ли быть заполнен счёт-получатель,
 /// и меняет ли операция баланс.
 /// </summary>
 public enum TransactionType
@@ -11,15 +11,15 @@ public enum TransactionType
     /// <summary>Доход: счёт увеличивается на сумму.</summary>
     Income = 1,
     /// <summary>Перевод между счетами: списание с одного, зачисление на другой.
-    /// Категория не применяется (FR-2a). Если счета различаются по валюте,
-    /// зачисляемая сумма вводится отдельно (FR-5).</summary>
+    /// Категория не применяется. Если счета различаются по валюте,
+    /// зачисляемая сумма вводится отдельно.</summary>
     Transfer = 2,
     /// <summary>Корректировка остатка: изменение на знаковую сумму Amount.
     /// Категория и получатель не применяются.</summary>
     BalanceAdjustment = 3,
-    /// <summary>Долговое поступление на счёт (FR-9).</summary>
+    /// <summary>Долговое поступление на счёт.</summary>
     DebtIn = 4,
-    /// <summary>Долговое списание со счёта (FR-9).</summary>
+    /// <summary>Долговое списание со счёта.</summary>
     DebtOut = 5,
 }
 
@@ -28,7 +28,7 @@ public enum TransactionType
 /// </summary>
 public static class TransactionTypes
 {
-    /// <summary>Долговые операции (FR-9): DebtIn и DebtOut.</summary>
+    /// <summary>Долговые операции: DebtIn и DebtOut.</summary>
     public static bool IsDebt(this TransactionType type) => type is
         TransactionType.DebtIn or
         TransactionType.DebtOut;
@@ -46,7 +46,7 @@ public static class TransactionTypes
 }
 
 /// <summary>
-/// Операция — факт денежного потока (FR-2). ToAccountId — счёт только у перевода.
+/// Операция — факт денежного потока. ToAccountId — счёт только у перевода.
 /// </summary>
 public sealed class Transaction
 {
@@ -60,26 +60,26 @@ public sealed class Transaction
     /// <summary>Эквивалент Amount в базовой валюте по курсу на DateUtc — для отчётов и
     /// бюджетов.</summary>
     public decimal BaseAmount { get; set; }
-    /// <summary>Счёт назначения перевода (FR-2): обязан быть задан при Type == Transfer и
+    /// <summary>Счёт назначения перевода: обязан быть задан при Type == Transfer и
     /// отличаться от AccountId.</summary>
     public Guid? ToAccountId { get; set; }
-    /// <summary>Зачисляемая сумма при различии валют переводных счетов (FR-5).</summary>
+    /// <summary>Зачисляемая сумма при различии валют переводных счетов.</summary>
     public decimal? ToAmount { get; set; }
     public Guid? CategoryId { get; set; }
-    /// <summary>Конверт (FR-16).</summary>
+    /// <summary>Конверт.</summary>
     public Guid? EnvelopeId { get; set; }
-    /// <summary>Контрагент (FR-17).</summary>
+    /// <summary>Контрагент.</summary>
     public Guid? CounterpartyId { get; set; }
-    /// <summary>Долг (FR-9): обязателен у долговой операции и недопустим у прочих.</summary>
+    /// <summary>Долг: обязателен у долговой операции и недопустим у прочих.</summary>
     public Guid? DebtId { get; set; }
     public string? Comment { get; set; }
     /// <summary>
     /// Defaults to true, so a new operation counts as posted unless it is set otherwise.
     /// </summary>
     public bool IsPosted { get; set; } = true;
-    /// <summary>Части операции (FR-2b): при непустом списке Amount равен сумме Amount частей.</summary>
+    /// <summary>Части операции: при непустом списке Amount равен сумме Amount частей.</summary>
     public List<TransactionSplit> Splits { get; } = [];
-    /// <summary>Метки (FR-2c): id существующих меток.</summary>
+    /// <summary>Метки: id существующих меток.</summary>
     public List<Guid> TagIds { get; } = [];
     public DateTime CreatedAtUtc { get; init; } = DateTime.UtcNow;
     /// <summary>Момент последнего изменения.</summary>
@@ -91,7 +91,7 @@ public sealed class Transaction
 }
 
 /// <summary>
-/// Часть операции (FR-2b): категория и сумма.
+/// Часть операции: категория и сумма.
 /// </summary>
 public sealed class TransactionSplit
 {

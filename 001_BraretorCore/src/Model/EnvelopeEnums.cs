@@ -1,7 +1,7 @@
 namespace Braretor.Core.Model;
 
 /// <summary>
-/// Вид записи конверта (FR-16).
+/// Вид записи конверта.
 /// </summary>
 public enum EnvelopeEntryKind
 {
@@ -19,7 +19,7 @@ public enum EnvelopeEntryKind
 }
 
 /// <summary>
-/// Тип конверта (FR-16).
+/// Тип конверта.
 /// </summary>
 public enum EnvelopeKind
 {
@@ -34,7 +34,7 @@ public enum EnvelopeKind
 }
 
 /// <summary>
-/// Периодичность автосброса остатка конверта (FR-16).
+/// Периодичность автосброса остатка конверта.
 /// </summary>
 public enum EnvelopeResetPeriod
 {
