@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Braretor.Data;
+using Braretor.Desktop.ViewModels;
 
 namespace Braretor.Desktop.Controls;
 
@@ -55,9 +56,9 @@ public sealed class DailyCashFlowChart : Control
         var maxBar = points.Max(p => Math.Max(p.Income, p.Expense));
         var minBalance = points.Min(p => p.EndBalance);
         var maxBalance = points.Max(p => p.EndBalance);
-        var positive = Brush("Brush.Positive");
-        var negative = Brush("Brush.Negative");
-        var neutral = Brush("Brush.Neutral");
+        var positive = Brush(Palette.Positive);
+        var negative = Brush(Palette.Negative);
+        var neutral = Brush(Palette.Neutral);
 
         context.DrawLine(new Pen(neutral, 1), new Point(0, middle), new Point(Bounds.Width, middle));
         for (var i = 0; i < points.Count; i++)
@@ -76,7 +77,7 @@ public sealed class DailyCashFlowChart : Control
         // The balance line has its own scale over the whole height; a flat balance sits in the middle.
         var range = maxBalance - minBalance;
         double Y(decimal balance) => range == 0 ? middle : 2 + (double)((maxBalance - balance) / range) * (bottom - 4);
-        var line = new Pen(Brush("Brush.Accent"), 2);
+        var line = new Pen(Brush(Palette.Accent), 2);
         for (var i = 1; i < points.Count; i++)
             context.DrawLine(line, new Point((i - 0.5) * slot, Y(points[i - 1].EndBalance)), new Point((i + 0.5) * slot, Y(points[i].EndBalance)));
 

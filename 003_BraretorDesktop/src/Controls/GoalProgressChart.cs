@@ -13,11 +13,11 @@ namespace Braretor.Desktop.Controls;
 /// </summary>
 public sealed class GoalProgressChart : Control
 {
-    private static readonly Color BlueColor = Color.FromRgb(0x1E, 0x6F, 0xD6);
-    private static readonly Color GoalGrayColor = Color.FromRgb(0x88, 0x88, 0x88);
+    private static readonly Color ActualColor = Color.FromRgb(0x1E, 0x6F, 0xD6);
+    private static readonly Color PlannedColor = Color.FromRgb(0x88, 0x88, 0x88);
     private static readonly IBrush AxisBrush = new SolidColorBrush(Color.FromArgb(0x55, 0x88, 0x88, 0x88));
     private static readonly IBrush LabelBrush = new SolidColorBrush(Color.FromArgb(0xAA, 0x88, 0x88, 0x88));
-    private static readonly IBrush GoalLineBrush = new SolidColorBrush(Color.FromArgb(0x88, 0x88, 0x88, 0x88));
+    private static readonly IBrush SplitLineBrush = new SolidColorBrush(Color.FromArgb(0x88, 0x88, 0x88, 0x88));
 
     public static readonly StyledProperty<IReadOnlyList<GoalChartPoint>?> PointsProperty =
         AvaloniaProperty.Register<GoalProgressChart, IReadOnlyList<GoalChartPoint>?>(nameof(Points));
@@ -104,14 +104,14 @@ public sealed class GoalProgressChart : Control
         if (lastPastIndex > 0 && points[lastPastIndex].Month <= currentMonth)
         {
             double splitX = X(lastPastIndex);
-            Pen splitPen = new(GoalLineBrush, 1, new DashStyle(new double[] { 2, 3 }, 0));
+            Pen splitPen = new(SplitLineBrush, 1, new DashStyle(new double[] { 2, 3 }, 0));
             context.DrawLine(splitPen, new Point(splitX, PaddingTop), new Point(splitX, bottom));
         }
 
         // Planned is drawn first so the solid actual line paints over it where they overlap.
         DrawSeries(context, points.Select(p => p.Planned).ToList(), X, Y,
-            new Pen(new SolidColorBrush(GoalGrayColor), 1.5, new DashStyle(new double[] { 4, 3 }, 0)));
-        DrawSeries(context, points.Select(p => p.Actual).ToList(), X, Y, new Pen(new SolidColorBrush(BlueColor), 2));
+            new Pen(new SolidColorBrush(PlannedColor), 1.5, new DashStyle(new double[] { 4, 3 }, 0)));
+        DrawSeries(context, points.Select(p => p.Actual).ToList(), X, Y, new Pen(new SolidColorBrush(ActualColor), 2));
 
         DrawLabel(context, Month(points[0].Month), left, bottom + 2);
 

@@ -5,6 +5,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
+using Braretor.Desktop.ViewModels;
 
 namespace Braretor.Desktop.Controls;
 
@@ -41,7 +42,7 @@ public sealed class SegmentedBar : Control
         if (segments is null || total <= 0 || width <= 0)
         {
             // Пустая полоска — только рамка.
-            context.DrawRectangle(null, new Pen(Brush("Brush.Neutral"), 1), new Rect(0.5, 0.5, Math.Max(0, Bounds.Width - 1), BarHeight - 1), 4, 4);
+            context.DrawRectangle(null, new Pen(Brush(Palette.Neutral), 1), new Rect(0.5, 0.5, Math.Max(0, Bounds.Width - 1), BarHeight - 1), 4, 4);
             return;
         }
 
@@ -54,10 +55,10 @@ public sealed class SegmentedBar : Control
             if (segment.BrushKey is { } key)
                 context.DrawRectangle(Brush(key), null, rect, 3, 3);
             else
-                context.DrawRectangle(null, new Pen(Brush("Brush.Neutral"), 1, new DashStyle([3, 2], 0)), rect.Deflate(0.5), 3, 3);
+                context.DrawRectangle(null, new Pen(Brush(Palette.Neutral), 1, new DashStyle([3, 2], 0)), rect.Deflate(0.5), 3, 3);
 
             var caption = segment.Label + " " + segment.Value.ToString("N0", CultureInfo.CurrentCulture);
-            var text = new FormattedText(caption, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Typeface.Default, 11, Brush("Brush.Neutral"))
+            var text = new FormattedText(caption, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Typeface.Default, 11, Brush(Palette.Neutral))
             {
                 MaxTextWidth = Math.Max(1, w),
                 MaxLineCount = 1,

@@ -89,8 +89,7 @@ public sealed class DatabaseManager
         if (string.IsNullOrEmpty(trimmed)) return;
         var idx = _state.Databases.FindIndex(d => Same(d.Path, path));
         if (idx < 0) return;
-        var updated = _state.Databases[idx] with { Name = trimmed };
-        _state.Databases[idx] = updated;
+        _state.Databases[idx] = _state.Databases[idx] with { Name = trimmed };
         Save();
     }
 

@@ -9,7 +9,7 @@ using Braretor.Desktop.Controls;
 
 namespace Braretor.Desktop.ViewModels;
 
-/// <summary>Реестр имущества с протоколом переоценок (P8).</summary>
+/// <summary>Реестр имущества с протоколом переоценок.</summary>
 public partial class AssetsViewModel : ViewModelBase
 {
     private readonly BookSession _session;

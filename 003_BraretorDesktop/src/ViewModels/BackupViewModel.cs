@@ -22,7 +22,7 @@ public partial class BackupViewModel : ViewModelBase
     /// <summary>
     /// Built per call, so a backup folder chosen later in «Базы данных» is used here too.
     /// </summary>
-    private BackupService _service => new(_session, _databases?.ActiveName, _databases?.BackupFolderOverride);
+    private BackupService Service => new(_session, _databases?.ActiveName, _databases?.BackupFolderOverride);
 
     public override string PageTitle => "Бэкап";
     public override string PageSubtitle => "резервные копии книги";
@@ -51,7 +51,7 @@ public partial class BackupViewModel : ViewModelBase
     /// </summary>
     public (DateTime? lastUtc, int backupCount) BackupState()
     {
-        return (_service.LastBackupUtc(), _service.ListBackups().Count);
+        return (Service.LastBackupUtc(), Service.ListBackups().Count);
     }
 
     [RelayCommand]
@@ -59,7 +59,7 @@ public partial class BackupViewModel : ViewModelBase
     {
         try
         {
-            var path = _service.CreateBackup();
+            var path = Service.CreateBackup();
             Status = "Бэкап создан: " + Path.GetFileName(path);
             // Refreshes only on success, so a failed attempt leaves the list as it was.
             Reload();
@@ -72,9 +72,9 @@ public partial class BackupViewModel : ViewModelBase
 
     public void Reload()
     {
-        FolderText = "Папка: " + _service.BackupFolder;
+        FolderText = "Папка: " + Service.BackupFolder;
 
-        var last = _service.LastBackupUtc();
+        var last = Service.LastBackupUtc();
         // The last backup time comes in UTC and is shown in local time. Row dates below are
         // already local and are not converted.
         LastBackupText = last is { } utc
@@ -83,7 +83,7 @@ public partial class BackupViewModel : ViewModelBase
 
         // Cleared first so repeated reloads do not duplicate rows.
         Backups.Clear();
-        foreach (var b in _service.ListBackups())
+        foreach (var b in Service.ListBackups())
             Backups.Add(new BackupDisplayRow(
                 Path.GetFileName(b.FilePath),
                 b.CreatedAtLocal.ToString("dd.MM.yyyy HH:mm"),

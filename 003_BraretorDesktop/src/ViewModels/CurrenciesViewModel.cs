@@ -53,7 +53,7 @@ public partial class CurrenciesViewModel : ViewModelBase
     /// <summary>
     /// Автоматическая загрузка курсов с ЦБ РФ запускается не более одного раза за сессию.
     /// </summary>
-    private bool _loaded;
+    private bool _autoFetchStarted;
 
     public CurrenciesViewModel(BookSession session)
     {
@@ -248,7 +248,7 @@ public partial class CurrenciesViewModel : ViewModelBase
     /// </summary>
     private void AutoFetchCbr()
     {
-        if (_loaded)
+        if (_autoFetchStarted)
             return;
 
         DateOnly today = DateOnly.FromDateTime(DateTime.Today);
@@ -264,7 +264,7 @@ public partial class CurrenciesViewModel : ViewModelBase
         // Set the flag before starting the fetch. FetchCbr calls Reload, and Reload calls back
         // into AutoFetchCbr, so without this the fetch would repeat endlessly. The flag stays
         // false while every rate is current, so a later Reload can still trigger the fetch.
-        _loaded = true;
+        _autoFetchStarted = true;
         Status = "Загружаю курсы валют с ЦБ РФ…";
         // The task is not awaited. FetchCbr catches its own exceptions and reports them through
         // Status.

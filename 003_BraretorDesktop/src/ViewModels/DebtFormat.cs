@@ -9,8 +9,8 @@ namespace Braretor.Desktop.ViewModels;
 /// <summary>Общее форматирование долговых сумм для экранов и виджетов.</summary>
 public static class DebtFormat
 {
-    public const string PositiveColor = "Brush.Positive";
-    public const string NegativeColor = "Brush.Negative";
+    public const string PositiveColor = Palette.Positive;
+    public const string NegativeColor = Palette.Negative;
 
     public static string Money(decimal value, string currencyCode)
         => value.ToString("N" + Core.CurrencyInfo.Get(currencyCode).MinorUnits,

@@ -281,7 +281,7 @@ public partial class DebtPartiesViewModel : ViewModelBase
                 party.Kind == DebtPartyKind.Organization ? "организация" : "человек",
                 party.Contact ?? "", party.Note ?? "", partyDebts.Count,
                 balance == decimal.Zero ? "" : DebtFormat.Signed(balance, _session.BaseCurrencyCode),
-                balance >= decimal.Zero ? "Brush.Positive" : "Brush.Negative", party.IsArchived));
+                balance >= decimal.Zero ? Palette.Positive : Palette.Negative, party.IsArchived));
         }
     }
 

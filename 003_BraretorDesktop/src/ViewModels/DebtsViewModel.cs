@@ -72,7 +72,7 @@ public partial class DebtsViewModel : ViewModelBase
 	// Промежуточные итоги шапки долгов — текст и цвет по сальдо.
 	public string BalanceValueText { get; private set; } = "";
 
-	public string BalanceValueColor { get; private set; } = "Brush.Accent";
+	public string BalanceValueColor { get; private set; } = Palette.Accent;
 
 	public override string PageValueText => BalanceValueText;
 
@@ -109,7 +109,7 @@ public partial class DebtsViewModel : ViewModelBase
 		var balanceBase = owedBase - oweBase;
 		BalanceValueText = DebtFormat.Signed(balanceBase, session.BaseCurrencyCode);
 		// A zero balance gets the positive brush.
-		BalanceValueColor = balanceBase >= 0 ? "Brush.Positive" : "Brush.Negative";
+		BalanceValueColor = balanceBase >= 0 ? Palette.Positive : Palette.Negative;
 		// BalanceValueText and BalanceValueColor raise no change notification themselves, so the
 		// page header refreshes only through this call.
 		NotifyPageHeaderChanged();
@@ -140,7 +140,7 @@ public partial class DebtsViewModel : ViewModelBase
 			? (debt.IsClosed && status.Remaining > 0 ? "закрыт вручную" : "погашен")
 			: (status.Repaid > 0 ? "частично погашен" : "не погашен");
 		var directionText = owed ? "мне должны" : "я должен";
-		var directionColor = owed ? "Brush.Positive" : "Brush.Negative";
+		var directionColor = owed ? Palette.Positive : Palette.Negative;
 
 		return new DebtRowViewModel(debt.Id, status.PartyName, directionText, directionColor, amount, baseAmount,
 			repaid, remaining, bar, leftover, date, due, comment, status.IsSettled, state);
@@ -163,9 +163,9 @@ public partial class DebtsViewModel : ViewModelBase
 			? ""
 			: $"Долг от {debt.Date:dd.MM.yyyy}";
 
-	private void Refresh()
+	private void NotifyEditChanged()
 	{
-		OnPropertyChanged("IsEditing");
+		OnPropertyChanged(nameof(IsEditing));
 		OnPropertyChanged(nameof(EditHeader));
 	}
 
@@ -182,7 +182,7 @@ public partial class DebtsViewModel : ViewModelBase
 		EditDueDate = debt.DueDate is { } d ? d.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture) : "";
 		EditComment = debt.Comment ?? "";
 		Error = null;
-		Refresh();
+		NotifyEditChanged();
 	}
 
 	[RelayCommand]
@@ -191,7 +191,7 @@ public partial class DebtsViewModel : ViewModelBase
 		debtBeingEdited = null;
 		EditDueDate = "";
 		EditComment = "";
-		Refresh();
+		NotifyEditChanged();
 	}
 
 	[RelayCommand]

@@ -1,6 +1,6 @@
 namespace Braretor.Desktop.ViewModels;
 
-/// <summary>Pilihan periode untuk ComboBox (nilai + label).</summary>
+/// <summary>Период отчёта для списка выбора (значение + подпись).</summary>
 public sealed record PeriodOption(PeriodPreset Value, string Label)
 {
     /// <summary>

@@ -13,9 +13,6 @@ namespace Braretor.Desktop.ViewModels;
 
 public partial class PortfolioViewModel : ViewModelBase
 {
-    private const string PositiveBrush = "Brush.Positive";
-    private const string NegativeBrush = "Brush.Negative";
-    private const string AccentBrush = "Brush.AccentMid";
 
     private readonly BookSession _session;
     private readonly PortfolioService _portfolio;
@@ -114,7 +111,7 @@ public partial class PortfolioViewModel : ViewModelBase
     private string newSector = "";
 
     [ObservableProperty]
-    private string newDecimals = "4";
+    private string newDecimals = DefaultDecimals;
 
     [ObservableProperty]
     private string precisionDecimals = "";
@@ -160,7 +157,7 @@ public partial class PortfolioViewModel : ViewModelBase
             NewName = "";
             NewSymbol = "";
             NewSector = "";
-            NewDecimals = "4";
+            NewDecimals = DefaultDecimals;
             Reload();
         }
         catch (Exception ex) { Error = ex.Message; }
@@ -372,7 +369,7 @@ public partial class PortfolioViewModel : ViewModelBase
                 label,
                 $"{Money(value)} • {share:P0}",
                 Math.Clamp(share, 0, 1),
-                AccentBrush));
+                Palette.AccentMid));
         }
     }
 
@@ -441,7 +438,7 @@ public partial class PortfolioViewModel : ViewModelBase
             string.Join(" • ", sub),
             value,
             result.Count > 0 ? string.Join(" • ", result) : "",
-            pnlForColor < 0 ? NegativeBrush : PositiveBrush,
+            pnlForColor < 0 ? Palette.Negative : Palette.Positive,
             xirr);
     }
 

@@ -1,6 +1,6 @@
 namespace Braretor.Desktop.ViewModels;
 
-/// <summary>Pilihan laporan untuk ComboBox (nilai + label).</summary>
+/// <summary>Вид отчёта для списка выбора (значение + подпись).</summary>
 public sealed record ReportKindOption(ReportKind Value, string Label)
 {
     /// <summary>

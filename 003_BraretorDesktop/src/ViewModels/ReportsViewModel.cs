@@ -15,9 +15,6 @@ public partial class ReportsViewModel : ViewModelBase
     /// <summary>
     /// These tone values are resource key strings passed along with each row.
     /// </summary>
-    private const string Neutral = "Brush.Neutral";
-    private const string Positive = "Brush.Positive";
-    private const string Negative = "Brush.Negative";
 
     private readonly BookSession session;
     private readonly ReportService reports;
@@ -200,12 +197,12 @@ public partial class ReportsViewModel : ViewModelBase
 
     private (string kind, string tone) DescribeForDay(Transaction entry) => entry.Type switch
     {
-        TransactionType.Income => (CategoryTitleForDay(entry), Positive),
-        TransactionType.Expense => (CategoryTitleForDay(entry), Negative),
-        TransactionType.Transfer => ("Перевод", "Brush.AccentMid"),
-        TransactionType.DebtIn => ("Долги: приход", Positive),
-        TransactionType.DebtOut => ("Долги: расход", Negative),
-        _ => ("Фиксация остатка", Neutral),
+        TransactionType.Income => (CategoryTitleForDay(entry), Palette.Positive),
+        TransactionType.Expense => (CategoryTitleForDay(entry), Palette.Negative),
+        TransactionType.Transfer => ("Перевод", Palette.AccentMid),
+        TransactionType.DebtIn => ("Долги: приход", Palette.Positive),
+        TransactionType.DebtOut => ("Долги: расход", Palette.Negative),
+        _ => ("Фиксация остатка", Palette.Neutral),
     };
 
     /// <summary>Название категории операции; у разбитой на части — «Разбивка».</summary>
@@ -516,7 +513,7 @@ public partial class ReportsViewModel : ViewModelBase
                     EnvelopeSummaryRows.Add(new EnvelopeSummaryDisplayRow(
                         summary.Name, Money(summary.Opening), SignedMoney(summary.Deposited),
                         SignedMoney(summary.Withdrawn), SignedMoney(summary.Spent), Money(summary.Closing),
-                        summary.Closing < 0 ? Negative : Positive));
+                        summary.Closing < 0 ? Palette.Negative : Palette.Positive));
                 var localFrom = from.ToLocalTime();
                 var localTo = to.ToLocalTime();
                 // This is true only for periods that span more than one month; then the first row
@@ -652,7 +649,7 @@ public partial class ReportsViewModel : ViewModelBase
         return new DebtDisplayRow(
             status.PartyName,
             isMine ? "я должен" : "мне должны",
-            isMine ? Negative : Positive,
+            isMine ? Palette.Negative : Palette.Positive,
             debt.Date.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture),
             debt.DueDate is { } due ? "до " + due.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture) : "",
             DebtFormat.Money(debt.Amount, debt.CurrencyCode),
@@ -781,7 +778,7 @@ public partial class ReportsViewModel : ViewModelBase
     /// Zero counts as positive.
     /// </summary>
     private static string AmountTone(EnvelopeLedgerKind kind, decimal amount)
-        => IsAdjustment(kind) ? Neutral : (amount >= 0 ? Positive : Negative);
+        => IsAdjustment(kind) ? Palette.Neutral : (amount >= 0 ? Palette.Positive : Palette.Negative);
 
     /// <summary>
     /// A field containing ';', a quote or a line feed is quoted, with inner quotes doubled: a;"b"

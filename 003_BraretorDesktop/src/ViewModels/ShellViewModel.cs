@@ -64,15 +64,15 @@ public partial class ShellViewModel : ViewModelBase
     }
 
     /// <summary>Ширина боковой панели: узкая при свёрнутом меню, широкая при развёрнутом.</summary>
-    public double MenuWidth => IsMenuExpanded ? 210d : 56d;
+    public double MenuWidth => IsMenuExpanded ? ShellMenuWidths.Expanded : ShellMenuWidths.Collapsed;
 
     /// <summary>Подпись кнопки сворачивания меню.</summary>
     public string MenuToggleLabel => IsMenuExpanded ? "Свернуть меню" : "Развернуть меню";
 
     /// <summary>Кнопка переключения: «свернуть» при развёрнутом меню, «развернуть» при свёрнутом.</summary>
     public string MenuToggleIcon => IsMenuExpanded
-        ? "M14.5,6 L8.5,12 L14.5,18"
-        : "M4,7 H20 M4,12 H20 M4,17 H20";
+        ? ShellIcons.Collapse
+        : ShellIcons.Expand;
 
     /// <summary>Сворачивает или разворачивает боковое меню; выбор запоминается для этой книги.</summary>
     [RelayCommand]
@@ -162,44 +162,44 @@ public partial class ShellViewModel : ViewModelBase
         // Разделы-хабы: плитки со ссылками на разделы и их короткой сводкой.
         _tools = new SectionHubViewModel("Инструменты", [
             new HubEntry("Базы данных", "Книги: список и файлы, создание и подключение, папка и расписание копий.",
-                "M4,5 H9 A2,2 0 0 1 11,7 V19 A2,2 0 0 0 9,17 H4 Z M20,5 H15 A2,2 0 0 0 13,7 V19 A2,2 0 0 1 15,17 H20 Z",
+                ShellIcons.Books,
                 ShowDatabasesCommand, DatabasesStat),
             new HubEntry("Калькулятор", "Расчёт кредитов и вкладов: платежи, переплата, график.",
-                "M6,3 H18 V21 H6 Z M8.5,6.5 H15.5 V9.5 H8.5 Z M9,13.5 H9.4 M12,13.5 H12.4 M15,13.5 H15.4 M9,17.5 H9.4 M12,17.5 H12.4 M15,17.5 H15.4",
+                ShellIcons.Calculator,
                 ShowLoanCalculatorCommand,
                 () => new HubStat(Note: "расчёт не сохраняется в книге")),
             new HubEntry("Синхронизация", "Обмен книгой между компьютерами: экспорт и импорт зашифрованного файла.",
-                "M4,12 A8,8 0 0 1 18,6.8 M18,3 V7 H14 M20,12 A8,8 0 0 1 6,17.2 M6,21 V17 H10",
+                ShellIcons.Sync,
                 ShowSyncCommand, () => new HubStat(Note: $"книга «{databases.ActiveName}»")),
             new HubEntry("Бэкап", "Резервные копии книги и восстановление из них.",
-                "M12,3 L20,6 V12 C20,17 16,20 12,21 C8,20 4,17 4,12 V6 Z M9,12 L11,14 L15,10",
+                ShellIcons.Shield,
                 ShowBackupCommand, BackupStat),
             new HubEntry("Сервис БД", "Обслуживание книги: очистка операций за период и проверка сходимости конвертов.",
-                "M12,3 C16.4,3 20,4.3 20,6 C20,7.7 16.4,9 12,9 C7.6,9 4,7.7 4,6 C4,4.3 7.6,3 12,3 Z M4,6 V18 C4,19.7 7.6,21 12,21 C16.4,21 20,19.7 20,18 V6 M4,12 C4,13.7 7.6,15 12,15 C16.4,15 20,13.7 20,12",
+                ShellIcons.Database,
                 ShowDbServiceCommand,
                 () => HubStat.Count(_session.Transactions.Count(), "операций в книге")),
         ]);
         _directories = new SectionHubViewModel("Справочники", [
             new HubEntry("Статьи", "Статьи доходов и расходов (бывшие категории), два уровня.",
-                "M4.5,7 H5.5 M4.5,12 H5.5 M4.5,17 H5.5 M9,7 H20 M9,12 H20 M9,17 H16",
+                ShellIcons.List,
                 ShowCategoriesCommand, CategoriesStat),
             new HubEntry("Адресаты", "Отправители и получатели в операциях, два уровня; порядок — перетаскиванием.",
-                "M12,11 A3.2,3.2 0 1 0 12.01,11 Z M5,20 C5,16 8,14 12,14 C16,14 19,16 19,20",
+                ShellIcons.Person,
                 ShowCounterpartiesCommand,
                 () => HubStat.Count(_session.Counterparties.GetAll(false).Count, "")),
             new HubEntry("Теги", "Метки расходных операций: добавление, переименование, удаление.",
-                "M4,4 H11 L20,13 L13,20 L4,11 Z M7.4,7.4 H7.41",
+                ShellIcons.Tag,
                 ShowTagsCommand, () => HubStat.Count(_session.Tags.GetAll().Count, "")),
             new HubEntry("Курсы", "Курсы валют и котировки инструментов: история, ручной ввод и загрузка с ЦБ РФ.",
-                "M4,16 L9,11 L13,15 L20,7 M15,7 H20 V12",
-                ShowCurrenciesCommand, CommandForCurrencies),
+                ShellIcons.Rate,
+                ShowCurrenciesCommand, CurrenciesStat),
             new HubEntry("Контрагенты", "Лица и организации, с которыми есть долговые отношения.",
-                "M8,10 A2.6,2.6 0 1 0 8.01,10 Z M16,10 A2.6,2.6 0 1 0 16.01,10 Z M3,19 C3,16.2 5,14.6 8,14.6 C11,14.6 13,16.2 13,19 M14,14.8 C14.6,14.7 15.3,14.6 16,14.6 C19,14.6 21,16.2 21,19",
+                ShellIcons.Parties,
                 ShowDebtPartiesCommand,
                 () => HubStat.Count(_session.Debts.GetParties(false).Count, "")),
             new HubEntry("Долги", "Взятое и данное в долг: тело, покрытие и остаток по каждому обязательству.",
-                "M6,3 H15 L18,6 V21 H6 Z M9,10 H15 M9,14 H15 M9,18 H12",
-                ShowDebtsCommand, CommandForDebts),
+                ShellIcons.Note,
+                ShowDebtsCommand, DebtsStat),
         ]);
         _reports.KindChanged += OnReportKindChanged;
 
@@ -227,7 +227,7 @@ public partial class ShellViewModel : ViewModelBase
     }
 
     /// <summary>Сводка плитки «Курсы»: число валют и дата последнего курса.</summary>
-    private HubStat CommandForCurrencies()
+    private HubStat CurrenciesStat()
     {
         var count = _session.Rates.GetCurrencyCodes().Count;
         // The most recent rate sets the date on the tile. If there are currency codes but no
@@ -240,7 +240,7 @@ public partial class ShellViewModel : ViewModelBase
                 : "последний курс от " + latest.Date.ToString("dd.MM.yyyy"));
     }
 
-    private HubStat CommandForDebts()
+    private HubStat DebtsStat()
     {
         // Only open debts count. If every debt is settled, the tile shows a neutral note and no
         // amount.
@@ -248,7 +248,7 @@ public partial class ShellViewModel : ViewModelBase
             .Where(status => !status.IsSettled)
             .ToList();
         if (open.Count == 0)
-            return new HubStat(Note: "всё закрыто", Tone: "Brush.Neutral");
+            return new HubStat(Note: "всё закрыто", Tone: Palette.Neutral);
         // The balance is money lent minus money borrowed, in the base currency. For example, 5000
         // lent and 8000 borrowed gives -3000, which shows in the negative tone.
         var balance = open.Where(status => status.Debt.Direction == DebtDirection.Lent).Sum(status => status.RemainingBase)
@@ -256,7 +256,7 @@ public partial class ShellViewModel : ViewModelBase
         return new HubStat(
             Total: DebtFormat.Signed(balance, _session.BaseCurrencyCode),
             Note: $"{open.Count} открытых",
-            Tone: balance >= 0 ? "Brush.Positive" : "Brush.Negative");
+            Tone: balance >= 0 ? Palette.Positive : Palette.Negative);
     }
 
     /// <summary>Сводка плитки «Базы данных»: число книг и открытая книга.</summary>
@@ -272,7 +272,7 @@ public partial class ShellViewModel : ViewModelBase
     {
         var (latest, count) = _backup.BackupState();
         if (!latest.HasValue)
-            return new HubStat("", "копий ещё не было", "", "книга без резервной копии", "Brush.Warning");
+            return new HubStat("", "копий ещё не было", "", "книга без резервной копии", Palette.Warning);
         var stamp = latest.Value.ToLocalTime();
         // The copy time is converted to local time before it is compared with DateTime.Now. The
         // reminder appears from 7 whole days on; for example, 9.6 days shows as 9.
@@ -282,7 +282,7 @@ public partial class ShellViewModel : ViewModelBase
             count == 1 ? "1 копия" : $"{count} копий",
             "",
             overdue.TotalDays >= 7 ? $"копии не было {(int)overdue.TotalDays} дней" : "",
-            "Brush.Warning");
+            Palette.Warning);
     }
 
     /// <summary>Раздел сопровождает соответствующий элемент меню навсегда.</summary>
@@ -290,30 +290,30 @@ public partial class ShellViewModel : ViewModelBase
     {
         MenuItems =
         [
-            new ShellMenuItem("Конверты", "M3,6 H21 V18 H3 Z M3,6 L12,13 L21,6",
+            new ShellMenuItem("Конверты", ShellIcons.Envelope,
                 ShowEnvelopesCommand, [_envelopes]),
-            new ShellMenuItem("Обзор", "M4,4 H10 V10 H4 Z M14,4 H20 V9 H14 Z M14,13 H20 V20 H14 Z M4,14 H10 V20 H4 Z",
+            new ShellMenuItem("Обзор", ShellIcons.Dashboard,
                 ShowDashboardCommand, [_dashboard]),
-            new ShellMenuItem("Счета", "M3,7 H18 A2,2 0 0 1 20,9 V17 A2,2 0 0 1 18,19 H5 A2,2 0 0 1 3,17 Z M3,7 A2,2 0 0 1 5,5 H16 M15.5,13 H18",
+            new ShellMenuItem("Счета", ShellIcons.Wallet,
                 ShowAccountsCommand, [_accounts]),
-            new ShellMenuItem("Операции", "M4,9 H17 M14,6 L17,9 L14,12 M20,15 H7 M10,12 L7,15 L10,18",
+            new ShellMenuItem("Операции", ShellIcons.Exchange,
                 ShowTransactionsCommand, [_transactions]),
-            new ShellMenuItem("Разбор дня", "M4,6 H20 V20 H4 Z M4,10 H20 M8,3 V7 M16,3 V7 M9,15 L11,17 L15,13",
+            new ShellMenuItem("Разбор дня", ShellIcons.DayReview,
                 ShowDayReviewCommand, [_dayReview]),
-            new ShellMenuItem("Отчёты", "M3,20 H21 M6,20 V14 M11,20 V9 M16,20 V12 M20,20 V6",
+            new ShellMenuItem("Отчёты", ShellIcons.Chart,
                 ShowReportsCommand, [_reports]),
-            new ShellMenuItem("Цели", "M12,4 A8,8 0 1 0 12.01,4 Z M12,8.5 A3.5,3.5 0 1 0 12.01,8.5 Z M12,11.6 A0.4,0.4 0 1 0 12.01,11.6 Z",
+            new ShellMenuItem("Цели", ShellIcons.Target,
                 ShowGoalsCommand, [_goals]),
-            new ShellMenuItem("Портфель", "M3,8 H21 V19 H3 Z M9,8 V5 H15 V8 M3,13 H21",
+            new ShellMenuItem("Портфель", ShellIcons.Briefcase,
                 ShowPortfolioCommand, [_portfolio]),
-            new ShellMenuItem("Имущество", "M4,11 L12,4 L20,11 M6,10 V19 H18 V10",
+            new ShellMenuItem("Имущество", ShellIcons.Home,
                 ShowAssetsCommand, [_assets]),
-            new ShellMenuItem("Справочники", "M12,7 C10,5 7,5 4,6 V18 C7,17 10,17 12,19 C14,17 17,17 20,18 V6 C17,5 14,5 12,7 Z M12,7 V19",
+            new ShellMenuItem("Справочники", ShellIcons.Book,
                 ShowDirectoriesCommand,
                 [_directories, _categories, _counterparties, _tags, _currencies, _debtParties, _debts]) { StartsGroup = true },
-            new ShellMenuItem("Инструменты", "M18,5 A4.2,4.2 0 0 0 12.6,10.4 L5,18 L7,20 L14.6,12.4 A4.2,4.2 0 0 0 20,7 L17.4,9.6 L15.4,7.6 Z",
+            new ShellMenuItem("Инструменты", ShellIcons.Wrench,
                 ShowToolsCommand, [_tools, _loanCalculator, _sync, _backup, _dbService, _databasesPage]),
-            new ShellMenuItem("Настройки", "M12,8.8 A3.2,3.2 0 1 0 12.01,8.8 Z M12,3.5 V6.5 M12,17.5 V20.5 M3.5,12 H6.5 M17.5,12 H20.5 M6,6 L8.1,8.1 M15.9,15.9 L18,18 M18,6 L15.9,8.1 M8.1,15.9 L6,18",
+            new ShellMenuItem("Настройки", ShellIcons.Gear,
                 ShowSettingsCommand, [_settings]),
         ];
         SyncMenuSelection();

@@ -59,7 +59,7 @@ public partial class SyncViewModel : ViewModelBase
 
     /// <summary>Предложенное имя файла экспорта — имя базы книги + .kanvertpack</summary>
     public string SuggestedExportFileName =>
-        (databaseManager?.ActiveName ?? "konvertiki") + ".kanvertpack";
+        (databaseManager?.ActiveName ?? "konvertiki") + DatabaseExchange.FileExtension;
 
     /// <summary>Выгружает активную базу в выбранный файл. MessageBox-варианта нет: при ошибке — в строку.</summary>
     public void ExportTo(string destPath)
@@ -124,11 +124,9 @@ public partial class SyncViewModel : ViewModelBase
             if (ImportReplaceCurrent)
             {
                 // перед подменой активной базы — снимок в резервные копии
-                BackupService backupService =
-                    new BackupService(session, databaseManager.ActiveName, databaseManager.BackupFolderOverride);
                 // The snapshot comes before anything is written for the swap. If the backup
                 // throws, nothing is installed and the generic catch reports it.
-                backupService.CreateBackup();
+                new BackupService(session, databaseManager.ActiveName, databaseManager.BackupFolderOverride).CreateBackup();
 
                 // The import goes to a side file next to the live one, e.g. "home.kanvert" becomes
                 // "home.kanvert.incoming". overwrite replaces a side file left from an

@@ -12,7 +12,7 @@ public abstract class ViewModelBase : ObservableObject
     public virtual string PageCrumb => "";
     public virtual string PageValueLabel => "";
     public virtual string PageValueText => "";
-    public virtual string PageValueColor => "Brush.Accent";
+    public virtual string PageValueColor => Palette.Accent;
 
     /// <summary>
     /// Overridden header values are computed, so a page calls this after its data changes to

@@ -22,7 +22,7 @@ public partial class CounterpartiesView : UserControl
         RowsHost.PointerCaptureLost += (_, _) => EndDrag(null);
     }
 
-    private void Handle_PointerPressed(object? sender, PointerPressedEventArgs e)
+    private void DragHandle_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Control { DataContext: CounterpartyRowViewModel row } ||
             !e.GetCurrentPoint(RowsHost).Properties.IsLeftButtonPressed)

@@ -33,7 +33,7 @@ public partial class EnvelopesView : UserControl
     private EnvelopeRowViewModel? _dragRow;
     private bool _dragging;
     private Point _pointerPressPosition;
-    private (EnvelopeStackGroup, int)? _dropTarget;
+    private (EnvelopeStackGroup Group, int Index)? _dropTarget;
     private bool _flyoutClosedHandlerAttached;
 
     public EnvelopesView()
@@ -69,7 +69,7 @@ public partial class EnvelopesView : UserControl
         });
     }
 
-    private void OnCardPointerPressed(object? sender, PointerPressedEventArgs e)
+    private void OnDragHandlePointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Control control || control.DataContext is not EnvelopeRowViewModel row)
             return;
@@ -114,15 +114,15 @@ public partial class EnvelopesView : UserControl
             return;
         if (DataContext is not EnvelopesViewModel vm)
             return;
-        var tg = target.Value;
-        var fromIndex = tg.Item1.Rows.IndexOf(row);
+        var drop = target.Value;
+        var fromIndex = drop.Group.Rows.IndexOf(row);
         // Dropping below the card's own position shifts the slot by one, because removing the card
         // first moves every later row up. Example: a card at index 1 dropped at slot 3 ends at
         // index 2. A drop into another stack, or at or above its own slot, keeps the slot as is.
-        var targetIndex = fromIndex >= 0 && fromIndex < tg.Item2
-            ? tg.Item2 - 1
-            : tg.Item2;
-        vm.MoveEnvelope(row.Id, tg.Item1.Id, targetIndex);
+        var targetIndex = fromIndex >= 0 && fromIndex < drop.Index
+            ? drop.Index - 1
+            : drop.Index;
+        vm.MoveEnvelope(row.Id, drop.Group.Id, targetIndex);
     }
 
     /// <summary>
@@ -147,7 +147,7 @@ public partial class EnvelopesView : UserControl
     /// index is the count of that stack's cards whose vertical midpoint lies above the pointer.
     /// Rows with no realised Border are skipped and not counted.
     /// </summary>
-    private (EnvelopeStackGroup, int)? ResolveDropTarget(Point overlayPoint)
+    private (EnvelopeStackGroup Group, int Index)? ResolveDropTarget(Point overlayPoint)
     {
         if (DataContext is not EnvelopesViewModel vm || vm.StackGroups.Count == 0)
             return null;
@@ -204,7 +204,7 @@ public partial class EnvelopesView : UserControl
     /// </summary>
     private void UpdateDropIndicator()
     {
-        if (_dropTarget is not { } tg || StackHost.ContainerFromItem(tg.Item1) is not { } groupContainer)
+        if (_dropTarget is not { } drop || StackHost.ContainerFromItem(drop.Group) is not { } groupContainer)
         {
             DropLine.IsVisible = false;
             return;
@@ -213,14 +213,14 @@ public partial class EnvelopesView : UserControl
         double lineX = containerOrigin.X + 12;
         double lineWidth = Math.Max(0, groupContainer.Bounds.Width - 24);
         double lineY;
-        if (tg.Item1.Rows.Count == 0)
+        if (drop.Group.Rows.Count == 0)
         {
             lineY = containerOrigin.Y + groupContainer.Bounds.Height / 2;
         }
         else
         {
-            var beforeRow = tg.Item2 < tg.Item1.Rows.Count
-                ? FindCardBorder(tg.Item1.Rows[tg.Item2])
+            var beforeRow = drop.Index < drop.Group.Rows.Count
+                ? FindCardBorder(drop.Group.Rows[drop.Index])
                 : null;
             if (beforeRow is not null)
             {
@@ -231,7 +231,7 @@ public partial class EnvelopesView : UserControl
             }
             else
             {
-                var lastRow = FindCardBorder(tg.Item1.Rows[^1]);
+                var lastRow = FindCardBorder(drop.Group.Rows[^1]);
                 if (lastRow is not null)
                 {
                     var lastOrigin = lastRow.TranslatePoint(new Point(0, 0), DragOverlay).GetValueOrDefault();
@@ -276,12 +276,12 @@ public partial class EnvelopesView : UserControl
     }
 
     private void OnPlusClick(object? sender, RoutedEventArgs e)
-        => ShowMoveFlyout(sender, CreditCard: true);
+        => ShowMoveFlyout(sender, credit: true);
 
     private void OnMinusClick(object? sender, RoutedEventArgs e)
-        => ShowMoveFlyout(sender, CreditCard: false);
+        => ShowMoveFlyout(sender, credit: false);
 
-    private void ShowMoveFlyout(object? sender, bool CreditCard)
+    private void ShowMoveFlyout(object? sender, bool credit)
     {
         if (sender is not Button { DataContext: EnvelopeRowViewModel row } button
             || DataContext is not EnvelopesViewModel vm
@@ -289,7 +289,7 @@ public partial class EnvelopesView : UserControl
             return;
 
         // BeginMove runs before the flyout opens, so its content binds to the move just set up.
-        vm.BeginMove(row, CreditCard);
+        vm.BeginMove(row, credit);
         if (flyout.Content is Control content)
             content.DataContext = vm;
         // The flyout resource is shared across cards. This flag subscribes to Closed once, so
@@ -345,7 +345,7 @@ public partial class EnvelopesView : UserControl
             vm.OpenExpenseInOperationsCommand.Execute(row);
     }
 
-    private void OnColumnToggleClick(object? sender, RoutedEventArgs e)
+    private void OnLedgerToggleClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is EnvelopesViewModel vm)
             CloseDetailCancellingEdit(vm);
@@ -507,12 +507,6 @@ public partial class EnvelopesView : UserControl
         TimeSpan delay,
         TimeSpan opacityDuration)
     {
-        var opacityTransition = new DoubleTransition
-        {
-            Property = Visual.OpacityProperty,
-            Duration = opacityDuration,
-            Delay = delay
-        };
         return new Transitions
         {
             new TransformOperationsTransition
@@ -521,7 +515,12 @@ public partial class EnvelopesView : UserControl
                 Duration = MorphDuration,
                 Easing = easing
             },
-            opacityTransition
+            new DoubleTransition
+            {
+                Property = Visual.OpacityProperty,
+                Duration = opacityDuration,
+                Delay = delay
+            }
         };
     }
 

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
+using Braretor.Data;
 using Braretor.Desktop.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -35,8 +36,8 @@ public partial class SyncView : UserControl
         {
             Title = "Экспорт базы данных",
             SuggestedFileName = vm.SuggestedExportFileName,
-            DefaultExtension = ".kanvertpack".TrimStart('.'),
-            FileTypeChoices = new[] { OpenPackageFilter() }
+            DefaultExtension = DatabaseExchange.FileExtension.TrimStart('.'),
+            FileTypeChoices = new[] { PackageFileFilter() }
         });
         // A cancelled dialog gives null, and a non-local storage item gives no path; in both cases
         // nothing is exported.
@@ -55,7 +56,7 @@ public partial class SyncView : UserControl
         {
             Title = "Файл для импорта",
             AllowMultiple = false,
-            FileTypeFilter = new[] { OpenPackageFilter() }
+            FileTypeFilter = new[] { PackageFileFilter() }
         });
         // Cancelling returns an empty list, so FirstOrDefault yields null and the view model is
         // left unchanged.
@@ -82,8 +83,8 @@ public partial class SyncView : UserControl
     /// <summary>
     /// A new instance per call; the save and open dialogs share this filter.
     /// </summary>
-    private static FilePickerFileType OpenPackageFilter() => new("Зашифрованный файл «Конвертики»")
+    private static FilePickerFileType PackageFileFilter() => new("Зашифрованный файл «Конвертики»")
     {
-        Patterns = new List<string> { "*.kanvertpack" }
+        Patterns = new List<string> { "*" + DatabaseExchange.FileExtension }
     };
 }

@@ -17,7 +17,7 @@ namespace Braretor.Desktop.Views;
 public partial class TransactionsView : UserControl
 {
 	private TransactionsViewModel? _viewModel;
-	private bool _isTextInputUpdate;
+	private bool _categoryDropDownJustClosed;
 
 	// Drag-to-reorder state.
 	private const double DragThreshold = 5;
@@ -67,11 +67,11 @@ public partial class TransactionsView : UserControl
 	/// cleared when the box loses focus.
 	/// </summary>
 	private void CategoryBox_DropDownClosed(object? sender, EventArgs e) =>
-		_isTextInputUpdate = true;
+		_categoryDropDownJustClosed = true;
 
 	private void CategoryBox_GotFocus(object? sender, RoutedEventArgs e)
 	{
-		if (_isTextInputUpdate)
+		if (_categoryDropDownJustClosed)
 		{
 			return;
 		}
@@ -119,7 +119,7 @@ public partial class TransactionsView : UserControl
 
 	private void CategoryBox_LostFocus(object? sender, RoutedEventArgs e)
 	{
-		_isTextInputUpdate = false;
+		_categoryDropDownJustClosed = false;
 		// A selected item is kept, and without suggestions there is nothing to match against.
 		if (sender is not AutoCompleteBox box ||
 			box.SelectedItem is not null ||
@@ -229,7 +229,7 @@ public partial class TransactionsView : UserControl
 		container.Transitions = null;
 		container.SetValue(ContentPresenter.BackgroundProperty, new SolidColorBrush(FlashColor(), 1));
 
-		var fade = new Avalonia.Animation.Transitions
+		container.Transitions = new Avalonia.Animation.Transitions
 		{
 			new Avalonia.Animation.BrushTransition
 			{
@@ -237,7 +237,6 @@ public partial class TransactionsView : UserControl
 				Duration = TimeSpan.FromMilliseconds(1100)
 			}
 		};
-		container.Transitions = fade;
 		// Render priority lets the solid colour draw first, so the change to transparent goes
 		// through the transition as a fade.
 		Dispatcher.UIThread.Post(() =>
@@ -471,9 +470,9 @@ public partial class TransactionsView : UserControl
 		}
 		else
 		{
-			var row = RowsHost.ContainerFromItem(_dayRows[index - 1]);
-			lineY = row is not null
-				? (row.TranslatePoint(new Point(0, 0), DragOverlay) ?? default).Y + row.Bounds.Height
+			var previousContainer = RowsHost.ContainerFromItem(_dayRows[index - 1]);
+			lineY = previousContainer is not null
+				? (previousContainer.TranslatePoint(new Point(0, 0), DragOverlay) ?? default).Y + previousContainer.Bounds.Height
 				: firstTop;
 		}
 

@@ -2,15 +2,13 @@ using System;
 using System.Collections.Generic;
 using Braretor.Data;
 using Braretor.Desktop.Controls;
+using Braretor.Desktop.ViewModels;
 
 namespace Finance.ViewModels;
 
 /// <summary>Сегменты полосок чернового подсчёта.</summary>
 internal static class BudgetBarBuilder
 {
-	public const string PositiveSoftBrush = "Brush.PositiveSoft";
-	public const string AccentSoftBrush = "Brush.AccentSoft";
-
 	/// <summary>Предстоящее поступление: то, что уже внесено, и плановые зачисления по датам.</summary>
 	public static IReadOnlyList<BarSegment> BuildIncomeBars(EnvelopeService service, int year, int month)
 	{
@@ -19,14 +17,14 @@ internal static class BudgetBarBuilder
 			month == 1 ? (year - 1, 12) : (year, month - 1);
 
 		// Carry-over left unbudgeted last month plus income already posted this month.
-		var allocated = service.ToBeBudgetedForMonth(previousYear, previousMonth) +
+		var available = service.ToBeBudgetedForMonth(previousYear, previousMonth) +
 			service.PostedIncomeForMonth(year, month);
 
 		var segments = new List<BarSegment>();
 		// Zero or negative amounts add no segment, so the bar never gets a non-positive width.
-		if (allocated > 0)
+		if (available > 0)
 		{
-			segments.Add(new BarSegment((double)allocated, PositiveSoftBrush, "уже есть"));
+			segments.Add(new BarSegment((double)available, Palette.PositiveSoft, "уже есть"));
 		}
 
 		foreach (var (date, amount) in service.PlannedIncomeOperations(year, month))
@@ -43,7 +41,7 @@ internal static class BudgetBarBuilder
 	/// <summary>ZBB на конец месяца: в конвертах и свободные.</summary>
 	public static IReadOnlyList<BarSegment> BuildEnvelopeBars(MonthlyZbbOverview overview) =>
 	[
-		new BarSegment((double)Math.Max(0m, overview.Deposits), AccentSoftBrush, "в конвертах"),
+		new BarSegment((double)Math.Max(0m, overview.Deposits), Palette.AccentSoft, "в конвертах"),
 		new BarSegment((double)Math.Max(0m, overview.ToBeBudgeted), null, "свободно"),
 	];
 }

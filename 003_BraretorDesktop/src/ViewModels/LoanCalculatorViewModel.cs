@@ -42,7 +42,7 @@ public sealed record LoanScheduleRow(
     int Month, decimal Payment, decimal Interest, decimal Principal, decimal EarlyRepayment, decimal Balance);
 
 /// <summary>
-/// Кредитный калькулятор (FR-11b): сумма, годовая ставка, срок, схема погашения и одно досрочное
+/// Кредитный калькулятор: сумма, годовая ставка, срок, схема погашения и одно досрочное
 /// погашение → платёж, переплата и график. Расчёт ничего не сохраняет в книге.
 /// </summary>
 public sealed partial class LoanCalculatorViewModel : ViewModelBase
