@@ -2,7 +2,7 @@ namespace Braretor.Data;
 
 using Braretor.Core.Model;
 
-/// <summary>Какие счета учитывать в отчётах — настройка книги, а не Desktop (ADR 0007).</summary>
+/// <summary>Какие счета учитывать в отчётах — настройка книги, а не Desktop.</summary>
 public sealed class AccountFilterSettings
 {
     private readonly SettingsRepository settings;

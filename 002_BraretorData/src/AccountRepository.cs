@@ -155,9 +155,9 @@ WHERE id = @id;");
             var type = (TransactionType)reader.GetInt32(0);
             var accountSide = reader.GetString(1);
             var amount = reader.GetString(2).ParseDecimal();
-            // True when this account is the source side, despite the name; the transfer arm below
-            // then subtracts amount.
-            var isIncomingSide = accountSide == id;
+            // True when this account is the source side; the transfer arm below then subtracts
+            // amount.
+            var isSourceSide = accountSide == id;
 
             // Example for a transfer of amount 100 with to_amount 90: the source side gets -100
             // and the destination side +90; with no to_amount the destination also gets +100.
@@ -167,11 +167,11 @@ WHERE id = @id;");
                 TransactionType.Income => amount,
                 // Перевод: со стороны account_id списывается amount, на сторону to_account_id
                 // зачисляется to_amount (или amount, если to_amount не задан).
-                TransactionType.Transfer => isIncomingSide ? -amount :
+                TransactionType.Transfer => isSourceSide ? -amount :
                     (reader.GetNullableString(4) ?? reader.GetString(2)).ParseDecimal(),
                 TransactionType.DebtIn => amount,
                 TransactionType.DebtOut => -amount,
-                // Корректировка уже несёт ЗНАК в amount: положительный — заполнение, отрицательный — списание (ADR 0005).
+                // Корректировка уже несёт ЗНАК в amount: положительный — заполнение, отрицательный — списание.
                 TransactionType.BalanceAdjustment => amount,
                 _ => 0m
             };

@@ -5,7 +5,7 @@ using Braretor.Core;
 using Braretor.Core.Model;
 using Microsoft.Data.Sqlite;
 
-/// <summary>Имущество и его оценки (GDD §6, ADR 0006).</summary>
+/// <summary>Имущество и его оценки.</summary>
 public sealed class AssetRepository
 {
     private readonly SqliteConnection connection;
@@ -155,7 +155,7 @@ WHERE asset_id = @asset ORDER BY value_date DESC LIMIT @limit;");
     }
 
     /// <summary>
-    /// Оценка объекта на дату: последняя оценка на эту дату или раньше (GDD §6.2).
+    /// Оценка объекта на дату: последняя оценка на эту дату или раньше.
     /// Если оценок ещё не было — стоимость покупки как оценка на дату покупки.
     /// <c>null</c> — объекта тогда не было или цену не внесли.
     /// </summary>

@@ -64,7 +64,7 @@ public sealed class BackupService
         using (var destination = _session.Database.OpenSiblingConnection(target))
             _session.Database.Connection.BackupDatabase(destination);
 
-        // Ключ — сопутствующий файл: без него снимок нечитаем (§6.1).
+        // Ключ — сопутствующий файл: без него снимок нечитаем.
         if (BookKeys.MetaExists(_session.Database.Options.FilePath))
             File.Copy(BookKeys.MetaPath(_session.Database.Options.FilePath), BookKeys.MetaPath(target), overwrite: true);
 

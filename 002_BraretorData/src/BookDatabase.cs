@@ -8,9 +8,9 @@ namespace Braretor.Data;
 public sealed record BookOptions(string FilePath, string? Password, KdfParams? Kdf = null);
 
 /// <summary>
-/// Канонический формат книги (§6.1): один файл .kanvert, шифрование
+/// Канонический формат книги: один файл .kanvert, шифрование
 /// AES-256 средствами SQLCipher, ключ SQLCipher — сырые 32 байта,
-/// обёрнутые паролем в конверте книги (BookKeys, §6.2).
+/// обёрнутые паролем в конверте книги (BookKeys).
 /// Сопутствующий файл <c>{имя}.kanvert.meta</c> хранит параметры KDF и
 /// обёртку ключа. Файл без .meta открывается без конверта: по паролю
 /// SQLCipher или без шифрования.
@@ -45,7 +45,7 @@ public sealed class BookDatabase : IDisposable
         if (BookKeys.MetaExists(options.FilePath))
         {
             // Шифрованная книга подключается только сырым ключом,
-            // развёрнутым из конверта паролем (BookKeys, §6.2).
+            // развёрнутым из конверта паролем (BookKeys).
             var meta = BookKeys.Load(options.FilePath);
             var dataKey = BookKeys.UnlockWithPassword(meta, options.Password ?? "");
             return Attach(options, dataKey);
@@ -55,8 +55,8 @@ public sealed class BookDatabase : IDisposable
         {
             var database = new BookDatabase(connection, options, dataKey: null);
             // Книга с паролем, но без конверта переводится в конвертную
-            // модель (§6.1–6.3).
-            if (!string.IsNullOrEmpty(options.Password)) return database.CompleteCreate();
+            // модель.
+            if (!string.IsNullOrEmpty(options.Password)) return database.ConvertToEnvelope();
             return database;
         }
         catch { connection.Dispose(); throw; }
@@ -92,7 +92,7 @@ public sealed class BookDatabase : IDisposable
         {
             // У зашифрованной базы неправильный ключ проявляется только
             // здесь: SQLCipher отвечает «file is not a database» на первом
-            // обращении — это не повреждение, а неверный ключ (спека §6.1).
+            // обращении — это не повреждение, а неверный ключ.
             connection.Dispose();
             throw new InvalidMasterPasswordException();
         }
@@ -116,7 +116,7 @@ public sealed class BookDatabase : IDisposable
             if (rawKey is not null)
             {
                 // Сырой ключ SQLCipher: ровно 32 байта, задаются в hex-виде
-                // x'…' вместо пароля (спека §6.2).
+                // x'…' вместо пароля.
                 using var key = connection.CreateCommand();
                 key.CommandText = "PRAGMA key = \"x'" + Convert.ToHexString(rawKey) + "'\";";
                 key.ExecuteScalar();
@@ -138,7 +138,7 @@ public sealed class BookDatabase : IDisposable
     /// выполняется в режиме journal_mode=DELETE, после него WAL
     /// включается снова.
     /// </summary>
-    private BookDatabase CompleteCreate()
+    private BookDatabase ConvertToEnvelope()
     {
         SchemaMigrations.Migrate(Connection);
         var kdf = _options.Kdf ?? KdfParams.Default;
@@ -146,10 +146,10 @@ public sealed class BookDatabase : IDisposable
         // a converted book.
         var (meta, dataKey, _) = BookKeys.Create(_options.Password!, RecoveryPolicy.None, null, kdf);
 
-        using (var flat = Connection.CreateCommand())
+        using (var deleteJournal = Connection.CreateCommand())
         {
-            flat.CommandText = "PRAGMA journal_mode = DELETE;";
-            flat.ExecuteScalar();
+            deleteJournal.CommandText = "PRAGMA journal_mode = DELETE;";
+            deleteJournal.ExecuteScalar();
         }
         using (var rekey = Connection.CreateCommand())
         {
@@ -178,7 +178,7 @@ public sealed class BookDatabase : IDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(baseCurrencyCode);
         if (File.Exists(options.FilePath)) throw new IOException("Файл уже существует: " + options.FilePath);
 
-        // Новая книга — конверт (§6.1–6.3): случайный ключ 256 бит,
+        // Новая книга — конверт: случайный ключ 256 бит,
         // обёрнутый паролем и (опционально) ключом восстановления.
         var (meta, dataKey, recoveryKey) = BookKeys.Create(options.Password ?? "", policy, passwordHint, options.Kdf ?? KdfParams.Default);
         // The key file is written before the database file is created and keyed with the unwrapped
@@ -186,7 +186,7 @@ public sealed class BookDatabase : IDisposable
         BookKeys.Save(options.FilePath, meta);
         var encrypted = Attach(options, dataKey);
         // The base currency is stored in uppercase, so "eur" is saved as "EUR".
-        new SettingsRepository(encrypted.Connection).Set("base_currency", baseCurrencyCode.ToUpperInvariant());
+        new SettingsRepository(encrypted.Connection).Set(SettingsRepository.BaseCurrencyKey, baseCurrencyCode.ToUpperInvariant());
         DefaultData.SeedDefaultCategories(encrypted.Connection);
         return new BookCreated(encrypted, recoveryKey);
     }
@@ -196,8 +196,8 @@ public sealed class BookDatabase : IDisposable
         Create(options, baseCurrencyCode, RecoveryPolicy.None).Database;
 
     /// <summary>
-    /// Меняет пароль зашифрованной книги: новые слоты пароля (конверт BookKeys,
-    /// §6.2) вокруг того же ключа данных, БД не перешифровывается, ключ
+    /// Меняет пароль зашифрованной книги: новые слоты пароля (конверт BookKeys)
+    /// вокруг того же ключа данных, БД не перешифровывается, ключ
     /// восстановления не меняется. Для базы без ключа — InvalidOperation.
     /// </summary>
     public void ChangePassword(string newPassword)

@@ -75,7 +75,7 @@ public sealed class BudgetAutopilot
         // Normalising to the first of the month keeps the window comparisons and AddMonths(-i)
         // working on month starts, whatever day it is today.
         var month = new DateOnly(today.Year, today.Month, 1);
-        var quota = Quota(month, monthsBack);
+        var spending = MonthlySpending(month, monthsBack);
 
         var result = new Dictionary<Guid, decimal>();
         foreach (var envelope in _session.Envelopes.GetAll())
@@ -95,7 +95,7 @@ public sealed class BudgetAutopilot
                 }
                 // A month with no spending still counts as 0 here, so one empty month among three
                 // can pull the median down.
-                factsInWindow.Add(quota.GetValueOrDefault((envelope.Id, m.Year, m.Month)));
+                factsInWindow.Add(spending.GetValueOrDefault((envelope.Id, m.Year, m.Month)));
             }
             result[envelope.Id] = Median(factsInWindow);
         }
@@ -104,12 +104,12 @@ public sealed class BudgetAutopilot
 
     /// <summary>Расходы за <c>monthsBack</c> прошлых месяцев строго до
     /// <paramref name="month"/>, просуммированные по (конверт, год, месяц).</summary>
-    private Dictionary<(Guid, int, int), decimal> Quota(DateOnly month, int monthsBack)
+    private Dictionary<(Guid, int, int), decimal> MonthlySpending(DateOnly month, int monthsBack)
     {
-        var dateTo = month.AddMonths(-monthsBack);
+        var windowStart = month.AddMonths(-monthsBack);
         var result = new Dictionary<(Guid, int, int), decimal>();
         foreach (var (envelopeId, spentOn, baseAmount, _) in
-                 _envelopes.GetEnvelopeSpending(null, dateTo, null))
+                 _envelopes.GetEnvelopeSpending(null, windowStart, null))
         {
             // Anything from the current month onward is dropped, so the totals cover only the
             // months before `month`.
@@ -140,7 +140,7 @@ public sealed class BudgetAutopilot
         var overrides = LoadOverrides();
 
         var month = new DateOnly(today.Year, today.Month, 1);
-        var quota = Quota(month, monthsBack);
+        var spending = MonthlySpending(month, monthsBack);
 
         var rows = new List<AutopilotLine>();
         foreach (var status in overview.Envelopes)
@@ -167,7 +167,7 @@ public sealed class BudgetAutopilot
                     {
                         continue;
                     }
-                    factsInWindow.Add(quota.GetValueOrDefault(
+                    factsInWindow.Add(spending.GetValueOrDefault(
                         (envelopeId, m.Year, m.Month)));
                 }
                 amount = Median(factsInWindow);

@@ -79,16 +79,16 @@ public sealed class CbrRateProvider : IRateProvider
         foreach (var node in root.Elements("Valute"))
         {
             var code = node.Element("CharCode")?.Value;
-            var nominalAttr = node.Element("Nominal")?.Value;
-            var valueAttr = node.Element("Value")?.Value;
-            if (code is null || nominalAttr is null || valueAttr is null)
+            var nominalText = node.Element("Nominal")?.Value;
+            var valueText = node.Element("Value")?.Value;
+            if (code is null || nominalText is null || valueText is null)
             {
                 continue;
             }
             // The ru-RU culture parses the comma decimal separator. Malformed numbers throw
             // FormatException.
-            var nominal = decimal.Parse(nominalAttr, NumberStyles.Number, Ru);
-            var value = decimal.Parse(valueAttr, NumberStyles.Number, Ru);
+            var nominal = decimal.Parse(nominalText, NumberStyles.Number, Ru);
+            var value = decimal.Parse(valueText, NumberStyles.Number, Ru);
             // A zero nominal would divide by zero, so that currency is dropped as if it were not
             // quoted.
             if (nominal > 0)

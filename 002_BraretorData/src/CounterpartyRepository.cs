@@ -6,7 +6,7 @@ namespace Braretor.Data;
 
 /// <summary>
 /// Справочник контрагентов. Один плоский список; дерево строится через
-/// ParentId (null = корень). Стропит структуру UI без отдельной таблицы.
+/// ParentId (null = корень). Строит структуру UI без отдельной таблицы.
 /// </summary>
 public sealed class CounterpartyRepository
 {
@@ -117,7 +117,7 @@ public sealed class CounterpartyRepository
     /// </summary>
     public List<Counterparty> GetAll(bool includeArchived = false)
     {
-        string sql = "SELECT id, parent_id, name, note, is_archived, sort_order FROM counterparties";
+        string sql = $"SELECT {Columns} FROM counterparties";
         if (!includeArchived) sql += " WHERE is_archived = 0";
         sql += " ORDER BY sort_order, name COLLATE NOCASE;";
 
@@ -133,7 +133,7 @@ public sealed class CounterpartyRepository
     public Counterparty? GetByName(string name)
     {
         string trimmed = name.Trim();
-        using SqliteCommand command = connection.CreateTextCommand("SELECT id, parent_id, name, note, is_archived, sort_order FROM counterparties;");
+        using SqliteCommand command = connection.CreateTextCommand($"SELECT {Columns} FROM counterparties;");
         using SqliteDataReader reader = command.ExecuteReader();
         while (reader.Read())
         {
@@ -143,7 +143,7 @@ public sealed class CounterpartyRepository
         return null;
     }
 
-    /// <summary>Находит контрагента по имени или создаёт нового — для импорта файлов (альфа-волна 5).</summary>
+    /// <summary>Находит контрагента по имени или создаёт нового — для импорта файлов.</summary>
     public Counterparty? FindOrCreate(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) return null;
@@ -158,7 +158,7 @@ public sealed class CounterpartyRepository
 
     /// <summary>
     /// Все контрагенты, отсортированные по частоте использования в операциях (сверху — чаще);
-    /// без использования — по алфавиту. Для дропдауна «История и правила» (CP-3.2).
+    /// без использования — по алфавиту. Для дропдауна «История и правила».
     /// </summary>
     public List<Counterparty> GetAllByUsage()
     {
@@ -179,7 +179,7 @@ public sealed class CounterpartyRepository
 
     public Counterparty? GetById(Guid id)
     {
-        using SqliteCommand command = connection.CreateTextCommand("SELECT id, parent_id, name, note, is_archived, sort_order FROM counterparties WHERE id = @id;")
+        using SqliteCommand command = connection.CreateTextCommand($"SELECT {Columns} FROM counterparties WHERE id = @id;")
             .WithParameter("@id", id.FormatGuid());
         using SqliteDataReader reader = command.ExecuteReader();
         return reader.Read() ? ReadCounterparty(reader) : null;

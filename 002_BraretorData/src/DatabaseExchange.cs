@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 namespace Braretor.Data;
 
 /// <summary>
-/// Перенос «своей базы» как единого тома (альфа-волна 6, АВ-1): кроссплатформенный
+/// Перенос «своей базы» как единого тома: кроссплатформенный
 /// Export/Import, не зависящий от файловой ассоциации и смонтированного диска.
 /// Экспорт — ZIP-контейнер с двумя частями: (1) база зашифрована своим мастер-паролем
 /// (book.kanvert) и (2) её ключи шифрования, запечатанные тем же паролем (book.kanvert.meta).
@@ -39,9 +39,9 @@ public static class DatabaseExchange
             // 1) Консистентный снимок зашифрованной БД — bit-for-bit копия, ключ тот же.
             using (SqliteConnection destination = source.OpenSiblingConnection(stagedDb))
                 source.Connection.BackupDatabase(destination);
-            // The meta is named stagedDb + ".meta" so its entry name equals MetaEntry, which Open
+            // The meta is named after stagedDb, so its entry name equals MetaEntry, which Open
             // looks for.
-            File.Copy(BookKeys.MetaPath(source.Options.FilePath), stagedDb + ".meta");
+            File.Copy(BookKeys.MetaPath(source.Options.FilePath), BookKeys.MetaPath(stagedDb));
 
             // 2) Сироты от застарелых снимков — ZipFile подхватит их, если оставить
             DeleteSidecars(stagedDb);

@@ -5,13 +5,13 @@ using Microsoft.Data.Sqlite;
 namespace Braretor.Data;
 
 /// <summary>
-/// Репозиторий контрагентов (dictionary) и операционных долгов (ADR-0013
-/// §4–§6). Отдельный набор таблиц, не затрагивает Account/Transaction/
-/// Category/Budget — так закрывается AC «деньги счёта не меняются» (ADR-0013 §3).
+/// Репозиторий контрагентов (dictionary) и операционных долгов. Отдельный
+/// набор таблиц, не затрагивает Account/Transaction/
+/// Category/Budget — так деньги счёта не меняются.
 ///
 /// Долг хранится в <c>base_amount</c> = сумма валюты долга × курс на дату
 /// (<c>Debt.BaseAmount</c>, целевая валюта — базовая): репорты читают эту
-/// колонку, не пересчитывая курс (ADR-0013 §6).
+/// колонку, не пересчитывая курс.
 /// </summary>
 public sealed class DebtRepository
 {
@@ -271,8 +271,8 @@ public sealed class DebtRepository
     }
 
     /// <summary>
-    /// Транзакции-выплаты по долгам с валютой счёта операции (для репортов
-    /// ADR-0013 §6). Транзакция, породившая долг, в выплаты не входит.
+    /// Транзакции-выплаты по долгам с валютой счёта операции (для репортов).
+    /// Транзакция, породившая долг, в выплаты не входит.
     /// </summary>
     public List<(Guid DebtId, DateOnly Date, decimal Amount, decimal BaseAmount, string CurrencyCode)>
         Repayments()

@@ -154,9 +154,9 @@ public sealed class DebtService
             // When the repayment is in the debt's currency its amount counts directly; otherwise
             // the base amount is converted back into the debt currency, so the repaid share still
             // compares with debt.Amount.
-            var baseRepaid = repaymentCurrency == debtCurrency ? amount : ForeignBaseAmount(baseAmount, debtCurrency, date);
+            var repaidInDebtCurrency = repaymentCurrency == debtCurrency ? amount : ForeignBaseAmount(baseAmount, debtCurrency, date);
             var current = result.GetValueOrDefault(debtId);
-            result[debtId] = (current.Repaid + baseRepaid, current.BaseRepaid + baseAmount);
+            result[debtId] = (current.Repaid + repaidInDebtCurrency, current.BaseRepaid + baseAmount);
         }
         return result;
     }
@@ -178,13 +178,12 @@ public sealed class DebtService
         // Remaining is clamped at zero, so overpayment never shows a negative balance; rounding
         // uses the debt currency's minor units.
         var remaining = MoneyMath.Round(Math.Max(0m, d.Amount - repaidAmount), digits);
-        var baseFromDebt = Money(baseRepaid);
         return new DebtStatus(
             d,
             partyNames.GetValueOrDefault(d.PartyId, "—"),
             repaidAmount,
             remaining,
-            baseFromDebt,
+            Money(baseRepaid),
             Money(Math.Max(0m, d.BaseAmount - baseRepaid)));
     }
 

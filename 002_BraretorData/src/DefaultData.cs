@@ -19,13 +19,13 @@ public static class DefaultData
         }
 
         var repo = new CategoryRepository(connection);
-        string[] outputNames = ["Продукты", "Кафе и рестораны", "Транспорт", "Жильё и коммунальные", "Связь и интернет", "Здоровье", "Одежда и обувь", "Развлечения", "Подарки", "Прочие расходы"];
-        string[] entryNames = ["Зарплата", "Подработка", "Проценты и кэшбэк", "Прочие доходы"];
+        string[] expenseNames = ["Продукты", "Кафе и рестораны", "Транспорт", "Жильё и коммунальные", "Связь и интернет", "Здоровье", "Одежда и обувь", "Развлечения", "Подарки", "Прочие расходы"];
+        string[] incomeNames = ["Зарплата", "Подработка", "Проценты и кэшбэк", "Прочие доходы"];
 
         // SortOrder restarts at zero for each kind, so ordering is meant within one kind.
-        for (int i = 0; i < outputNames.Length; i++)
-            repo.Add(new Category { Name = outputNames[i], Kind = CategoryKind.Expense, SortOrder = i });
-        for (int i = 0; i < entryNames.Length; i++)
-            repo.Add(new Category { Name = entryNames[i], Kind = CategoryKind.Income, SortOrder = i });
+        for (int i = 0; i < expenseNames.Length; i++)
+            repo.Add(new Category { Name = expenseNames[i], Kind = CategoryKind.Expense, SortOrder = i });
+        for (int i = 0; i < incomeNames.Length; i++)
+            repo.Add(new Category { Name = incomeNames[i], Kind = CategoryKind.Income, SortOrder = i });
     }
 }}

@@ -3,10 +3,10 @@ using Braretor.Core;
 namespace Braretor.Data;
 
 /// <summary>
-/// Drumul unei cutii-obiectiv către țintă (fază 6.4). Primele
-/// puncte (<see cref="Points"/>) = ce s-a economisit în fiecare
-/// lună din trecut; ultimul = proiecția spre <see
-/// cref="Deadline"/> dacă se continuă ritmul recomandat.
+/// Путь целевого конверта к цели. Первые точки
+/// (<see cref="Points"/>) — сколько накоплено в каждом прошедшем
+/// месяце; последняя — прогноз к <see cref="Deadline"/>, если
+/// сохранить рекомендуемый темп.
 /// </summary>
 public sealed record GoalProgress(
     Guid EnvelopeId, decimal Target, DateOnly Deadline,

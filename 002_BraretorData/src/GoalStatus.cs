@@ -2,16 +2,16 @@ using Braretor.Core.Model;
 
 namespace Braretor.Data;
 
-/// <summary>Où en est un objectif, calculé à partir des données réelles.</summary>
-/// <param name="Goal">L'objectif d'origine.</param>
-/// <param name="AccountName">Nom du compte associé, ou <c>null</c> s'il a été supprimé.</param>
-/// <param name="Saved">Avoir actuel dégagé sur le compte.</param>
-/// <param name="Remaining">Reste à atteindre (jamais négatif).</param>
-/// <param name="Fraction">Part atteinte, de 0 à 1.</param>
-/// <param name="MonthlyPace">Avoir moyen dégagé par mois — épargne et/ou versements manuels.</param>
-/// <param name="ForecastDate">Date prévue d'atteinte, à l'allure actuelle ; <c>null</c> faute d'épargne.</param>
-/// <param name="RequiredMonthly">Épargne nécessaire pour tenir l'échéance ; <c>null</c> sans échéance.</param>
-/// <param name="DaysLeft">Jours avant l'échéance ; <c>null</c> sans échéance.</param>
+/// <summary>Состояние цели, рассчитанное по реальным данным.</summary>
+/// <param name="Goal">Исходная цель.</param>
+/// <param name="AccountName">Имя связанного счёта или <c>null</c>, если счёт удалён.</param>
+/// <param name="Saved">Текущие накопления на счёте.</param>
+/// <param name="Remaining">Сколько осталось до цели (не бывает отрицательным).</param>
+/// <param name="Fraction">Достигнутая доля, от 0 до 1.</param>
+/// <param name="MonthlyPace">Средний прирост в месяц — сбережения и/или ручные взносы.</param>
+/// <param name="ForecastDate">Ожидаемая дата достижения при текущем темпе; <c>null</c>, если накоплений нет.</param>
+/// <param name="RequiredMonthly">Сколько нужно откладывать в месяц, чтобы успеть к сроку; <c>null</c> без срока.</param>
+/// <param name="DaysLeft">Дней до срока; <c>null</c> без срока.</param>
 public sealed record GoalStatus(
     Goal Goal,
     string? AccountName,

@@ -3,12 +3,12 @@ using Braretor.Core.Model;
 namespace Braretor.Data;
 
 /// <summary>
-/// Statusul unei cutii fixe într-o lună: ce s-a pompat automat,
-/// ce ai făcut manual, cât s-a cheltuit.
+/// Состояние конверта за месяц: сколько пополнено автоматически,
+/// сколько внесено вручную, сколько потрачено.
 /// </summary>
 /// <param name="SpentThisMonth">
-/// Valoare absolută a cheltuielilor din lună (semnul nu contează
-/// vizual).
+/// Абсолютная величина расходов за месяц (знак на экране не
+/// важен).
 /// </param>
 public sealed record MonthlyEnvelopeStatus(
     Envelope Envelope, string CategoryName, bool IsGoal,
@@ -30,19 +30,19 @@ public sealed record MonthlyEnvelopeStatus(
     /// </summary>
     public bool IsOverspent => Balance < 0m;
 
-    /// <summary>Ținta goalului (null = cutie continuă).</summary>
+    /// <summary>Целевая сумма (null — конверт без цели).</summary>
     public decimal? TargetAmount => Envelope.TargetAmount;
 
-    /// <summary>Cât s-a acumulat până acum (= soldul cutiei).</summary>
+    /// <summary>Сколько накоплено (= остаток конверта).</summary>
     public decimal Accumulated => Balance;
 
-    /// <summary>Ce fracțiune din pompare a fost cheltuită.</summary>
+    /// <summary>Какая доля пополнения потрачена.</summary>
     public double SpentFraction => Size <= 0m
         ? 0.0
         : Math.Clamp((double)(SpentThisMonth / Size), 0.0, 1.0);
 
     /// <summary>
-    /// Ce fracțiune din țintă e acumulată (0 dacă nu e goal).
+    /// Какая доля цели накоплена (0, если конверт не целевой).
     /// </summary>
     public double TargetFraction => Envelope.TargetAmount is { } t
             and > 0m

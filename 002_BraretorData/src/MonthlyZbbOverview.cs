@@ -1,20 +1,20 @@
 namespace Braretor.Data;
 
 /// <summary>
-/// Modelul «To Be Budgeted» pentru o lună: soldul de deschidere
-/// (<see cref="Opening"/>) plus ce-a venit (<see
-/// cref="PostedIncome"/> deja intrat; <see
-/// cref="PlannedIncome"/> — venituri așteptate) și starea
-/// cutiilor (<see cref="Statuses"/>).
-/// Balanța zero = toate pompate, nimic pierdut sub preș.
+/// Модель «К распределению» за месяц: начальный остаток
+/// (<see cref="Opening"/>) плюс поступления (<see
+/// cref="PostedIncome"/> — уже проведённые; <see
+/// cref="PlannedIncome"/> — ожидаемые) и состояние
+/// конвертов (<see cref="Statuses"/>).
+/// Нулевой баланс — всё распределено, ничего не потеряно.
 /// </summary>
 /// <param name="PostedIncome">
-/// Venituri <b>realizate</b> — deja postate în lună.
+/// Доходы <b>полученные</b> — уже проведённые в месяце.
 /// </param>
 /// <param name="PlannedIncome">
-/// Venituri <b>așteptate dar încă nepostate</b>.
+/// Доходы <b>ожидаемые, но ещё не проведённые</b>.
 /// </param>
-/// <param name="Deposits">Venit real ce a intrat în lună.</param>
+/// <param name="Deposits">Реальный доход, поступивший в месяце.</param>
 public sealed record MonthlyZbbOverview(
     int Year, int Month, decimal ToBeBudgeted, decimal Opening,
     decimal PostedIncome, decimal PlannedIncome,

@@ -109,7 +109,7 @@ public sealed class PortfolioService
 
     /// <summary>
     /// Breakdown of the portfolio's value by asset kind. Instruments quoted in a foreign currency are converted by
-    /// the latest known rate, otherwise a foreign stock would stand in for its value in dinars.
+    /// the latest known rate, otherwise a foreign stock would stand in for its value in the base currency.
     /// </summary>
     public List<(InstrumentKind Kind, decimal Value, double Share)> AllocationByKind(DateOnly today)
     {

@@ -29,17 +29,17 @@ public sealed class ReportService
             if (accountIds != null && !accountIds.Contains(t.AccountId)) continue;
             // Amounts are rounded to the base currency's minor units before being added, so totals
             // are sums of rounded values.
-            decimal cat = MoneyMath.Round(t.BaseAmount, minorUnits);
+            decimal baseAmt = MoneyMath.Round(t.BaseAmount, minorUnits);
             if (t.Splits.Count > 0)
             {
                 var parts = t.Splits.Select(s => s.Amount).ToArray();
                 // Splits act only as weights. The rounded base amount is spread across them, and
                 // per the summary the parts add up exactly to the transaction total, so category
                 // rows match the total spent.
-                var allocated = MoneyMath.AllocateByWeights(cat, parts, minorUnits);
+                var allocated = MoneyMath.AllocateByWeights(baseAmt, parts, minorUnits);
                 for (int i = 0; i < t.Splits.Count; i++) Add(byCategory, t.Splits[i].CategoryId, allocated[i]);
             }
-            else Add(byCategory, t.CategoryId ?? Guid.Empty, cat);
+            else Add(byCategory, t.CategoryId ?? Guid.Empty, baseAmt);
         }
         decimal total = byCategory.Values.Sum();
         // Uncategorised amounts are keyed under Guid.Empty and get a null category id. Shares are
@@ -155,10 +155,8 @@ public sealed class ReportService
             .Where(m => !m.Hidden)
             .Select(m => new EnvelopesLedgerRow(m.Date, envelopeNames.GetValueOrDefault(m.EnvelopeId, "?"), m.Kind, m.Title, m.Comment, m.Amount))
             .ToList();
-        var orderedSummaries = new List<EnvelopeLedgerSummary>();
         // Envelopes with the largest closing balance come first, and ties are ordered by name.
-        orderedSummaries.AddRange(summaries.OrderByDescending(s => s.Closing).ThenBy(s => s.Name));
-        return new EnvelopesLedgerReport(orderedSummaries, rows);
+        return new EnvelopesLedgerReport(summaries.OrderByDescending(s => s.Closing).ThenBy(s => s.Name).ToList(), rows);
     }
 
     private readonly record struct LedgerMovement(
@@ -440,20 +438,20 @@ public sealed class ReportService
         }
         decimal portfolio = new PortfolioService(_session).TotalValueBaseOn(today);
 
-        var liquidActs = new List<NetWorthGroup>();
+        var moneyGroups = new List<NetWorthGroup>();
         // Only these three groups are listed. Totals for other liquidity values still count in the
         // grand total but get no row.
         foreach (var group in new[] { AccountLiquidity.Cash, AccountLiquidity.Savings, AccountLiquidity.TermDeposit })
         {
-            if (groupTotals.TryGetValue(group, out decimal t) && t != 0m) liquidActs.Add(new NetWorthGroup(LiquidityText(group), t));
+            if (groupTotals.TryGetValue(group, out decimal t) && t != 0m) moneyGroups.Add(new NetWorthGroup(LiquidityText(group), t));
         }
-        var instrumentActs = new List<NetWorthGroup>();
-        foreach (var (kind, t) in instrumentTotals.OrderByDescending(kv => kv.Value)) instrumentActs.Add(new NetWorthGroup(KindText(kind), t));
-        if (portfolio != 0m) instrumentActs.Add(new NetWorthGroup("Инвестиции (портфель)", portfolio));
+        var assetGroups = new List<NetWorthGroup>();
+        foreach (var (kind, t) in instrumentTotals.OrderByDescending(kv => kv.Value)) assetGroups.Add(new NetWorthGroup(KindText(kind), t));
+        if (portfolio != 0m) assetGroups.Add(new NetWorthGroup("Инвестиции (портфель)", portfolio));
 
-        // The total includes every group, including ones left out of liquidActs, plus the
+        // The total includes every group, including ones left out of moneyGroups, plus the
         // portfolio and non-investment assets.
-        return new NetWorthBreakdown(groupTotals.Values.Sum() + instrumentTotals.Values.Sum() + portfolio + nonInvestment, liquidActs, instrumentActs, nonInvestment, budgetScoped);
+        return new NetWorthBreakdown(groupTotals.Values.Sum() + instrumentTotals.Values.Sum() + portfolio + nonInvestment, moneyGroups, assetGroups, nonInvestment, budgetScoped);
     }
 
     private static string LiquidityText(AccountLiquidity liquidity) => liquidity switch

@@ -57,8 +57,7 @@ public sealed class TransactionRepository
     {
         // "WHERE 1=1" lets each optional condition be appended with " AND ...". With both bounds
         // null, every operation is deleted.
-        const string sql = "DELETE FROM transactions WHERE 1=1";
-        var sb = sql;
+        var sql = "DELETE FROM transactions WHERE 1=1";
 
         using var tx = _connection.BeginTransaction();
         using var cmd = _connection.CreateCommand();
@@ -68,16 +67,16 @@ public sealed class TransactionRepository
         // adjacent ranges never overlap.
         if (fromUtc is { } f)
         {
-            sb += " AND date_utc >= @from";
+            sql += " AND date_utc >= @from";
             cmd.WithParameter("@from", f.FormatDateTimeUtc());
         }
         if (toUtcExclusive is { } t)
         {
-            sb += " AND date_utc < @to";
+            sql += " AND date_utc < @to";
             cmd.WithParameter("@to", t.FormatDateTimeUtc());
         }
 
-        cmd.CommandText = sb;
+        cmd.CommandText = sql;
         var affected = cmd.ExecuteNonQuery();
         tx.Commit();
         return affected;
@@ -128,54 +127,54 @@ public sealed class TransactionRepository
     {
         ArgumentNullException.ThrowIfNull(filter);
 
-        var sb = "SELECT * FROM transactions WHERE 1=1";
+        var sql = "SELECT * FROM transactions WHERE 1=1";
 
         using var cmd = _connection.CreateCommand();
 
         if (filter.FromUtc is { } from)
         {
-            sb += " AND date_utc >= @from";
+            sql += " AND date_utc >= @from";
             cmd.WithParameter("@from", from.FormatDateTimeUtc());
         }
         if (filter.ToUtc is { } to)
         {
-            sb += " AND date_utc < @to";
+            sql += " AND date_utc < @to";
             cmd.WithParameter("@to", to.FormatDateTimeUtc());
         }
         if (filter.AccountId is { } accountId)
         {
             // An account filter also matches operations where that account is the transfer target.
-            sb += " AND (account_id = @account OR to_account_id = @account)";
+            sql += " AND (account_id = @account OR to_account_id = @account)";
             cmd.WithParameter("@account", accountId.FormatGuid());
         }
         if (filter.CategoryId is { } categoryId)
         {
             // A transaction matches if its own category or any of its splits' categories equals
             // the filter, so split operations show up under each split category.
-            sb += " AND (category_id = @category OR id IN (SELECT transaction_id FROM transaction_splits WHERE category_id = @category))";
+            sql += " AND (category_id = @category OR id IN (SELECT transaction_id FROM transaction_splits WHERE category_id = @category))";
             cmd.WithParameter("@category", categoryId.FormatGuid());
         }
         if (filter.Type is { } type)
         {
-            sb += " AND type = @type";
+            sql += " AND type = @type";
             cmd.WithParameter("@type", (int)type);
         }
         if (filter.Types is { Count: > 0 } types)
         {
             // Type values are cast to int and inlined rather than bound as parameters; combined
             // with Type above, both conditions must hold.
-            sb += " AND type IN (" + string.Join(", ", types.Select(static x => (int)x)) + ")";
+            sql += " AND type IN (" + string.Join(", ", types.Select(static x => (int)x)) + ")";
         }
         if (filter.IsPosted is { } posted)
         {
-            sb += " AND is_posted = @posted";
+            sql += " AND is_posted = @posted";
             cmd.WithParameter("@posted", posted ? 1 : 0);
         }
         if (!string.IsNullOrWhiteSpace(filter.SearchText))
         {
             // Поиск по comment через функцию SQLite lower_u. Спецсимволы LIKE экранируются,
             // значение передаётся параметром, поэтому ESCAPE '\' действует на него.
-            sb += " AND lower_u(comment) LIKE @search ESCAPE '\\'";
+            sql += " AND lower_u(comment) LIKE @search ESCAPE '\\'";
             // The text is lowercased before escaping so it compares with lower_u(comment).
             // Backslash is escaped first, otherwise the backslashes added for % and _ would be
             // doubled. Example: "50%_a" becomes "%50\%\_a%".
@@ -188,9 +187,9 @@ public sealed class TransactionRepository
 
         // created_at_utc breaks ties between operations on the same date, so paging with
         // LIMIT/OFFSET stays stable across pages.
-        sb += " ORDER BY date_utc DESC, created_at_utc DESC LIMIT @limit OFFSET @offset;";
+        sql += " ORDER BY date_utc DESC, created_at_utc DESC LIMIT @limit OFFSET @offset;";
         cmd.WithParameter("@limit", filter.Limit).WithParameter("@offset", filter.Offset);
-        cmd.CommandText = sb;
+        cmd.CommandText = sql;
 
         var result = new List<Transaction>();
         using (var reader = cmd.ExecuteReader())
