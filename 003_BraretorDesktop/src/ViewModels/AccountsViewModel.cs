@@ -256,7 +256,7 @@ public partial class AccountsViewModel : ViewModelBase
             }
             else
             {
-                if (!TryParseDecimal(NewOpeningBalance, out var ob))
+                if (!TryParseDecimal(NewOpeningBalance, out var opening))
                 {
                     Error = "Вступительный остаток — некорректное число.";
                     return;
@@ -277,8 +277,8 @@ public partial class AccountsViewModel : ViewModelBase
                 // round to the instrument's QuantityDecimals, so with 4 decimals an opening
                 // quantity keeps four places.
                 var openingQuantity = createdInstrument is null
-                    ? MoneyMath.Round(ob, currencyCode)
-                    : MoneyMath.Round(ob, createdInstrument.QuantityDecimals);
+                    ? MoneyMath.Round(opening, currencyCode)
+                    : MoneyMath.Round(opening, createdInstrument.QuantityDecimals);
                 _session.Accounts.Add(new Account
                 {
                     Name = NewName.Trim(),
@@ -332,7 +332,7 @@ public partial class AccountsViewModel : ViewModelBase
             rate = r;
         }
 
-        var appRelease = new Instrument
+        var newInstrument = new Instrument
         {
             Name = NewInstrumentName.Trim(),
             Symbol = string.IsNullOrWhiteSpace(NewInstrumentUnit) ? null : NewInstrumentUnit.Trim(),
@@ -340,13 +340,13 @@ public partial class AccountsViewModel : ViewModelBase
             QuantityDecimals = decimals,
             Kind = KindFor(NewType.Value),
         };
-        _session.Instruments.Add(appRelease); // failures propagate up to SaveAccount's own catch
+        _session.Instruments.Add(newInstrument); // failures propagate up to SaveAccount's own catch
         if (rate is decimal r2)
         {
             // A supplied rate is recorded as a manual rate dated today.
-            _session.Instruments.UpsertRate(appRelease.Id, new InstrumentRate(DateOnly.FromDateTime(DateTime.Today), r2, RateSource.Manual));
+            _session.Instruments.UpsertRate(newInstrument.Id, new InstrumentRate(DateOnly.FromDateTime(DateTime.Today), r2, RateSource.Manual));
         }
-        instrument = appRelease;
+        instrument = newInstrument;
         return true;
     }
 
@@ -485,18 +485,18 @@ public partial class AccountsViewModel : ViewModelBase
             return;
         }
         // The picked date is anchored at the current time of day rather than at midnight.
-        var nowAtWallClock = parsed.Date + DateTime.Now.TimeOfDay;
+        var local = parsed.Date + DateTime.Now.TimeOfDay;
         // The parsed value has an unspecified kind, so DateTimeOffset treats it as local time. The
         // stored UTC instant is therefore the local wall-clock moment on the chosen day.
-        var timestampUtc = new DateTimeOffset(nowAtWallClock).UtcDateTime;
-        var dateOnly = DateOnly.FromDateTime(nowAtWallClock);
+        var timestampUtc = new DateTimeOffset(local).UtcDateTime;
+        var day = DateOnly.FromDateTime(local);
         // This is the signed difference between the target and the current balance. With a balance
         // of 100 on that date and a target of 80, the adjustment amount is -20.
-        var alreadyThere = target - _session.Accounts.GetBalanceOn(id, dateOnly, false);
+        var delta = target - _session.Accounts.GetBalanceOn(id, day, false);
         // A zero difference posts nothing and only reports that the balance already matches.
-        if (alreadyThere == 0)
+        if (delta == 0)
         {
-            Error = $"Остаток на {dateOnly:dd.MM.yyyy} уже равен {FormatMoney(target, account.CurrencyCode)}.";
+            Error = $"Остаток на {day:dd.MM.yyyy} уже равен {FormatMoney(target, account.CurrencyCode)}.";
             return;
         }
         _session.Transactions.Add(new Transaction
@@ -504,10 +504,10 @@ public partial class AccountsViewModel : ViewModelBase
             Type = TransactionType.BalanceAdjustment,
             DateUtc = timestampUtc,
             AccountId = id,
-            Amount = alreadyThere,
+            Amount = delta,
             BaseAmount = account.IsInstrumentDenominated
-                ? _valuation.ValueBaseOn(account, alreadyThere, dateOnly)
-                : ToBaseAmount(alreadyThere, account.CurrencyCode, dateOnly),
+                ? _valuation.ValueBaseOn(account, delta, day)
+                : ToBaseAmount(delta, account.CurrencyCode, day),
             Comment = "Фиксация остатка из карточки счёта",
         });
         FixBalanceAmount = "";

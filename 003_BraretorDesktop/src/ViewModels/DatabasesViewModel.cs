@@ -214,10 +214,10 @@ public partial class DatabasesViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void RequestRename(DatabaseRow row) => BeginNaming(DatabaseAction.Rename, row, row.Name);
+    private void RequestRename(DatabaseRow row) => OpenSheet(DatabaseAction.Rename, row, row.Name);
 
     [RelayCommand]
-    private void RequestDuplicate(DatabaseRow row) => BeginNaming(DatabaseAction.Duplicate, row, $"{row.Name} (копия)");
+    private void RequestDuplicate(DatabaseRow row) => OpenSheet(DatabaseAction.Duplicate, row, $"{row.Name} (копия)");
 
     [RelayCommand]
     private void RequestDelete(DatabaseRow row)
@@ -236,11 +236,11 @@ public partial class DatabasesViewModel : ViewModelBase
             return;
         }
 
-        BeginNaming(DatabaseAction.Delete, row);
+        OpenSheet(DatabaseAction.Delete, row);
     }
 
     /// <summary>Открывает лист для действия над книгой.</summary>
-    private void BeginNaming(DatabaseAction action, DatabaseRow row, string name = "")
+    private void OpenSheet(DatabaseAction action, DatabaseRow row, string name = "")
     {
         Status = null;
 
@@ -519,8 +519,8 @@ public partial class DatabasesViewModel : ViewModelBase
 
         // Values are written in invariant culture so they read back the same whatever the UI
         // locale.
-        _session.Settings.Set("backup.interval_hours", hours.ToString(CultureInfo.InvariantCulture));
-        _session.Settings.Set("backup.keep", keep.ToString(CultureInfo.InvariantCulture));
+        _session.Settings.Set(BackupService.IntervalHoursKey, hours.ToString(CultureInfo.InvariantCulture));
+        _session.Settings.Set(BackupService.KeepCountKey, keep.ToString(CultureInfo.InvariantCulture));
         Status = "Сохранено.";
     }
 
@@ -648,10 +648,10 @@ public partial class DatabasesViewModel : ViewModelBase
 
         // Настройки расписания хранятся в базе — показываем то, что действует сейчас.
         BackupIntervalHours =
-            _session.Settings.Get("backup.interval_hours") ?? 24.ToString(CultureInfo.InvariantCulture);
+            _session.Settings.Get(BackupService.IntervalHoursKey) ?? BackupService.DefaultIntervalHours.ToString(CultureInfo.InvariantCulture);
         // The defaults of 24 hours and 10 copies are only shown when the setting is missing.
         // Nothing is stored until SaveBackupSettings.
-        BackupKeep = _session.Settings.Get("backup.keep") ?? 10.ToString(CultureInfo.InvariantCulture);
+        BackupKeep = _session.Settings.Get(BackupService.KeepCountKey) ?? BackupService.DefaultKeepCount.ToString(CultureInfo.InvariantCulture);
     }
 
     private DatabaseRow RowOf(DatabaseEntry entry)

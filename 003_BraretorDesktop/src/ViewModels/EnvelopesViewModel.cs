@@ -168,9 +168,9 @@ public partial class EnvelopesViewModel : ViewModelBase
         var rows = overview.Statuses.OrderBy(s => s.Envelope.SortOrder).ToList();
         var groups = _session.Envelopes.GetGroups();
         var known = groups.Select(g => g.Id).ToHashSet();
-        AddStack(null, "Без стопки", rows.Where(s => s.Envelope.GroupId is not { } g || !known.Contains(g)));
+        AddStackGroup(null, "Без стопки", rows.Where(s => s.Envelope.GroupId is not { } g || !known.Contains(g)));
         foreach (var group in groups)
-            AddStack(group.Id, group.Name, rows.Where(s => s.Envelope.GroupId == group.Id));
+            AddStackGroup(group.Id, group.Name, rows.Where(s => s.Envelope.GroupId == group.Id));
 
         // Подробности открытого конверта пересобираются; исчезнувший конверт их закрывает.
         if (Detail is { } detail)
@@ -185,7 +185,7 @@ public partial class EnvelopesViewModel : ViewModelBase
         NotifyPageHeaderChanged();
     }
 
-    private void AddStack(Guid? id, string name, IEnumerable<MonthlyEnvelopeStatus> statuses)
+    private void AddStackGroup(Guid? id, string name, IEnumerable<MonthlyEnvelopeStatus> statuses)
     {
         var list = statuses.ToList();
         var stack = new EnvelopeStackGroup(id, name, Money(list.Sum(s => s.Balance)));

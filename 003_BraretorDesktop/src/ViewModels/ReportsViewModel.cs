@@ -12,10 +12,6 @@ namespace Braretor.Desktop.ViewModels;
 /// <summary>Отчёты за период: <b>расходы по категориям</b> (или доходы) и настраиваемый <b>денежный поток</b>; любой отчёт — в CSV.</summary>
 public partial class ReportsViewModel : ViewModelBase
 {
-    /// <summary>
-    /// These tone values are resource key strings passed along with each row.
-    /// </summary>
-
     private readonly BookSession session;
     private readonly ReportService reports;
 
@@ -83,14 +79,11 @@ public partial class ReportsViewModel : ViewModelBase
     private readonly AccountFilterSettings accountFilterSettings;
     private bool loadingFilter;
 
-    /// <summary>Ключи настройки исключённых счетов: у чистого капитала (<see cref="ReportKind.NetWorth"/>) свой.</summary>
-    private const string AccountFilterSetting = "report.category.excluded_accounts", NetWorthAccountFilterSetting = "report.networth.excluded_accounts";
-
     /// <summary>
     /// The net-worth report keeps its own exclusion list. Every other kind shares the category
     /// list, even when the filter is hidden.
     /// </summary>
-    private string FilterSetting => IsNetWorth ? NetWorthAccountFilterSetting : AccountFilterSetting;
+    private string FilterSetting => IsNetWorth ? AccountFilterSettings.NetWorthKey : AccountFilterSettings.CategoryKey;
 
     private void LoadAccountFilter()
     {
@@ -121,7 +114,7 @@ public partial class ReportsViewModel : ViewModelBase
     }
 
     /// <summary>Id выбранных в фильтре счетов; <c>null</c> — без ограничения (нечего исключать).</summary>
-    private IReadOnlyCollection<Guid>? Accounts()
+    private IReadOnlyCollection<Guid>? IncludedAccountIds()
         => accountFilterSettings.IncludedIds(session.Accounts.GetAll(true), FilterSetting);
 
     // ---------- разбивка выбранного вида ----------
@@ -160,7 +153,7 @@ public partial class ReportsViewModel : ViewModelBase
     public void SelectDay(DateOnly day)
     {
         DayOperations.Clear();
-        var filter = Accounts();
+        var filter = IncludedAccountIds();
         // The range runs from local midnight to the next local midnight, converted to UTC like the
         // stored dates. The upper bound is exclusive.
         var from = day.ToDateTime(TimeOnly.MinValue, DateTimeKind.Local).ToUniversalTime();
@@ -313,10 +306,10 @@ public partial class ReportsViewModel : ViewModelBase
     /// список отдельным месяцем вместо добавленного ранее.</summary>
     private PeriodOption PeriodFor(int year, int month)
     {
-        var nowLocal = DateTime.Today;
-        var thisMonth = new DateTime(nowLocal.Year, nowLocal.Month, 1);
+        var today = DateTime.Today;
+        var thisMonth = new DateTime(today.Year, today.Month, 1);
         var lastMonth = thisMonth.AddMonths(-1);
-        if (year == nowLocal.Year && month == nowLocal.Month)
+        if (year == today.Year && month == today.Month)
             return Periods.First(option => option.Value == PeriodPreset.ThisMonth);
         if (year == lastMonth.Year && month == lastMonth.Month)
             return Periods.First(option => option.Value == PeriodPreset.LastMonth);
@@ -324,12 +317,12 @@ public partial class ReportsViewModel : ViewModelBase
         // PeriodOption carries only the preset and the label, so the month itself is kept in this
         // field for ResolvePeriod.
         specificMonth = (year, month);
-        var local = MonthName(year, month);
+        var label = MonthName(year, month);
         var existing = Periods.FirstOrDefault(option => option.Value == PeriodPreset.SpecificMonth);
         // At most one specific-month option is kept in the list. The earlier one is removed even
         // when it names the same month.
         if (existing is not null) Periods.Remove(existing);
-        var option = new PeriodOption(PeriodPreset.SpecificMonth, local);
+        var option = new PeriodOption(PeriodPreset.SpecificMonth, label);
         Periods.Add(option);
         return option;
     }
@@ -459,7 +452,7 @@ public partial class ReportsViewModel : ViewModelBase
         // This reads FilterSetting, which depends on the selected kind, so it must come after
         // LoadAccountFilter. The same set feeds the net-worth total at the end for every kind,
         // including kinds that hide the filter.
-        var accountFilter = Accounts();
+        var accountFilter = IncludedAccountIds();
 
         var (from, to) = ResolvePeriod(SelectedPeriod.Value);
 
@@ -519,7 +512,7 @@ public partial class ReportsViewModel : ViewModelBase
                 // This is true only for periods that span more than one month; then the first row
                 // of each new month is flagged. The first row is never flagged because it has no
                 // previous day.
-                var monthScoped = IsSingleMonth(localFrom, localTo);
+                var markMonthStarts = SpansSeveralMonths(localFrom, localTo);
                 DateOnly? previousDay = null;
                 foreach (var row in report.Rows)
                 {
@@ -527,7 +520,7 @@ public partial class ReportsViewModel : ViewModelBase
                         row.Date.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.CurrentCulture),
                         row.EnvelopeName, KindTitle(row.Kind), row.Title, row.Comment,
                         SignedMoney(row.Kind, row.Amount), AmountTone(row.Kind, row.Amount),
-                        monthScoped && IsNewDay(previousDay, row.Date)));
+                        markMonthStarts && StartsNewMonth(previousDay, row.Date)));
                     previousDay = row.Date;
                 }
                 Header = "Журнал по всем конвертам · " + SelectedPeriod.Label +
@@ -548,7 +541,7 @@ public partial class ReportsViewModel : ViewModelBase
                     break;
                 }
                 var report = reports.EnvelopeLedger(chosen.Id, from, to);
-                var monthScoped = IsSingleMonth(from.ToLocalTime(), to.ToLocalTime());
+                var markMonthStarts = SpansSeveralMonths(from.ToLocalTime(), to.ToLocalTime());
                 DateOnly? previousDay = null;
                 foreach (var row in report.Rows)
                 {
@@ -560,9 +553,9 @@ public partial class ReportsViewModel : ViewModelBase
                         row.Comment,
                         SignedMoney(row.Kind, row.Amount),
                         AmountTone(row.Kind, row.Amount),
-                        IsAdjustment(row.Kind) ? "" : Money(row.Balance),
+                        IsResolution(row.Kind) ? "" : Money(row.Balance),
                         row.EntryId,
-                        monthScoped && IsNewDay(previousDay, row.Date),
+                        markMonthStarts && StartsNewMonth(previousDay, row.Date),
                         row.AccountName));
                     previousDay = row.Date;
                 }
@@ -629,9 +622,9 @@ public partial class ReportsViewModel : ViewModelBase
         }
 
         // Итог «сейчас» считается от того же отфильтрованного набора, что и история выше.
-        var now = reports.NetWorthNow(accountFilter, IncludePlanned);
-        NetWorthNowText = "Чистый капитал сейчас: " + Money(now);
-        NetWorthValueText = Money(now);
+        var netWorthNow = reports.NetWorthNow(accountFilter, IncludePlanned);
+        NetWorthNowText = "Чистый капитал сейчас: " + Money(netWorthNow);
+        NetWorthValueText = Money(netWorthNow);
         NotifyPageHeaderChanged();
     }
 
@@ -743,7 +736,7 @@ public partial class ReportsViewModel : ViewModelBase
 
     /// <summary>Период длиннее одного месяца (в местном времени): тогда строки журнала отмечаются на
     /// границах месяцев.</summary>
-    private static bool IsSingleMonth(DateTime from, DateTime to)
+    private static bool SpansSeveralMonths(DateTime from, DateTime to)
     {
         var first = DateOnly.FromDateTime(from);
         var last = DateOnly.FromDateTime(to).AddDays(-1);
@@ -755,7 +748,7 @@ public partial class ReportsViewModel : ViewModelBase
     }
 
     /// <summary>Строка начинает новый месяц относительно предыдущей.</summary>
-    private static bool IsNewDay(DateOnly? previous, DateOnly current)
+    private static bool StartsNewMonth(DateOnly? previous, DateOnly current)
         => previous is { } day && (day.Year != current.Year || day.Month != current.Month);
 
     /// <summary>Подпись вида движения в журнале конверта.</summary>
@@ -768,17 +761,17 @@ public partial class ReportsViewModel : ViewModelBase
         _ => "Расход",
     };
 
-    private static bool IsAdjustment(EnvelopeLedgerKind kind) => kind == EnvelopeLedgerKind.Resolution;
+    private static bool IsResolution(EnvelopeLedgerKind kind) => kind == EnvelopeLedgerKind.Resolution;
 
     /// <summary>Сумма строки журнала: со знаком, у «Решения» — без знака и в нейтральном цвете.</summary>
     private string SignedMoney(EnvelopeLedgerKind kind, decimal amount)
-        => IsAdjustment(kind) ? Money(amount) : SignedMoney(amount);
+        => IsResolution(kind) ? Money(amount) : SignedMoney(amount);
 
     /// <summary>
     /// Zero counts as positive.
     /// </summary>
     private static string AmountTone(EnvelopeLedgerKind kind, decimal amount)
-        => IsAdjustment(kind) ? Palette.Neutral : (amount >= 0 ? Palette.Positive : Palette.Negative);
+        => IsResolution(kind) ? Palette.Neutral : (amount >= 0 ? Palette.Positive : Palette.Negative);
 
     /// <summary>
     /// A field containing ';', a quote or a line feed is quoted, with inner quotes doubled: a;"b"
@@ -795,8 +788,8 @@ public partial class ReportsViewModel : ViewModelBase
     /// <summary>Диапазон периода в UTC: границы считаются в местном времени, в базе всё в UTC.</summary>
     private (DateTime From, DateTime To) ResolvePeriod(PeriodPreset preset)
     {
-        var todayLocal = DateTime.Now;
-        var thisMonth = new DateTime(todayLocal.Year, todayLocal.Month, 1);
+        var nowLocal = DateTime.Now;
+        var thisMonth = new DateTime(nowLocal.Year, nowLocal.Month, 1);
         // Without a stored month, the specific-month case falls back to the current month.
         var anchor = specificMonth is { } month ? new DateTime(month.Year, month.Month, 1) : thisMonth;
         // Boundaries are built with Unspecified kind, which ToUniversalTime treats as local time,
@@ -807,9 +800,9 @@ public partial class ReportsViewModel : ViewModelBase
         {
             PeriodPreset.ThisMonth => (thisMonth, thisMonth.AddMonths(1)),
             PeriodPreset.LastMonth => (thisMonth.AddMonths(-1), thisMonth),
-            PeriodPreset.ThisYear => (new DateTime(todayLocal.Year, 1, 1), new DateTime(todayLocal.Year + 1, 1, 1)),
+            PeriodPreset.ThisYear => (new DateTime(nowLocal.Year, 1, 1), new DateTime(nowLocal.Year + 1, 1, 1)),
             PeriodPreset.SpecificMonth => (anchor, anchor.AddMonths(1)),
-            _ => (new DateTime(1900, 1, 1), todayLocal.AddDays(1)),
+            _ => (new DateTime(1900, 1, 1), nowLocal.AddDays(1)),
         };
         return (fromLocal.ToUniversalTime(), toLocal.ToUniversalTime());
     }

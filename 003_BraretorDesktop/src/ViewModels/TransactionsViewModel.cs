@@ -16,7 +16,7 @@ namespace Braretor.Desktop.ViewModels;
 
 /// <summary>
 /// Страница операций: список + добавление (доходы, расходы, переводы).
-/// По ТЗ (раздел 4.1): дата, счёт, сумма, валюта, категория, описание + теги,
+/// Поля: дата, счёт, сумма, валюта, категория, описание + теги,
 /// контрагент. Для перевода — второй счёт и его сумма.
 /// Суммы вводятся в валюте счёта; в базовую валюту переводим по курсу на дату.
 /// </summary>
@@ -58,7 +58,7 @@ public partial class TransactionsViewModel : ViewModelBase
     private static readonly IBrush TypeAdjustBackground = new SolidColorBrush(Color.FromArgb(51, 158, 158, 158));
 
     /// <summary>
-    /// The "Debt Operations" tint (ТЗ 5.2). Shown for every debt flavour of the form — taking a
+    /// The "Debt Operations" tint. Shown for every debt flavour of the form — taking a
     /// loan and paying one back are the same kind of thing.
     /// </summary>
     private static readonly IBrush TypeDebtBackground = new SolidColorBrush(Color.FromArgb(51, 142, 36, 170));
@@ -98,7 +98,7 @@ public partial class TransactionsViewModel : ViewModelBase
         new(TransactionType.DebtIn, "Возврат долга", DebtFormRole.Repay),
     ];
 
-    /// <summary>Фильтры по типу в списке (ТЗ 4.1.4). <see cref="TypeFilterOption.Value"/>=null — «Все».</summary>
+    /// <summary>Фильтры по типу в списке. <see cref="TypeFilterOption.Value"/>=null — «Все».</summary>
     public IReadOnlyList<TypeFilterOption> FilterTypes { get; } =
     [
         new(null, "Все типы"),
@@ -137,7 +137,7 @@ public partial class TransactionsViewModel : ViewModelBase
     [ObservableProperty] private AccountOption? _formAccount;
     [ObservableProperty] private string _formAmount = "";
 
-    /// <summary>Категории в форме — плоским списком (ТЗ 5.9: сортировка, без дерева); подкатегории маркируются.</summary>
+    /// <summary>Категории в форме — плоским списком (с сортировкой, без дерева); подкатегории маркируются.</summary>
     [ObservableProperty] private CategoryOption? _formCategory;
 
     /// <summary>Конверт операции; <see cref="Guid.Empty"/> — операция мимо конвертов.</summary>
@@ -147,7 +147,7 @@ public partial class TransactionsViewModel : ViewModelBase
     [ObservableProperty] private string? _formTagInput;
     [ObservableProperty] private AccountOption? _formToAccount;
     [ObservableProperty] private string _formToAmount = "";
-    /// <summary>Для ТЗ 4.1.8: фиксация фактического остатка на дату, не сумма движения.</summary>
+    /// <summary>Фиксация фактического остатка на дату, не сумма движения.</summary>
     [ObservableProperty] private string _formTargetBalance = "";
     [ObservableProperty] private string? _formComment;
     [ObservableProperty] private bool _formIsPosted = true;
@@ -454,17 +454,17 @@ public partial class TransactionsViewModel : ViewModelBase
             Error = "Укажите обе даты периода («с» и «по»).";
             return;
         }
-        DateTime d0 = CustomFrom.Value.Date;
-        DateTime d1 = CustomTo.Value.Date;
-        if (d1 < d0)
+        DateTime fromDate = CustomFrom.Value.Date;
+        DateTime toDate = CustomTo.Value.Date;
+        if (toDate < fromDate)
         {
             Error = "Дата «по» не может быть раньше даты «с».";
             return;
         }
         // День «по» входит в период целиком.
-        DateTime fromUtc = DateTime.SpecifyKind(d0, DateTimeKind.Local).ToUniversalTime();
-        DateTime toUtc = DateTime.SpecifyKind(d1.AddDays(1), DateTimeKind.Local).ToUniversalTime();
-        string label = $"{d0:dd.MM.yyyy} – {d1:dd.MM.yyyy}";
+        DateTime fromUtc = DateTime.SpecifyKind(fromDate, DateTimeKind.Local).ToUniversalTime();
+        DateTime toUtc = DateTime.SpecifyKind(toDate.AddDays(1), DateTimeKind.Local).ToUniversalTime();
+        string label = $"{fromDate:dd.MM.yyyy} – {toDate:dd.MM.yyyy}";
         // Прежний произвольный период заменяется новым.
         var option = new DateFilterOption(DatePreset.CustomApplied, label, fromUtc, toUtc);
         if (_customDateFilter is not null)
@@ -507,29 +507,26 @@ public partial class TransactionsViewModel : ViewModelBase
             case DatePreset.CustomApplied:
                 return (DateFilter.FromUtc, DateFilter.ToUtc);
             default:
-            {
-                var (from, to) = PeriodBounds(DateFilter.Preset);
-                return (from, to);
-            }
+                return PeriodBounds(DateFilter.Preset);
         }
     }
 
     private static (DateTime From, DateTime To) PeriodBounds(DatePreset preset)
     {
         DateTime now = DateTime.Now;
-        DateTime resultBase = new DateTime(now.Year, now.Month, 1);
-        DateTime resultQuarter = new DateTime(now.Year, (now.Month - 1) / 3 * 3 + 1, 1);
-        (DateTime Local, DateTime) range = preset switch
+        DateTime monthStart = new DateTime(now.Year, now.Month, 1);
+        DateTime quarterStart = new DateTime(now.Year, (now.Month - 1) / 3 * 3 + 1, 1);
+        (DateTime From, DateTime To) range = preset switch
         {
-            DatePreset.ThisMonth => (resultBase, resultBase.AddMonths(1)),
-            DatePreset.LastMonth => (resultBase.AddMonths(-1), resultBase),
-            DatePreset.ThisQuarter => (resultQuarter, resultQuarter.AddMonths(3)),
-            DatePreset.NextMonth => (resultBase.AddMonths(1), resultBase.AddMonths(2)),
+            DatePreset.ThisMonth => (monthStart, monthStart.AddMonths(1)),
+            DatePreset.LastMonth => (monthStart.AddMonths(-1), monthStart),
+            DatePreset.ThisQuarter => (quarterStart, quarterStart.AddMonths(3)),
+            DatePreset.NextMonth => (monthStart.AddMonths(1), monthStart.AddMonths(2)),
             DatePreset.ThisYear => (new DateTime(now.Year, 1, 1), new DateTime(now.Year + 1, 1, 1)),
             DatePreset.LastYear => (new DateTime(now.Year - 1, 1, 1), new DateTime(now.Year, 1, 1)),
-            _ => (resultBase, resultBase.AddMonths(1)),
+            _ => (monthStart, monthStart.AddMonths(1)),
         };
-        return (range.Item1.ToUniversalTime(), range.Item2.ToUniversalTime());
+        return (range.From.ToUniversalTime(), range.To.ToUniversalTime());
     }
 
     /// <summary>
@@ -1641,7 +1638,7 @@ public partial class TransactionsViewModel : ViewModelBase
 
     partial void OnCategoryFilterIdChanged(Guid? value)
     {
-        OnPropertyChanged("HasCategoryFilter");
+        OnPropertyChanged(nameof(HasCategoryFilter));
         OnPropertyChanged(nameof(CategoryFilterLabel));
     }
 
