@@ -2,8 +2,7 @@ using Microsoft.Data.Sqlite;
 using Braretor.Converters;
 using Braretor.Core.Model;
 
-namespace Braretor.Data
-{
+namespace Braretor.Data;
 
 // Набор категорий по умолчанию для новой книги.
 public static class DefaultData
@@ -28,4 +27,4 @@ public static class DefaultData
         for (int i = 0; i < incomeNames.Length; i++)
             repo.Add(new Category { Name = incomeNames[i], Kind = CategoryKind.Income, SortOrder = i });
     }
-}}
+}
