@@ -7,8 +7,8 @@ namespace Braretor.Data;
 public sealed class ReportService
 {
     private BookSession _session;
-    private readonly AccountValuationService _fx;
-    public ReportService(BookSession session) { _session = session; _fx = new AccountValuationService(_session); }
+    private readonly AccountValuationService _valuation;
+    public ReportService(BookSession session) { _session = session; _valuation = new AccountValuationService(_session); }
 
     /// <summary>
     /// Read on every use, so a change of base currency in the session is picked up.
@@ -172,9 +172,9 @@ public sealed class ReportService
         bool AffectsBalance = true,
         string AccountName = "");
 
-    /// <summary>Все движения конвертов из <paramref name="rootEnvelopes"/> (записи журнала конверта, принятые
+    /// <summary>Все движения конвертов из <paramref name="envelopes"/> (записи журнала конверта, принятые
     /// ежемесячные пополнения, расходы), ничего не фильтруя по периоду — вызывающий сам фильтрует по датам.</summary>
-    private List<LedgerMovement> LoadLedgerMovements(IReadOnlyList<Envelope> rootEnvelopes)
+    private List<LedgerMovement> LoadLedgerMovements(IReadOnlyList<Envelope> envelopes)
     {
         // Generated entries are created before the journal is read, so auto-fills and period ends
         // are already there when movements are collected.
@@ -187,9 +187,9 @@ public sealed class ReportService
 
         var movements = new List<LedgerMovement>();
 
-        foreach (var root in rootEnvelopes)
+        foreach (var envelope in envelopes)
         {
-            foreach (var entry in _session.Envelopes.GetEntries(root.Id))
+            foreach (var entry in _session.Envelopes.GetEntries(envelope.Id))
             {
                 // A zero amount counts as a deposit.
                 bool deposit = entry.Amount >= 0m;
@@ -199,21 +199,21 @@ public sealed class ReportService
                 // Order −1 puts auto-fills before manual entries (0) and spending (1) on the same
                 // date. Only manual entries expose an EntryId. Period-end entries are hidden from
                 // the rows but still change the balance.
-                movements.Add(new LedgerMovement(root.Id, entry.Date, isAutoFill ? -1 : 0, deposit ? EnvelopeLedgerKind.Deposit : EnvelopeLedgerKind.Withdrawal, reason, entry.Comment?.Trim() ?? "", MoneyMath.Round(entry.Amount, MinorUnits), entry.Kind == EnvelopeEntryKind.Manual ? entry.Id : null, Hidden: isEnd));
+                movements.Add(new LedgerMovement(envelope.Id, entry.Date, isAutoFill ? -1 : 0, deposit ? EnvelopeLedgerKind.Deposit : EnvelopeLedgerKind.Withdrawal, reason, entry.Comment?.Trim() ?? "", MoneyMath.Round(entry.Amount, MinorUnits), entry.Kind == EnvelopeEntryKind.Manual ? entry.Id : null, Hidden: isEnd));
             }
         }
 
         foreach (var contribution in _session.Envelopes.GetAllContributions())
         {
-            if (!rootEnvelopes.Any(e => e.Id == contribution.EnvelopeId)) continue;
+            if (!envelopes.Any(e => e.Id == contribution.EnvelopeId)) continue;
             // Contributions share order −1 with auto-fills. AffectsBalance is false, so they show
             // in the listing without being counted twice against the entries that actually fund
             // the envelope.
             movements.Add(new LedgerMovement(contribution.EnvelopeId, contribution.Date, -1, EnvelopeLedgerKind.Contribution, "Принято ежемесячное пополнение", "", MoneyMath.Round(contribution.Amount, MinorUnits), AffectsBalance: false));
         }
 
-        var envelopeIds = rootEnvelopes.Select(e => e.Id).ToHashSet();
-        foreach (var (envelopeId, date, amount, txId) in new EnvelopeService(_session).GetEnvelopeSpending(rootEnvelopes, null, null))
+        var envelopeIds = envelopes.Select(e => e.Id).ToHashSet();
+        foreach (var (envelopeId, date, amount, txId) in new EnvelopeService(_session).GetEnvelopeSpending(envelopes, null, null))
         {
             if (!envelopeIds.Contains(envelopeId)) continue;
             var tx = _session.Transactions.GetById(txId);
@@ -387,7 +387,7 @@ public sealed class ReportService
                 // balance.
                 if (t.DateUtc < endUtc) balance += AccountBalanceTx(t, account.Id);
             }
-            total += account.IsInstrumentDenominated ? _fx.ValueBaseOn(account, balance, date) : ToBase(balance, account.CurrencyCode, date);
+            total += account.IsInstrumentDenominated ? _valuation.ValueBaseOn(account, balance, date) : ToBase(balance, account.CurrencyCode, date);
         }
         return total;
     }
@@ -411,7 +411,7 @@ public sealed class ReportService
             decimal balance = _session.Accounts.GetBalance(account.Id, includePlanned);
             if (account.IsInstrumentDenominated)
             {
-                decimal value = _fx.ValueBaseOn(account, balance, today);
+                decimal value = _valuation.ValueBaseOn(account, balance, today);
                 // Instrument accounts worth zero get no bucket. An instrument that cannot be found
                 // goes into Other.
                 if (value == 0m) continue;
@@ -509,7 +509,7 @@ public sealed class ReportService
             {
                 if (t.DateUtc < endUtc) balance += AccountBalanceTx(t, account.Id);
             }
-            total += account.IsInstrumentDenominated ? _fx.ValueBaseOn(account, balance, day) : ToBase(balance, account.CurrencyCode, day);
+            total += account.IsInstrumentDenominated ? _valuation.ValueBaseOn(account, balance, day) : ToBase(balance, account.CurrencyCode, day);
         }
         foreach (var asset in _session.Assets.GetAll(false))
         {
