@@ -81,15 +81,17 @@ public sealed class EnvelopeService(BookSession session)
         decimal BalanceOn(DateOnly date) => entries.Where(e => e.Date <= date).Sum(e => e.Amount)
             - spending.Where(s => s.Date <= date).Sum(s => s.Amount);
         var balance = BalanceOn(today);
-        var contribution = EnvelopeRules.MonthlyContribution(envelope, balance, today);
         var start = new DateOnly(envelope.StartDate.Year, envelope.StartDate.Month, 1);
         var current = new DateOnly(today.Year, today.Month, 1);
+        // Взнос и проекция — от остатка до начала месяца, как на карточке: взнос этого месяца не считается дважды.
+        var beforeMonth = BalanceOn(current.AddDays(-1));
+        var contribution = EnvelopeRules.MonthlyContribution(envelope, beforeMonth, current);
         var points = new List<GoalProgressPoint>();
         for (var month = start; month < current; month = month.AddMonths(1))
             points.Add(new GoalProgressPoint(month, null, BalanceOn(month.AddMonths(1).AddDays(-1))));
         points.Add(new GoalProgressPoint(current, balance, balance));
         points.Add(new GoalProgressPoint(new DateOnly(deadline.Year, deadline.Month, 1),
-            balance + (contribution ?? 0m) * EnvelopeRules.RefillMonths(today, deadline), null));
+            beforeMonth + (contribution ?? 0m) * EnvelopeRules.RefillMonths(today, deadline), null));
         // Отклонение от ровного пути: от нуля в месяце начала до цели в месяце срока.
         var elapsed = Math.Max(0, (current.Year - start.Year) * 12 + current.Month - start.Month);
         var planned = target * Math.Min(1m, (decimal)elapsed / EnvelopeRules.RefillMonths(envelope.StartDate, deadline));

@@ -81,6 +81,11 @@ public class EnvelopeScreenTests
         // уже внесённый в этом месяце, не меняет черновик, и повторное применение ничего не меняет.
         vm.OpenDetail(Row(vm, "Отпуск"));
         vm.AcceptContributionCommand.Execute(null);
+        // График цели берёт взнос, как карточка, и его проекция к сроку приходит к цели.
+        var service = new EnvelopeService(session);
+        var progress = service.GetGoalProgress(Row(vm, "Отпуск").Id, DateOnly.FromDateTime(Today))!;
+        var goalCard = service.GetMonthlyOverview(Today.Year, Today.Month).Statuses.Single(s => s.Envelope.Name == "Отпуск");
+        Assert.Equal((goalCard.RecommendedMonthly, 1200m), (progress.MonthlyContribution, progress.Points[^1].Planned));
         vm.DraftAutopilotCommand.Execute(null);
         var goalLine = vm.AutopilotRows.Single(r => r.Name == "Отпуск");
         Assert.Equal(("взнос на цель", 200m), (goalLine.SourceText, goalLine.Forecast));
